@@ -29,7 +29,7 @@ namespace Ixdevia.Enterprise.OnlinePatch
         /// Over-long text is cut to len characters and the count removed is appended, so "abcdef"
         /// with len 4 gives "abcd... (2)".
         /// </summary>
-        public static string Truncate(string s, int len)
+        public static string Truncate(this string s, int len)
         {
             if (!string.IsNullOrEmpty(s) && s.Length > len)
             {

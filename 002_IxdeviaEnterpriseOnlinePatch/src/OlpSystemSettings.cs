@@ -3,7 +3,7 @@ namespace Ixdevia.Enterprise.OnlinePatch
     using System;
     using System.Data.SqlClient;
     using System.Globalization;
-    using Log = Ixdevia.Enterprise.OnlinePatch.Log.OnlinePatchTrace;
+    using Ixdevia.Enterprise.OnlinePatch.Log;
     using Config;
     using Abstraction;
 
@@ -12,7 +12,7 @@ namespace Ixdevia.Enterprise.OnlinePatch
     /// </summary>
     public class OlpSystemSettings : IOlpSystemSettings
     {
-        private static readonly Log Log = new Log("OLP-App-OlpSystemSettings", "PersistentSettings");
+        private static readonly OnlinePatchTrace Log = new OnlinePatchTrace("OLP-App-OlpSystemSettings", "PersistentSettings");
         public const string DefaultSerialNumber = "000000000000";
         private const string DefaultChallengeCode = "0000000000000";
         private const string DefaultGeneralIxdeviaDomain = "vendor.example";

@@ -106,7 +106,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.Abstraction
 			session.Sid = GetSidForTokenId(tokenId);
 			session.UserName = GetAccountNameFromSid(session.Sid);
 			
-			session.AccountType = adminTokenId == IntPtr.Zero ? UserAccountType.StandardUser : UserAccountType.AdminUser;
+			session.AccountType = adminTokenId == IntPtr.Zero ? UserAccountType.NormalUser : UserAccountType.AdminUser;
 			// Sessions 0 and 1 are always marked as system users, whatever their token shows.
 			if (session.SessionId < 2)
 			{

@@ -90,6 +90,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.BITS
                 return;
             }
             Disposed = true;
+            Signal(InputSignal.Dispose);
         }
     }
 }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Xml;
 using Ixdevia.Enterprise.OnlinePatch.Log;
-using Ixdevia.Enterprise.OnlinePatch.Util;
 
 namespace Ixdevia.Enterprise.OnlinePatch.Config
 {

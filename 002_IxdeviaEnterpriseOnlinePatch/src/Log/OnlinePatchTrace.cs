@@ -23,6 +23,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.Log
     /// check spans all output.
     /// </summary>
     private static long _lastConsoleMessage;
+    private static bool _etwUnavailable;
 
     private readonly string _category;
     private readonly string _shortCategory;
@@ -87,8 +88,11 @@ namespace Ixdevia.Enterprise.OnlinePatch.Log
 
       // The previous activity id returned here is restored by StopLogicalOp when the Disposer
       // runs, so nested operations unwind in order.
-      var oldGuid = IxdeviaEtwProvider.Instance.StartLogicalOp(
-        correlationId, message, null, 0, 0, ref activityId);
+      var etwActivityId = activityId;
+      var oldGuid = Guid.Empty;
+      WriteEtw(() => oldGuid = IxdeviaEtwProvider.Instance.StartLogicalOp(
+        correlationId, message, null, 0, 0, ref etwActivityId));
+      activityId = etwActivityId;
 
       TracingIndentationManager.Indent();
 
@@ -98,8 +102,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.Log
         () =>
         {
           TracingIndentationManager.Unindent();
-          IxdeviaEtwProvider.Instance.StopLogicalOp(
-            correlationId, message, null, 0, 0, (float)sw.Elapsed.TotalMilliseconds, ref oldGuid);
+          WriteEtw(() => IxdeviaEtwProvider.Instance.StopLogicalOp(
+            correlationId, message, null, 0, 0, (float)sw.Elapsed.TotalMilliseconds, ref oldGuid));
 
           var dbgMessage = string.Format(CultureInfo.InvariantCulture, "Finished {0} in {1} ms", message, sw.ElapsedMilliseconds);
           if (!string.IsNullOrEmpty(LoggerName))
@@ -271,7 +275,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.Log
       // The indent is added only after the console line is built, so the console does not receive
       // it twice.
       messageBody = indent + messageBody;
-      IxdeviaEtwProvider.Instance.WriteTrace(severity, _category, "", indent.Length, messageBody);
+      var etwBody = messageBody;
+      WriteEtw(() => IxdeviaEtwProvider.Instance.WriteTrace(severity, _category, "", indent.Length, etwBody));
 
       if (!string.IsNullOrEmpty(LoggerName))
       {
@@ -297,6 +302,27 @@ namespace Ixdevia.Enterprise.OnlinePatch.Log
             Ixdevia.Enterprise.OnlinePatch.Log.Logger.Debug(messageBody, LoggerName);
             break;
         }
+      }
+    }
+
+    /// <summary>
+    /// IxdeviaEtwProvider derives from System.Diagnostics.Eventing.EventProvider, which Mono lacks:
+    /// where it cannot load, ETW is skipped from then on and the other outputs still get the message.
+    /// </summary>
+    private static void WriteEtw(Action write)
+    {
+      if (_etwUnavailable)
+      {
+        return;
+      }
+
+      try
+      {
+        write();
+      }
+      catch (TypeLoadException)
+      {
+        _etwUnavailable = true;
       }
     }
 
