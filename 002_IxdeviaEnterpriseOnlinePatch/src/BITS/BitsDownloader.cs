@@ -257,6 +257,14 @@ namespace Ixdevia.Enterprise.OnlinePatch.BITS
                     {
                         jobUpdated = true;
 
+                        // The loop does not stop at once. The poll, the save and the progress
+                        // event still run once more before the thread ends. The flag is set first,
+                        // so a job that BITS no longer knows cannot keep the thread from stopping.
+                        if (item.Value == InputSignal.Shutdown)
+                        {
+                            shutdown = true;
+                        }
+
                         // If the job is null then apply the signal to all jobs. Currently the only supported version of this is to shutdown all jobs
                         if (item.Key == null)
                         {
@@ -269,13 +277,6 @@ namespace Ixdevia.Enterprise.OnlinePatch.BITS
                         else
                         {
                             ProcessSignal(bitsManager, item.Key, item.Value);
-                        }
-
-                        // The loop does not stop at once. The poll, the save and the progress
-                        // event still run once more before the thread ends.
-                        if (item.Value == InputSignal.Shutdown)
-                        {
-                            shutdown = true;
                         }
                     }
 
