@@ -6,14 +6,9 @@ using log4net;
 using Ixdevia.Enterprise.OnlinePatch.Application;
 using Ixdevia.Enterprise.OnlinePatch.BITS;
 using Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders;
-using ixdevia.com.au.Cryptography;
 using ixdevia.com.au.Enterprise.OnlineServices.Administration._7._31._12.OnlineUpgradeServiceFault;
-using ixdevia.com.au.Enterprise.OnlineServices.Administration._7._31._12.PatchProductContract;
 using ixdevia.com.au.Enterprise.OnlineServices.Administration._7._31._12.PatchStatusCodeContract;
-using ixdevia.com.au.Enterprise.OnlineServices.Administration._7._31._12.UpgradeStatusCodeContract;
 using ixdevia.com.au.Enterprise.OnlineServices.Administration._7._31._12.UpgradeStatusContract;
-using ixdevia.com.au.Portability;
-using ixdevia.com.au.Utilities;
 
 
 namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService

@@ -40,7 +40,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService {
             SetJob(_bits.GetJobById(jobId));
             // Only a job found still transferring is logged as resumed; SetJob has already
             // discarded one that was in the Error state.
-            if (_job != null && _job.DownloadStatus == DownloadStatus.Transferring) {
+            if (_job != null && _job.DownloadStatus == DownloadStatus.Downloading) {
                 Log.Info("Bits download job for {0} is pending", _job.DestinationPath);
             }
         }
@@ -84,7 +84,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService {
                 {
                     // Zero is treated as no product recorded and maps to Unknown rather than being
                     // cast.
-                    return _job == null || _job.Product == 0 ? Application.SupportedProduct.Unknown : (Application.SupportedProduct)_job.Product;
+                    return _job == null || _job.Product == 0 ? Application.SupportedProduct.SENTINEL : (Application.SupportedProduct)_job.Product;
                 }
             }
         }
@@ -116,27 +116,25 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService {
 
                 switch (_job.DownloadStatus)
                 {
-                    case DownloadStatus.Queued:
-                    case DownloadStatus.Connecting:
-                    case DownloadStatus.Transferring:
+                    case DownloadStatus.Downloading:
                         trace.Result = "InProgress: " + _job.DownloadStatus;
                         return DownloadCompletionStatus.InProgress;
 
                     // Suspended counts as failed here, and the job is dropped, so a paused
                     // download cannot be resumed later through this manager.
                     case DownloadStatus.Error:
-                    case DownloadStatus.Suspended:
+                    case DownloadStatus.Paused:
                         trace.Result = "Failed: " + _job.DownloadStatus;
                         ResetJob();
                         return DownloadCompletionStatus.Failed;
 
-                    case DownloadStatus.Transferred:
+                    case DownloadStatus.Downloaded:
                         // The checksum is checked before ResetJob, because the check needs the job
                         // and the job is disposed by the reset.
                         var success = _bits.VerifyChecksum(_disk, _job);
                         ResetJob();
                         trace.Result = success ? "true: Download complete" : "false: Checksum failed";
-                        return success ? DownloadCompletionStatus.Succeeded : DownloadCompletionStatus.ChecksumFailed;
+                        return success ? DownloadCompletionStatus.Success : DownloadCompletionStatus.Failed;
 
                     // NotFound comes only from the manager when it has no job, and that case
                     // returned earlier, so a job reporting it is unexpected.
@@ -213,7 +211,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService {
                     // Suspended, Transferred and Error end this job's event flow here, and the job
                     // is disposed inside the handler; TryToComplete still reads _job afterwards,
                     // so the fields it uses must stay readable after disposal.
-                    if (_job.DownloadStatus == DownloadStatus.Suspended || _job.DownloadStatus == DownloadStatus.Transferred || _job.DownloadStatus == DownloadStatus.Error)
+                    if (_job.DownloadStatus == DownloadStatus.Paused || _job.DownloadStatus == DownloadStatus.Downloaded || _job.DownloadStatus == DownloadStatus.Error)
                     {
                         _job.StatusChanged -= StatusChanged;
                         _job.Dispose();

@@ -2,7 +2,6 @@ using System;
 using System.Net.NetworkInformation;
 using log4net;
 using Ixdevia.Enterprise.OnlinePatch.Application;
-using ixdevia.com.au.Utilities.ServiceModel.Providers;
 
 namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 {

@@ -3,8 +3,6 @@ using System.Collections.Concurrent;
 using System.ServiceModel;
 using log4net;
 using Ixdevia.Enterprise.OnlinePatch.Application;
-using ixdevia.com.au.Utilities;
-using ixdevia.com.au.Utilities.ServiceModel.Providers;
 
 namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 {

@@ -108,11 +108,11 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
       // Same fallback pattern as PatchType: missing or unknown text reads as Unsupported.
       get {
         if (String.IsNullOrEmpty(ProductString))
-          return SupportedProduct.Unsupported;
+          return SupportedProduct.SENTINEL;
         try {
           return (SupportedProduct)Enum.Parse(typeof(SupportedProduct), ProductString, true);
         } catch (ArgumentException) {
-          return SupportedProduct.Unsupported;
+          return SupportedProduct.SENTINEL;
         }
       }
       set { ProductString = value.ToString(); }

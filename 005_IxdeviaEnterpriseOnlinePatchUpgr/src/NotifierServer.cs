@@ -75,7 +75,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 catch (Exception)
                 {
                     Log.Error("Could not register notifier caller proxy.");
-                    return Mode.Error;
+                    return Mode.Unknown;
                 }
             }
         }
@@ -84,7 +84,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
         {
             using (Log.DebugScoped("Notifier Client {0} called TryCheckForUpdatesFromIxdevia", ClientAddress))
             {
-                return _upgraderCore.CheckForUpdates(isUserInitiated: true);
+                return _upgraderCore.CheckForUpdates(userInitiated: true);
             }
         }
 
@@ -99,7 +99,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 if (inputSignal != InputSignal.NoSignal)
                     return InstallerPackageDownloadOperations(inputSignal);
 
-                return _upgraderCore.InitiateDownload(product, isUserInitiated: true);
+                return _upgraderCore.InitiateDownload(product, userInitiated: true);
             }
         }
 
@@ -200,7 +200,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
         /// </summary>
         public string GetConfigurationValue(SupportedProduct product, string versionType, string keyName)
         {
-            if (SupportedProduct.OnlinePatch == product)
+            if (SupportedProduct.SENTINEL == product)
             {
                 switch (keyName)
                 {
@@ -261,7 +261,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
         {
             using (Log.DebugScoped("Notifier Client {0} called SetConfigurationValue({1}, {2}, {3}, {4})", ClientAddress, product, versionType, keyName, value))
             {
-                if (SupportedProduct.OnlinePatch == product)
+                if (SupportedProduct.SENTINEL == product)
                 {
                     switch (keyName)
                     {

@@ -167,7 +167,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             {
                 return _api.PerformApiCall("StartInstallOnDatabaseTerminal", endpoint,
                 client => client.StartInstallOnDatabaseTerminal(productToUpgrade, newPatchDetails, out isUpgradeReported),
-                UpgraderApplicationStatus.ToBeDetermined);
+                UpgraderApplicationStatus.Unknown);
             }
             finally
             {
@@ -185,7 +185,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
         {
             return _api.PerformApiCall("VerifyClientStatus", clientEndPointAddress,
                 client => client.VerifyClientStatus(),
-                UpgraderApplicationStatus.ToBeDetermined);
+                UpgraderApplicationStatus.Unknown);
         }
 
         private static readonly Log.OnlinePatchTrace Log = new Log.OnlinePatchTrace("UpgradeService.PeerClientManager", "SvcClientMgr");

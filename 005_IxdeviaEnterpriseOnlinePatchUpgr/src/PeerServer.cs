@@ -42,7 +42,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService {
 
 		public void ShowUpgradeInitiated(SupportedProduct product, DateTime kickoffUtcTime) {
 			using (Log.DebugScoped("Client {0} called ShowUpgradeInitiated({1}, {2})", _environment.ClientAddress, product, kickoffUtcTime)) {
-				_notifierClientManager.ShowUpgradeInitiated(Mode.Peer, product, kickoffUtcTime);
+				_notifierClientManager.ShowUpgradeInitiated(Mode.Client, product, kickoffUtcTime);
 			}
 		}
 
@@ -62,9 +62,9 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService {
 			using (var scope = Log.DebugScoped("Client {0} called StartInstallOnDatabaseTerminal({1}, {2})", _environment.ClientAddress, product, patchDetails.PatchDetailsId)) {
 				isDbMachineUpgradeReported = false;
 				var upgraderApplicationStatus = _upgraderCore.ApplicationStatus;
-				if (upgraderApplicationStatus == UpgraderApplicationStatus.InProgress ||
-					upgraderApplicationStatus == UpgraderApplicationStatus.CouldNotConnect ||
-					upgraderApplicationStatus == UpgraderApplicationStatus.DbInUse ||
+				if (upgraderApplicationStatus == UpgraderApplicationStatus.UpgradeInProgress ||
+					upgraderApplicationStatus == UpgraderApplicationStatus.Unknown ||
+					upgraderApplicationStatus == UpgraderApplicationStatus.DbMachineUpgradeInProgress ||
 					String.IsNullOrEmpty( patchDetails.PackageFileName )) {
 					// Either application upgrade is ConnectionError or DBinuse and or
 					// the upgradeservice is busy running other upgrade in progress.
@@ -77,17 +77,17 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService {
 					// Version to be patched is lower or equal to the DLL version on this computer, nothing to be done.
 					isDbMachineUpgradeReported = _upgraderCore.IsDatabaseMachineUpgradeReported;
 					_upgraderCore.IsDatabaseMachineUpgradeReported = false;
-					scope.Result = UpgraderApplicationStatus.PatchAlreadyInstalled;
-					return UpgraderApplicationStatus.PatchAlreadyInstalled;
+					scope.Result = UpgraderApplicationStatus.UpgradeSuccess;
+					return UpgraderApplicationStatus.UpgradeSuccess;
 				}
 
-				if (upgraderApplicationStatus == UpgraderApplicationStatus.Idle) {
+				if (upgraderApplicationStatus == UpgraderApplicationStatus.Normal) {
 					string installerPath = Constants.PendingUpgradePath + @"\" + patchDetails.PackageFileName;
 					if (_disk.FileExists( installerPath )) {
 						// Installer exists here and being copied by another terminal
 						Log.Debug( "Patch file ({0}) already exists, so upgrade is in progress.", installerPath );
-						scope.Result = UpgraderApplicationStatus.InProgress;
-						return UpgraderApplicationStatus.InProgress;
+						scope.Result = UpgraderApplicationStatus.UpgradeInProgress;
+						return UpgraderApplicationStatus.UpgradeInProgress;
 					}
 				}
 				// Everything looks good so get things started.
@@ -120,8 +120,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService {
 				if (_peerClientManager.RegisterIp( endpoint )) {
 					_notifierClientManager.SendTerminalCount( _peerClientManager.ClientCount );
 
-					if (_upgraderCore.ApplicationStatus == UpgraderApplicationStatus.InProgress ||
-						_upgraderCore.ApplicationStatus == UpgraderApplicationStatus.DbInUse) {
+					if (_upgraderCore.ApplicationStatus == UpgraderApplicationStatus.UpgradeInProgress ||
+						_upgraderCore.ApplicationStatus == UpgraderApplicationStatus.DbMachineUpgradeInProgress) {
 						if (endpoint != _upgraderCore.DatabaseMachineEndpointAddress) {
 							Log.Debug( "Starting killer thread on client endpoint: {0}", endpoint );
 							_peerClientManager.StartKillerThreadOnEndpoint( _upgraderCore.ProductToUpgrade, endpoint );
@@ -191,7 +191,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService {
 				patchDetails = new NewPatchDetails {
 					Product = product,
 					UpgradeAvailable = true,
-					PatchStatus = PatchStatusCode.DeployByClientUpgrader,
+					PatchStatus = PatchStatusCode.Normal,
 					ReleaseNotesLink = string.Empty,
 					AvailableVersion = availableUpgradePackage.ProductVersion,
 					PatchDetailsId = availableUpgradePackage.PatchDetailsId,
@@ -251,9 +251,9 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService {
 
 		public void PrepareTerminalsForUpgrade( SupportedProduct productToUpgrade, DateTime kickoffUtcTime ) {
 			using (Log.DebugScoped("Client {0} called PrepareTerminalsForUpgrade({1})", _environment.ClientAddress, productToUpgrade)) {
-				if (SupportedProduct.CoreDb == productToUpgrade) {
+				if (SupportedProduct.POS == productToUpgrade) {
 					_peerClientManager.BroadCast_ShowUpgradeInitiated( _upgraderCore.DatabaseMachineEndpointAddress, productToUpgrade, kickoffUtcTime );
-					_notifierClientManager.ShowUpgradeInitiated( Mode.Peer, productToUpgrade, kickoffUtcTime );
+					_notifierClientManager.ShowUpgradeInitiated( Mode.Client, productToUpgrade, kickoffUtcTime );
 				}
 			}
 		}

@@ -43,7 +43,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 
                 switch (product)
                 {
-                    case SupportedProduct.PointOfEntry:
+                    case SupportedProduct.POS:
                         productProvider = !registry.IsTestMode ?
                             (IProductProvider)new PosProvider(olpSystemSettings, registry) :
                             new TestPosProvider(olpSystemSettings, registry);
@@ -54,7 +54,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                     case SupportedProduct.OnlineBackup:
                         productProvider = new OnlineBackupProvider(olpSystemSettings, registry, disk);
                         break;
-                    case SupportedProduct.SolutionInteractive:
+                    case SupportedProduct.SENTINEL:
                         // continue bypasses the insert below, so HasProvider returns false for
                         // this product.
                         continue;

@@ -382,7 +382,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 
             if (string.IsNullOrEmpty(fullArgs))
             {
-                fullArgs = productToUpgrade == SupportedProduct.MinorPosResilience && string.IsNullOrEmpty(serial)
+                fullArgs = productToUpgrade == SupportedProduct.POS && string.IsNullOrEmpty(serial)
                                ? MsiExecMinorPosUpgradeArguments
                                : MsiExecDefaultArguments;
             }
@@ -390,7 +390,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             var logPath = Path.Combine(Constants.LogsPath, "PatchInstall.log");
             fullArgs = ReplaceOrAddLogPath(fullArgs, logPath);
 
-            if (productToUpgrade == SupportedProduct.MinorPosResilience && !string.IsNullOrEmpty(serial))
+            if (productToUpgrade == SupportedProduct.POS && !string.IsNullOrEmpty(serial))
             {
                 fullArgs += " P_SERIALNUMBER=\"" + serial.Replace("\"", string.Empty) + "\"";
             }

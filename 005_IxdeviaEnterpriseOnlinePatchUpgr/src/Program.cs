@@ -137,6 +137,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             }
 
             var isConsoleMode = (options.Mode == CommandLineOptions.RunMode.Console);
+            if (isConsoleMode && options.LogToConsole)
+                Ixdevia.Enterprise.OnlinePatch.Log.OnlinePatchTrace.ConsoleLogLevel = TraceEventType.Verbose;
 
             var errorReportLog = new ErrorReportLog(disk);
             var serviceModeDiscovery = new ServiceModeDiscovery(olpConfig, environment, registry, clock, olpSystemSettings);

@@ -13,7 +13,6 @@ using System.Globalization;
 using Ixdevia.Enterprise.OnlinePatch.Abstraction;
 using Ixdevia.Enterprise.OnlinePatch.Application;
 using Ixdevia.Enterprise.OnlinePatch.Config;
-using Ixdevia.Enterprise.OnlinePatch.UpgradeService.ServiceMode;
 
 namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 {
@@ -78,7 +77,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             {
                 // Only Unknown and Server are changed to Client. Any other registry network status
                 // is left as it is.
-                if (_registry.NetworkStatus == NetworkStatus.Unknown || _registry.NetworkStatus == NetworkStatus.Server)
+                if (_registry.NetworkStatus == NetworkStatus.None || _registry.NetworkStatus == NetworkStatus.Server)
                 {
                     _registry.NetworkStatus = NetworkStatus.Client;
                 }
@@ -127,7 +126,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
         /// <summary>
         /// Compares names case-insensitively, unlike ValidateServerTerminalName. A non-empty master
         /// name that differs from the local name yields Client without consulting the registry. Any
-        /// exception yields Mode.None.
+        /// exception yields Mode.Unknown.
         /// </summary>
         private Mode GetServiceRunningMode()
         {
@@ -151,7 +150,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             }
             catch (Exception)
             {
-                return Mode.None;
+                return Mode.Unknown;
             }
         }
 

@@ -114,7 +114,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                             productUpgrader.Abort();
                             // Only a still-running status is changed to failed, so a final status
                             // the installer already wrote is kept.
-                            if (_registry.UpgradeStatus == UpgraderApplicationStatus.UpgradeRunning)
+                            if (_registry.UpgradeStatus == UpgraderApplicationStatus.UpgradeInProgress)
                                 _registry.UpgradeStatus = UpgraderApplicationStatus.UpgradeFailed;
                             return false;
                         }
@@ -132,5 +132,34 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 return true;
             }
         }
+    }
+
+    public interface IServerProvider
+    {
+        IServiceHostController CreateServiceHost(UpgraderCore core, ICommunicationsProvider communicator);
+    }
+
+    public interface IServiceModeDiscovery
+    {
+        string GetDatabaseServerName();
+        /// <summary>
+        /// isHosControlledSite is filled in on every call together with the returned mode.
+        /// </summary>
+        Mode DetermineServiceRunningMode(out bool isHosControlledSite);
+        /// <summary>
+        /// rediscovery asks for a fresh lookup rather than reusing a server found earlier.
+        /// </summary>
+        bool TryFindServerFromRegistry(bool rediscovery);
+    }
+
+    /// <summary>
+    /// Called in order: SetupWorker, then InvokeWorker, then CleanupWorker; each one returns
+    /// whether its step succeeded.
+    /// </summary>
+    public interface IUpgradeWorkerSetup
+    {
+        bool SetupWorker();
+        bool InvokeWorker(SupportedProduct productToUpgrade, Mode serviceMode);
+        bool CleanupWorker();
     }
 }

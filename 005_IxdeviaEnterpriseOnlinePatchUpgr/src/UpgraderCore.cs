@@ -303,7 +303,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 ProductToUpgrade = _downloadManager.Product;
                 switch (_downloadManager.DownloadStatus)
                 {
-                    case DownloadStatus.Complete:
+                    case DownloadStatus.Downloaded:
                     case DownloadStatus.Error:
                     case DownloadStatus.Cancelled:
                         ApplicationStatus = UpgraderApplicationStatus.Downloading;
@@ -312,12 +312,12 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                         // FinishDownloading runs promptly for a terminal download state.
                         _statusChangedEvent.Set();
                         return;
-                    case DownloadStatus.Waiting:
-                    case DownloadStatus.InProgress:
+                    case DownloadStatus.TransientError:
+                    case DownloadStatus.Downloading:
                         ApplicationStatus = UpgraderApplicationStatus.Downloading;
                         return;
                     case DownloadStatus.Paused:
-                        ApplicationStatus = UpgraderApplicationStatus.DownloadFailed;
+                        ApplicationStatus = UpgraderApplicationStatus.Paused;
                         break;
                 }
             };
@@ -347,7 +347,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
         /// <returns>True if successful, false otherwise</returns>
         public bool Initialise()
         {
-            ProductToUpgrade = SupportedProduct.None;
+            ProductToUpgrade = SupportedProduct.SENTINEL;
             ApplicationStatus = UpgraderApplicationStatus.Unknown;
             IsDatabaseMachineUpgradeReported = false;
             IsDatabaseMachineReachable = true;
@@ -359,7 +359,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             // untouched.
             if (_registry.TryCreateInstallerKey())
             {
-                _registry.UpgradeProgress = InstallProgressStatus.NothingToInstall;
+                _registry.UpgradeProgress = InstallProgressStatus.Normal;
                 _registry.UpgradeStatus = UpgraderApplicationStatus.Normal;
             }
 
@@ -384,13 +384,13 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             // For POS on a server that is not the database machine, the database machine must be
             // upgraded first. The request is redirected there, and this machine does not start its
             // own install.
-            if (productToUpgrade == SupportedProduct.OrionPos
+            if (productToUpgrade == SupportedProduct.POS
                 && ServiceMode == Mode.Server
                 && _databaseMachineName != _environment.LocalMachineName
                 && !IsDatabaseMachineUpgraded)
             {
                 Log.Debug("Trying to install POS on database machine");
-                if (TryInstallOnDatabaseMachine(SupportedProduct.OrionPos))
+                if (TryInstallOnDatabaseMachine(SupportedProduct.POS))
                 {
                     Log.Info("Database machine upgrade in progress");
                     return true;
@@ -407,7 +407,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 return false;
             }
 
-            if (productToUpgrade == SupportedProduct.None)
+            if (productToUpgrade == SupportedProduct.SENTINEL)
             {
                 Log.Warn("Could not prepare for upgrade, invalid product - {0}", productToUpgrade);
                 return false;
@@ -419,7 +419,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             if (ServiceMode == Mode.Server
                 && !IsDatabaseMachineUpgraded
                 && IsCurrentMachineDatabaseServer
-                && !CheckPatchNotWithdrawn(productToUpgrade, UpgradePackageVersionType.Downloaded))
+                && !CheckPatchNotWithdrawn(productToUpgrade, UpgradePackageVersionType.DownloadedVersion))
             {
                 return false;
             }
@@ -435,7 +435,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             // below to reach peers and trays.
             _upgradeKickOffTimeUtc = _clock.UtcNow.AddSeconds(MinimumUpgradeKickoffDelaySeconds);
 
-            if (productToUpgrade == SupportedProduct.OrionPos && !IsDatabaseMachineUpgraded)
+            if (productToUpgrade == SupportedProduct.POS && !IsDatabaseMachineUpgraded)
             {
                 // For POS before the database machine is done, the server or database machine
                 // waits for the configured shutdown grace period, so that POS users can close
@@ -487,7 +487,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             // prepare for POS being replaced at the same moment.
             if (IsCurrentMachineDatabaseServer
                 && ServiceMode == Mode.Client
-                && productToUpgrade == SupportedProduct.OrionPos)
+                && productToUpgrade == SupportedProduct.POS)
             {
                 _upgradeClient.PrepareTerminalsForUpgrade(
                     productToUpgrade, (DateTime)_upgradeKickOffTimeUtc);
@@ -533,7 +533,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
         public void InitiateDbMachineUpgrade()
         {
             Log.Info("Initiating DB machine upgrade");
-            ApplicationStatus = UpgraderApplicationStatus.DbInProgress;
+            ApplicationStatus = UpgraderApplicationStatus.DbMachineUpgradeInProgress;
             _configSettings.ServiceStatus = ApplicationStatus;
             IsDatabaseMachineUpgradeReported = false;
         }
@@ -614,7 +614,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 
             // Entering WaitingForRemoteInstall starts the 60-minute remote-install timeout in
             // State_RemoteInProgress.
-            ApplicationStatus = UpgraderApplicationStatus.WaitingForRemoteInstall;
+            ApplicationStatus = UpgraderApplicationStatus.RemoteUpgradeInProgress;
             // The killer thread keeps the product's executables closed so the remote installer can
             // replace them.
             _processKiller.Start(_productManager.GetProvider(productToUpgrade).ProductRelatedExes, ServiceMode, true);
@@ -628,7 +628,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
         {
             // Only the matching start call is undone. A late or duplicate stop request in any
             // other state is ignored.
-            if (ApplicationStatus != UpgraderApplicationStatus.WaitingForRemoteInstall)
+            if (ApplicationStatus != UpgraderApplicationStatus.RemoteUpgradeInProgress)
             {
                 Log.Info("Ignoring stop killer thread request, as not waiting for a remote upgrade.");
                 return;
@@ -708,7 +708,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                         {
                             // A successful database machine upgrade that was reported in client
                             // mode unblocks the server's own POS install.
-                            InitiateUpgrade(SupportedProduct.OrionPos);
+                            InitiateUpgrade(SupportedProduct.POS);
 
                             // Handling delayed reporting by the database server machine
                             _installationSuccessClientTerminalsCount++;
@@ -802,20 +802,20 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 return true;
             }
 
-            if (versionType == UpgradePackageVersionType.Downloaded)
+            if (versionType == UpgradePackageVersionType.DownloadedVersion)
             {
                 // Patch is withdrawn. Clear last known updated patch details, delete the installer, reset config
                 _archiveCleaner.RemoveWithdrawnInstaller(_configSettings[productToUpgrade].Downloaded);
-                _configSettings.ClearProductVersionDetails(productToUpgrade, UpgradePackageVersionType.Downloaded);
+                _configSettings.ClearProductVersionDetails(productToUpgrade, UpgradePackageVersionType.DownloadedVersion);
                 // Resetting the attempt time clears the one-day lockout in CanUpgrade, so a
                 // replacement patch can install without waiting.
                 _configSettings[productToUpgrade].LastInstallAttemptTime = DateTime.MinValue;
                 _olpSystemSettings.ConfigurationFileUpdatedDateTime = _clock.LocalNow;
                 Log.Info("Patch is withdrawn and downloaded patch details have been deleted.");
             }
-            else if (versionType == UpgradePackageVersionType.Available)
+            else if (versionType == UpgradePackageVersionType.AvailableVersion)
             {
-                _configSettings.ClearProductVersionDetails(productToUpgrade, UpgradePackageVersionType.Available);
+                _configSettings.ClearProductVersionDetails(productToUpgrade, UpgradePackageVersionType.AvailableVersion);
                 _olpSystemSettings.ConfigurationFileUpdatedDateTime = _clock.LocalNow;
                 Log.Info("Patch is withdrawn and available patch details have been deleted.");
             }
@@ -863,17 +863,17 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             // switch below may then override it.
             switch (downloadStatus)
             {
-                case DownloadStatus.InProgress:
+                case DownloadStatus.Downloading:
                     Log.Debug("Found download in progress");
                     ApplicationStatus = UpgraderApplicationStatus.Downloading;
                     ProductToUpgrade = _downloadManager.Product;
                     break;
                 case DownloadStatus.Paused:
                     Log.Debug("Found paused download");
-                    ApplicationStatus = UpgraderApplicationStatus.DownloadFailed;
+                    ApplicationStatus = UpgraderApplicationStatus.Paused;
                     ProductToUpgrade = _downloadManager.Product;
                     break;
-                case DownloadStatus.Waiting:
+                case DownloadStatus.TransientError:
                     Log.Debug("Found download in progress with a transient error");
                     ApplicationStatus = UpgraderApplicationStatus.Downloading;
                     ProductToUpgrade = _downloadManager.Product;
@@ -886,8 +886,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 // A service restart during Installing resumes through ReadyForInstall.
                 // UpdateStateMachine then reads ServiceStatus, which is still Installing, and
                 // calls State_ResumeUpgrade.
-                case UpgraderApplicationStatus.Installing:
-                    ApplicationStatus = UpgraderApplicationStatus.ReadyForInstall;
+                case UpgraderApplicationStatus.UpgradeInProgress:
+                    ApplicationStatus = UpgraderApplicationStatus.ResumingUpgrade;
                     break;
                 case UpgraderApplicationStatus.UpgradeInitiated:
                     // An initiated upgrade older than 15 minutes, measured from the last
@@ -950,7 +950,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 
                     Log.Info("An installation for {0} succeeded", ProductToUpgrade);
                     break;
-                case UpgraderApplicationStatus.DbInProgress:
+                case UpgraderApplicationStatus.DbMachineUpgradeInProgress:
                     ApplicationStatus = _configSettings.ServiceStatus;
                     if (ServiceMode == Mode.Server)
                     {
@@ -959,7 +959,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                         // The server re-queries the database machine to decide whether its upgrade
                         // is still running. If that machine cannot be queried, the server falls
                         // back to Normal.
-                        if (!TryInstallOnDatabaseMachine(SupportedProduct.OrionPos))
+                        if (!TryInstallOnDatabaseMachine(SupportedProduct.POS))
                         {
                             Log.Info("Could not get the status on database server machine");
                             ApplicationStatus = UpgraderApplicationStatus.Normal;
@@ -1263,7 +1263,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 _configSettings.ServiceStatus = ApplicationStatus;
             }
 
-            if (ApplicationStatus == UpgraderApplicationStatus.Installing)
+            if (ApplicationStatus == UpgraderApplicationStatus.UpgradeInProgress)
             {
                 // Installing is polled every second so that worker completion, which the registry
                 // reflects, is picked up quickly.
@@ -1300,13 +1300,13 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             switch (ApplicationStatus)
             {
                 case UpgraderApplicationStatus.Normal:
-                case UpgraderApplicationStatus.DownloadFailed:
+                case UpgraderApplicationStatus.Paused:
                 // Unknown is handled like Normal, so a missed initialisation still reaches the
                 // normal checks.
                 case UpgraderApplicationStatus.Unknown:
                     return State_Normal();
 
-                case UpgraderApplicationStatus.DbInProgress:
+                case UpgraderApplicationStatus.DbMachineUpgradeInProgress:
                     return State_DbInProgress();
 
                 case UpgraderApplicationStatus.Downloading:
@@ -1324,17 +1324,17 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 
                     return UpgraderApplicationStatus.Downloading;
 
-                case UpgraderApplicationStatus.ReadyForInstall:
+                case UpgraderApplicationStatus.ResumingUpgrade:
                     // ReadyForInstall is only entered after a restart. The persisted status tells
                     // whether the worker had actually been launched.
                     var status = _configSettings.ServiceStatus;
                     switch (status)
                     {
-                        case UpgraderApplicationStatus.ReadyForInstall:
+                        case UpgraderApplicationStatus.ResumingUpgrade:
                             {
                                 return UpgraderApplicationStatus.Normal; // #10 upgrade could not be started, so retry.
                             }
-                        case UpgraderApplicationStatus.Installing:
+                        case UpgraderApplicationStatus.UpgradeInProgress:
                             {
                                 return State_ResumeUpgrade(); // #10 upgrade was already running when Upgrader service restarted
                             }
@@ -1342,13 +1342,13 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                     // Any other persisted status leaves ReadyForInstall unchanged on this tick.
                     break;
 
-                case UpgraderApplicationStatus.WaitingForRemoteInstall:
+                case UpgraderApplicationStatus.RemoteUpgradeInProgress:
                     return State_RemoteInProgress();
 
                 case UpgraderApplicationStatus.UpgradeInitiated:
                     return State_UpgradeInitiated();
 
-                case UpgraderApplicationStatus.Installing:
+                case UpgraderApplicationStatus.UpgradeInProgress:
                     return State_InProgress();
 
                 case UpgraderApplicationStatus.UpgradeFailed:
@@ -1389,7 +1389,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             // already in memory is used.
             ProductToUpgrade = inProgressProduct ?? ProductToUpgrade;
 
-            if (ProductToUpgrade == SupportedProduct.None)
+            if (ProductToUpgrade == SupportedProduct.SENTINEL)
             {
                 return UpgraderApplicationStatus.Normal;
             }
@@ -1409,9 +1409,9 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 
             switch (state)
             {
-                case UpgraderApplicationStatus.Installing:
+                case UpgraderApplicationStatus.UpgradeInProgress:
                     Log.Info("An installation for {0} was already in progress", ProductToUpgrade);
-                    return UpgraderApplicationStatus.Installing;
+                    return UpgraderApplicationStatus.UpgradeInProgress;
                 case UpgraderApplicationStatus.Normal:
                     Log.Info("The Upgrade Status from the registry is Normal, transitioning to UpgradeSuccess.");
                     return UpgraderApplicationStatus.UpgradeSuccess;
@@ -1444,7 +1444,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             Log.Info("Starting upgrade for {0}", ProductToUpgrade);
 
             // Show a little informational popup to the user
-            _notifierClientManager.ShowTrayPopupMessage(NotificationMessageCode.StartingUpgrade, ServiceMode, ProductToUpgrade);
+            _notifierClientManager.ShowTrayPopupMessage(NotificationMessageCode.UpgradeInProgress, ServiceMode, ProductToUpgrade);
 
             // PrepareUpgrade has already reset the persisted status when it returns false, so the
             // upgrade simply goes back to Normal.
@@ -1465,7 +1465,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             // The service stops itself after handing off to the worker. After restart,
             // State_ResumeUpgrade reads the worker's result from the registry.
             RequestStop();
-            return UpgraderApplicationStatus.Installing;
+            return UpgraderApplicationStatus.UpgradeInProgress;
         }
 
         /// <summary>
@@ -1534,7 +1534,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 _olpSystemSettings.ConfigurationFileUpdatedDateTime = _clock.LocalNow;
             }
 
-            ProductToUpgrade = SupportedProduct.None;
+            ProductToUpgrade = SupportedProduct.SENTINEL;
 
             if (IsCurrentMachineDatabaseServer)
             {
@@ -1544,7 +1544,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             // The registry is reset to idle so that the next start does not read a finished
             // install as still in progress.
             _registry.UpgradeStatus = UpgraderApplicationStatus.Normal;
-            _registry.UpgradeProgress = InstallProgressStatus.NothingToInstall;
+            _registry.UpgradeProgress = InstallProgressStatus.Normal;
 
             return UpgraderApplicationStatus.Normal;
         }
@@ -1582,7 +1582,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 // Installing is adopted as the new state.
                 case UpgraderApplicationStatus.Normal:
                     return UpgraderApplicationStatus.UpgradeSuccess;
-                case UpgraderApplicationStatus.Installing:
+                case UpgraderApplicationStatus.UpgradeInProgress:
                     break;
                 default:
                     return state;
@@ -1637,7 +1637,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             {
                 case UpgraderApplicationStatus.Normal:
                     return UpgraderApplicationStatus.UpgradeSuccess;
-                case UpgraderApplicationStatus.DbInProgress:
+                case UpgraderApplicationStatus.DbMachineUpgradeInProgress:
                     break;
                 default:
                     return state;
@@ -1697,7 +1697,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 
             // A non-server machine in DbInProgress downloads the POS package itself before
             // installing.
-            if (_communicator.DownloadInstallerPackage(SupportedProduct.OrionPos, false))
+            if (_communicator.DownloadInstallerPackage(SupportedProduct.POS, false))
             {
                 Log.Info("Application status set to downloading");
                 Log.Debug("The patch was successfully downloaded on database server machine");
@@ -1731,10 +1731,10 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             // The registry is written only when it differs, which avoids repeated registry writes
             // on every tick.
             if (_registry.UpgradeStatus != UpgraderApplicationStatus.Normal
-                || _registry.UpgradeProgress != InstallProgressStatus.NothingToInstall)
+                || _registry.UpgradeProgress != InstallProgressStatus.Normal)
             {
                 _registry.UpgradeStatus = UpgraderApplicationStatus.Normal;
-                _registry.UpgradeProgress = InstallProgressStatus.NothingToInstall;
+                _registry.UpgradeProgress = InstallProgressStatus.Normal;
             }
 
             // See if there's an upgrade ready to be applied
@@ -1782,7 +1782,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             {
                 _lastLegacyCleanupUtcTime = _clock.UtcNow;
                 List<string> installations = _registry.FindLegacyInstallations();
-                const SupportedProduct ProductToKill = SupportedProduct.OrionTrayUtility;
+                const SupportedProduct ProductToKill = SupportedProduct.UpgradeService;
                 if (installations.Count == 0)
                 {
                     return;
@@ -1930,12 +1930,12 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                     // POS on a server that does not host the database is diverted to the database
                     // machine first. The loop stops either way, so no other product is returned on
                     // this tick.
-                    if (product == SupportedProduct.OrionPos
+                    if (product == SupportedProduct.POS
                         && ServiceMode == Mode.Server
                         && _databaseMachineName != _environment.LocalMachineName
                         && !IsDatabaseMachineUpgraded)
                     {
-                        if (!TryInstallOnDatabaseMachine(SupportedProduct.OrionPos))
+                        if (!TryInstallOnDatabaseMachine(SupportedProduct.POS))
                         {
                             break;
                         }
@@ -2036,7 +2036,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             // has passed, and no install starts.
             if (_clock.LocalNow > _configSettings.NextInstallStartTime)
             {
-                _notifierClientManager.ShowTrayPopupMessage(NotificationMessageCode.UpgradeAvailable, ServiceMode, SupportedProduct.OrionPos);
+                _notifierClientManager.ShowTrayPopupMessage(NotificationMessageCode.InstallAvailable, ServiceMode, SupportedProduct.POS);
             }
 
             return false;
@@ -2048,7 +2048,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             {
                 // An unknown or uninstalled product is a caller error, not a condition to retry,
                 // so it throws.
-                if (productToUpgrade == SupportedProduct.None || !_productManager.InstalledProducts.Contains(productToUpgrade))
+                if (productToUpgrade == SupportedProduct.SENTINEL || !_productManager.InstalledProducts.Contains(productToUpgrade))
                 {
                     throw new ArgumentOutOfRangeException(
                         "threadParam",
@@ -2079,8 +2079,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 
                 // Installing is written to the registry before the worker starts. The worker
                 // changes it to report its result, and State_InProgress reads it back.
-                _registry.UpgradeStatus = UpgraderApplicationStatus.Installing;
-                _configSettings.ServiceStatus = UpgraderApplicationStatus.Installing;
+                _registry.UpgradeStatus = UpgraderApplicationStatus.UpgradeInProgress;
+                _configSettings.ServiceStatus = UpgraderApplicationStatus.UpgradeInProgress;
                 
                 // There may be OLP installation directory in the temp extracted directory
                 // also specially in the case where earlier upgrade was in progress and terminated abnormaly.
@@ -2100,7 +2100,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 // A failure to set up or invoke the worker is recorded as a failed install in the
                 // registry, matching what the worker would write.
                 _registry.UpgradeStatus = UpgraderApplicationStatus.UpgradeFailed;
-                _registry.UpgradeProgress = InstallProgressStatus.NothingToInstall;
+                _registry.UpgradeProgress = InstallProgressStatus.Normal;
                 Log.Error("Could not setup upgrade worker!");
                 return false;
             }
@@ -2109,7 +2109,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             if (!_upgradeWorkerSetup.InvokeWorker(productToUpgrade, ServiceMode))
             {
                 _registry.UpgradeStatus = UpgraderApplicationStatus.UpgradeFailed;
-                _registry.UpgradeProgress = InstallProgressStatus.NothingToInstall;
+                _registry.UpgradeProgress = InstallProgressStatus.Normal;
                 Log.Error("Could not start upgrade worker for {0}", productToUpgrade);
                 return false;
             }
@@ -2166,7 +2166,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 
                 // A client that finds no live server may promote itself to server, if discovery
                 // through the registry allows it.
-                if (!_serviceModeDiscovery.TryFindServerFromRegistry(permitCreateKey: true))
+                if (!_serviceModeDiscovery.TryFindServerFromRegistry(rediscovery: true))
                 {
                     return;
                 }
@@ -2292,7 +2292,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 
             // NB: in a practical sense IsRolloutActive and TerminalRollout should be the exact same thing. This code
             // preserves the old behaviour, in which two settings existed even though one would do, just in case.
-            if (_configSettings.TerminalRollout || product == SupportedProduct.OrionTrayUtility)
+            if (_configSettings.TerminalRollout || product == SupportedProduct.UpgradeService)
             {
                 // The completion report timer starts only when there are terminals whose results
                 // need to be collected.
@@ -2463,7 +2463,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 return false;
             }
 
-            if (!CheckPatchNotWithdrawn(productToUpgrade, UpgradePackageVersionType.Downloaded))
+            if (!CheckPatchNotWithdrawn(productToUpgrade, UpgradePackageVersionType.DownloadedVersion))
             {
                 return false;
             }
@@ -2501,11 +2501,11 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 switch (status)
                 {
                     case UpgraderApplicationStatus.UpgradeInitiated:
-                    case UpgraderApplicationStatus.Installing:
-                    case UpgraderApplicationStatus.DbInProgress:
+                    case UpgraderApplicationStatus.UpgradeInProgress:
+                    case UpgraderApplicationStatus.DbMachineUpgradeInProgress:
                         // The kill threads start only once the database machine confirms that it
                         // is actually installing.
-                        if (_peerClientManager.VerifyClientStatus(DatabaseMachineEndpointAddress) == UpgraderApplicationStatus.Installing)
+                        if (_peerClientManager.VerifyClientStatus(DatabaseMachineEndpointAddress) == UpgraderApplicationStatus.UpgradeInProgress)
                         {
                             _peerClientManager.BroadCast_StartKillerThread(
                                 DatabaseMachineEndpointAddress, productToUpgrade);
@@ -2513,7 +2513,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                             Log.Info("Starting killer thread on OLP server");
                         }
 
-                        ApplicationStatus = UpgraderApplicationStatus.DbInProgress;
+                        ApplicationStatus = UpgraderApplicationStatus.DbMachineUpgradeInProgress;
                         _configSettings.ServiceStatus = ApplicationStatus;
                         _registry.UpgradeStatus = ApplicationStatus;
                         

@@ -121,6 +121,16 @@ namespace Ixdevia.Enterprise.OnlinePatch.Log
     }
 
     /// <summary>
+    /// Trace is the most detailed level, written as Verbose like Debug.
+    /// </summary>
+    public string Trace(string format, params object[] arguments)
+    {
+      string msg = Format(format, arguments);
+      WriteLogMessage(TraceEventType.Verbose, msg);
+      return msg;
+    }
+
+    /// <summary>
     /// Unlike the ITracer version, this returns a DebugTraceScope that carries the message, not a
     /// Disposer with timing.
     /// </summary>

@@ -3,7 +3,6 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders
     using System;
     using System.IO;
     using Application;
-    using Application.MessageGateway;
     using BITS;
     using Config;
     using Log;
@@ -178,20 +177,20 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders
                     Log.Debug("Removed downloaded installer {0}", filePath);
                 }
             }
-            _configSettings.ClearProductVersionDetails(product, UpgradePackageVersionType.Downloaded);
+            _configSettings.ClearProductVersionDetails(product, UpgradePackageVersionType.DownloadedVersion);
         }
         // Tell notifier to show notification that an upgrade is beginning.
         public void SendUpgradeInitiatedNotification(SupportedProduct productToUpgrade, DateTime kickoffUtcTime)
         {
             // Only Overseer upgrades raise the upgrade-started notification. Every other product
             // returns without notifying.
-            if (SupportedProduct.Overseer != productToUpgrade)
+            if (SupportedProduct.POS != productToUpgrade)
             {
                 return;
             }
 
             // The notifier is told whether this host is the database server or a terminal.
-            Mode mode = _isDbServer ? Mode.DbServer : Mode.Terminal;
+            Mode mode = _isDbServer ? Mode.Server : Mode.Client;
             _notifierClientManager.ShowUpgradeInitiated(mode, productToUpgrade, kickoffUtcTime);
         }
 
@@ -275,10 +274,10 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders
             if (isValid)
             {
                 // Move available version to downloaded version
-                _configSettings.CloneProductVersionDetails(product, UpgradePackageVersionType.Available, UpgradePackageVersionType.Downloaded);
+                _configSettings.CloneProductVersionDetails(product, UpgradePackageVersionType.AvailableVersion, UpgradePackageVersionType.DownloadedVersion);
 
                 // Clear Available version details
-                _configSettings.ClearProductVersionDetails(product, UpgradePackageVersionType.Available);
+                _configSettings.ClearProductVersionDetails(product, UpgradePackageVersionType.AvailableVersion);
             }
             else
             {
@@ -286,7 +285,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders
                 _disk.FileDelete(Path.Combine(Constants.PendingUpgradePath, availablePatchDetails.PackageFileName));
                 // Clearing Available after a checksum mismatch lets a later GetPatch record the
                 // same version again and start a fresh download.
-                _configSettings.ClearProductVersionDetails(product, UpgradePackageVersionType.Available);
+                _configSettings.ClearProductVersionDetails(product, UpgradePackageVersionType.AvailableVersion);
                 Log.Info("Patch file {0} deleted because of checksum mismatch.", availablePatchDetails.PackageFileName);
             }
             return true;
@@ -313,7 +312,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders
             {
                 Log.Info("Removing downloaded configuration details as the physical file {0} for {1} is not present.", filename, productToUpgrade);
 
-                _configSettings.ClearProductVersionDetails(productToUpgrade, UpgradePackageVersionType.Downloaded);
+                _configSettings.ClearProductVersionDetails(productToUpgrade, UpgradePackageVersionType.DownloadedVersion);
                 return false;
             }
 
@@ -325,7 +324,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders
                          filename, productToUpgrade, installedVersion, downloadedVersion);
 
                 _disk.FileDelete(filepath);
-                _configSettings.ClearProductVersionDetails(productToUpgrade, UpgradePackageVersionType.Downloaded);
+                _configSettings.ClearProductVersionDetails(productToUpgrade, UpgradePackageVersionType.DownloadedVersion);
                 return false;
             }
 

@@ -1,11 +1,14 @@
 using System;
 using System.IO;
 using ixdevia.com.au.Enterprise.OnlineServices.Administration._7._31._12;
+using AvailablePatchDetailsContract = ixdevia.com.au.Enterprise.OnlineServices.Administration._7._31._12.AvailablePatchDetailsContract;
+using UpgradeStatusContract = ixdevia.com.au.Enterprise.OnlineServices.Administration._7._31._12.UpgradeStatusContract;
+using PatchUpgradeConfigurationContract = ixdevia.com.au.Enterprise.OnlineServices.Administration._7._31._12.PatchUpgradeConfigurationContract;
+using PatchDownloadBehaviourCodeContract = ixdevia.com.au.Enterprise.OnlineServices.Administration._7._31._12.PatchDownloadBehaviourCodeContract;
 using Ixdevia.Enterprise.OnlinePatch.Abstraction;
 using Ixdevia.Enterprise.OnlinePatch.Application;
 using Ixdevia.Enterprise.OnlinePatch.Config;
 using Ixdevia.Enterprise.OnlinePatch.Log;
-using Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders.WcfProviders;
 
 namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders
 {
@@ -323,7 +326,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders
                 ReleaseNotesLink = (patchContract.ReleaseNotesLink ?? "").Trim(),
                 FileLocation = (patchContract.FileLocation ?? "").Trim(),
                 FileChecksumValue = patchContract.FileChecksumValue,
-                PackageFileSize = 1048576L * patchContract.PackageFileSize,
+                PackageFileSize = (long)(1048576L * patchContract.PackageFileSize),
                 CommandlineArgs = patchContract.CommandLineArgs,
                 SunsetDays = patchContract.SunsetDays,
                 SerialNumber = patchContract.SerialNumber
@@ -347,7 +350,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders
                 }
             }
 
-            _configSettings.ClearProductVersionDetails(product, UpgradePackageVersionType.Downloaded);
+            _configSettings.ClearProductVersionDetails(product, UpgradePackageVersionType.DownloadedVersion);
             _olpSystemSettings.ConfigurationFileUpdatedDateTime = _clock.LocalNow;
         }
 
@@ -445,13 +448,13 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders
 
                                 if (!_configSettings.AutoDownload)
                                 {   // if user needs to approve the download process
-                                    _notifierClientManager.ShowTrayPopupMessage(NotificationMessageCode.POSDownloadApprove, Mode.Server, product);
+                                    _notifierClientManager.ShowTrayPopupMessage(NotificationMessageCode.DownloadAvailable, Mode.Server, product);
                                     trace.Result = "false: Need to prompt user for download";
                                     return false;
                                 }
                             }
 
-                            if (!_upgraderCore.CheckPatchNotWithdrawn(product, UpgradePackageVersionType.Available))
+                            if (!_upgraderCore.CheckPatchNotWithdrawn(product, UpgradePackageVersionType.AvailableVersion))
                             {
                                 trace.Result = "false: Patch was withdrawn";
                                 return false;
@@ -468,10 +471,10 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders
                             _configSettings.NextDownloadStartTime = _configSettings.DownloadStartTime.AddDays(1);
                             _olpSystemSettings.ConfigurationFileUpdatedDateTime = _clock.LocalNow;
                             break;
-                        case SupportedProduct.PosNet:
-                        case SupportedProduct.Server:
+                        case SupportedProduct.UpgradeService:
+                        case SupportedProduct.OnlineBackup:
 
-                            if (!_upgraderCore.CheckPatchNotWithdrawn(product, UpgradePackageVersionType.Available))
+                            if (!_upgraderCore.CheckPatchNotWithdrawn(product, UpgradePackageVersionType.AvailableVersion))
                             {
                                 trace.Result = "false: Patch was withdrawn";
                                 return false;
@@ -519,15 +522,15 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders
 
             var status = _downloader.TryToComplete();
             // False means "not finished yet"; true means finished, whether it worked or failed.
-            if (DownloadCompletionStatus.StillInProgress == status)
+            if (DownloadCompletionStatus.InProgress == status)
                 return false;
 
             if (DownloadCompletionStatus.Success == status)
             {
                 // Clone before clear. Reversing the order would copy empty details into
                 // Downloaded.
-                _configSettings.CloneProductVersionDetails(product, UpgradePackageVersionType.Available, UpgradePackageVersionType.Downloaded);
-                _configSettings.ClearProductVersionDetails(product, UpgradePackageVersionType.Available);
+                _configSettings.CloneProductVersionDetails(product, UpgradePackageVersionType.AvailableVersion, UpgradePackageVersionType.DownloadedVersion);
+                _configSettings.ClearProductVersionDetails(product, UpgradePackageVersionType.AvailableVersion);
                 Log.Info("Download has completed and checksum was verified successfully");
             }
             else
@@ -535,7 +538,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders
                 Log.Warn("Download failed - clearing available patch details");
                 // After a failure the available details are cleared, so the next GetPatch will
                 // record the patch again unless it is the downloaded or discarded version.
-                _configSettings.ClearProductVersionDetails(product, UpgradePackageVersionType.Available);						
+                _configSettings.ClearProductVersionDetails(product, UpgradePackageVersionType.AvailableVersion);						
             }
 
             _olpSystemSettings.ConfigurationFileUpdatedDateTime = _clock.LocalNow;
@@ -627,7 +630,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders
             {
                 var fileName = Path.GetFileName(pkgFile);
                 var compareNameWithProduct = fileName.ToUpperInvariant().Contains(product.ToString().ToUpperInvariant());
-                if (product == SupportedProduct.PosNet)
+                if (product == SupportedProduct.UpgradeService)
                 {
                     // POSNET files could either contain POSNET or OLP (pre 6.8 files)
                     compareNameWithProduct = compareNameWithProduct || fileName.ToUpperInvariant().Contains("OLP");

@@ -16,7 +16,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.ProductProviders
     /// </summary>
     private static readonly TargetProgram[] PosRelatedExes =
     {
-      new TargetProgram("IxdeviaWatchdogApplication", false) { Action = PostUpgradeAction.AlwaysStart, AccountType = UserAccountType.Standard },
+      new TargetProgram("IxdeviaWatchdogApplication", false) { Action = PostUpgradeAction.AlwaysStart, AccountType = UserAccountType.NormalUser },
       new TargetProgram("CommunicationServer", "Ixdevia Communication Server")
       {
         Action = PostUpgradeAction.AlwaysStartOnServer
@@ -38,17 +38,17 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.ProductProviders
       new TargetProgram("LicenseServer", true)
       {
         Action = PostUpgradeAction.AlwaysStartOnServer,
-        AccountType = UserAccountType.Elevated,
+        AccountType = UserAccountType.AdminUser,
         ForceAccountType = true
       },
       new TargetProgram("POSOnlineMarketing", true),
       new TargetProgram("PointOfSaleServiceManager", true) {
-        AccountType = UserAccountType.Elevated
+        AccountType = UserAccountType.AdminUser
       },
       new TargetProgram("Restore", true),
       new TargetProgram("Ixdevia", true) {
         Action = PostUpgradeAction.AlwaysStartExceptAfterRemote,
-        AccountType = UserAccountType.Elevated
+        AccountType = UserAccountType.AdminUser
       },
       new TargetProgram("IxdeviaServices", true)
     };
@@ -90,7 +90,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.ProductProviders
     /// </summary>
     public SupportedProduct ProductType
     {
-      get { return SupportedProduct.Pos; }
+      get { return SupportedProduct.POS; }
     }
 
     /// <summary>

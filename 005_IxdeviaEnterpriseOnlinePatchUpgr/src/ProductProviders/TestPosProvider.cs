@@ -46,7 +46,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.ProductProviders
 
         public SupportedProduct ProductType
         {
-            get { return SupportedProduct.PointOfEntry; }
+            get { return SupportedProduct.POS; }
         }
 
         public bool HasProduct

@@ -16,7 +16,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.ProductProviders
     private static readonly IList<TargetProgram> UpgradeServiceRelatedExes = new List<TargetProgram>
     {
       new TargetProgram("NotifierApplication", true),
-      new TargetProgram("IxdeviaWatchdogApplication", false) { Action = PostUpgradeAction.AlwaysStart, AccountType = UserAccountType.Standard, ForceAccountType = true },
+      new TargetProgram("IxdeviaWatchdogApplication", false) { Action = PostUpgradeAction.AlwaysStart, AccountType = UserAccountType.NormalUser, ForceAccountType = true },
       new TargetProgram("UpgradeService", "Ixdevia Online Upgrader Service") { Action = PostUpgradeAction.AlwaysStart }
     };
 
