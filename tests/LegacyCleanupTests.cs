@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using Ixdevia.Enterprise.OnlinePatch;
 using Ixdevia.Enterprise.OnlinePatch.Abstraction;
@@ -35,21 +34,11 @@ namespace UpgradeSystem.Tests
         [Fact]
         public void LegacyCleanupLogsItsRunAndEndsWithItsExitCode()
         {
-            var exe = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "LegacyCleanup.exe");
-            var start = new ProcessStartInfo("mono", "\"" + exe + "\"")
-            {
-                WorkingDirectory = Path.GetDirectoryName(exe),
-                UseShellExecute = false
-            };
-            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Path.GetTempPath(), "legacy-cleanup-registry");
             var logPath = Path.Combine(Constants.LogsPath, "LegacyCleanup.log");
             File.Delete(logPath);
-            using (var process = Process.Start(start))
-            {
-                process.WaitForExit();
-                // Mono lacks WindowsIdentity.User, so the run ends in the program's error path.
-                Assert.Equal(1, process.ExitCode);
-            }
+            string output;
+            // Mono lacks WindowsIdentity.User, so the run ends in the program's error path.
+            Assert.Equal(1, MonoProgram.Run("LegacyCleanup.exe", "", out output));
             var log = File.ReadAllText(logPath);
             Assert.Contains("Unhandled exception in LegacyCleanup", log);
         }
