@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Ixdevia.Enterprise.OnlinePatch;
+using Microsoft.Win32;
 
 namespace UpgradeSystem.Tests
 {
@@ -11,13 +13,19 @@ namespace UpgradeSystem.Tests
     public static class MonoProgram
     {
         /// <summary>
-        /// The POS install folder that the programs read from the registry at start-up.
+        /// What the POS installer leaves in the registry: its folder, the network status (server)
+        /// and the installer's status values.
         /// </summary>
-        public static void SeedInstallFolder()
+        public static void SeedInstall()
         {
-            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Ixdevia.Enterprise.OnlinePatch.RegistryKeys.RegistryDirectoriesKeyPath))
-            {
+            using (var key = Registry.LocalMachine.CreateSubKey(RegistryKeys.RegistryDirectoriesKeyPath))
                 key.SetValue("Short Cuts", Path.Combine(Path.GetTempPath(), "pos-install", "POS"));
+            using (var key = Registry.LocalMachine.CreateSubKey(RegistryKeys.RegistryGeneralKeyPath))
+                key.SetValue("Network Status", 1);
+            using (var key = Registry.LocalMachine.CreateSubKey(RegistryKeys.RegistryInstallerKeyPath))
+            {
+                key.SetValue("UpgradeStatus", 0);
+                key.SetValue("UpgradeProgress", 9);
             }
         }
 

@@ -14,6 +14,7 @@ using Xunit;
 
 namespace UpgradeSystem.Tests
 {
+    [Collection("SQL Server")]
     public class UpgradeServiceTests
     {
         [Theory]
@@ -29,13 +30,14 @@ namespace UpgradeSystem.Tests
         [Fact]
         public void ConsoleModeRunsTheEngineUntilQ()
         {
-            MonoProgram.SeedInstallFolder();
+            MonoProgram.SeedInstall();
             var logPath = Path.Combine(Constants.LogsPath, "UpgradeService.log");
             var logStart = File.Exists(logPath) ? new FileInfo(logPath).Length : 0;
             using (var process = MonoProgram.Start("UpgradeService.exe", "-console", true))
             {
                 Assert.Contains("Press 'q' to stop", process.StandardOutput.ReadLine());
-                Thread.Sleep(3000);
+                // Once the role is known from the database, the peer and notifier hosts listen.
+                Assert.True(Listening(8585) && Listening(8586));
                 process.StandardInput.Write("q");
                 process.StandardInput.Flush();
                 Assert.True(process.WaitForExit(30000));
@@ -49,8 +51,25 @@ namespace UpgradeSystem.Tests
                 log = reader.ReadToEnd();
             }
             Assert.Contains("Initialising UpgraderCore", log);
-            Assert.Contains("OLP: TimerElapsed 0", log);
+            Assert.Contains("Opened WCF service host for NotifierServer", log);
             Assert.Contains("<Stopping due to user pressing 'q'>", log);
+        }
+
+        private static bool Listening(int port)
+        {
+            for (var i = 0; i < 40; i++)
+            {
+                try
+                {
+                    using (new System.Net.Sockets.TcpClient("127.0.0.1", port))
+                        return true;
+                }
+                catch (System.Net.Sockets.SocketException)
+                {
+                    Thread.Sleep(500);
+                }
+            }
+            return false;
         }
 
         [Fact]

@@ -70,10 +70,13 @@ namespace Ixdevia.Enterprise.OnlinePatch
 			var secureAccess = new SecureAccess(registry, environment, clock);
 			// Credentials are fetched again each time a connection is built, so every open pays
 			// for this lookup.
-			secureAccess.GetTerminalCredentials("The system cannot find the file specified.", out username, out password);
+			secureAccess.GetTerminalCredentials(SecureAccess.SecureAccessKey, out username, out password);
+			// Enlist=false: Mono's ServiceHost.Open leaves an ambient transaction on the thread that
+			// opens the WCF hosts, and a connection enlisting in it would need MSDTC. No code here
+			// uses System.Transactions, so on Windows nothing changes.
 			return string.Format(
 				CultureInfo.InvariantCulture, 
-				"Data Source={0};APP={1};Initial Catalog={2};User Id={3};Password={4}", 
+				"Data Source={0};APP={1};Initial Catalog={2};User Id={3};Password={4};Enlist=false", 
 				Server, appName, Database, username, password);
 		}
 	}

@@ -29,9 +29,9 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
         {
             foreach (var endpoint in serviceHost.Description.Endpoints)
             {
-                if (!endpoint.Contract.ContractBehaviors.Contains(GetType()))
+                if (!endpoint.Contract.Behaviors.Contains(this))
                 {
-                    endpoint.Contract.ContractBehaviors.Add(this);
+                    endpoint.Contract.Behaviors.Add(this);
                 }
             }
         }

@@ -1042,7 +1042,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 
             string username, password;
             var secureAccess = new SecureAccess(_registry, _environment, _clock);
-            secureAccess.GetTerminalCredentials("The system cannot find the file specified.", out username, out password);
+            secureAccess.GetTerminalCredentials(SecureAccess.SecureAccessKey, out username, out password);
 
             // The terminal account is created only when the stored credentials are not already
             // valid.

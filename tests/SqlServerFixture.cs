@@ -1,0 +1,76 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Ixdevia.Enterprise.OnlinePatch;
+using Microsoft.Win32;
+using Xunit;
+
+namespace UpgradeSystem.Tests
+{
+    /// <summary>
+    /// Starts the SQL Server stand-in on a free loopback port with a new database, and points the
+    /// registry's live data source and terminal credentials (the seeded sa login) at it.
+    /// </summary>
+    public sealed class SqlServerFixture : IDisposable
+    {
+        public const string SaPassword = "StandIn#2026";
+        private readonly Process _server;
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "sql-standin-" + Guid.NewGuid().ToString("N"));
+
+        public SqlServerFixture()
+        {
+            Directory.CreateDirectory(_folder);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "UpgradeSystem.slnx")))
+                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            var dll = Path.Combine(root, "stubs", "SqlServer", "bin", "Debug", "SqlServerStandIn.dll");
+            _server = Process.Start(new ProcessStartInfo("dotnet", string.Format("\"{0}\" {1} \"{2}\"", dll, Port, Path.Combine(_folder, "pos.db")))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            _server.StandardOutput.ReadLine();
+
+            using (var database = Registry.LocalMachine.CreateSubKey(RegistryKeys.RegistryDatabaseKeyPath))
+            {
+                database.SetValue("LiveData", "Test");
+                UseSaLogin(database);
+            }
+            using (var live = Registry.LocalMachine.CreateSubKey(RegistryKeys.RegistryDatabaseKeyPath + @"\Test"))
+            {
+                live.SetValue("Server", "127.0.0.1," + Port);
+                live.SetValue("Database", "POS");
+            }
+        }
+
+        public int Port { get; private set; }
+
+        public static void UseSaLogin(RegistryKey database)
+        {
+            string encrypted;
+            CredentialCrypto.EncryptString(SaPassword, out encrypted, SecureAccess.SecureAccessKey);
+            database.SetValue("TerminalUsername", "sa");
+            database.SetValue("TerminalPassword", encrypted);
+        }
+
+        public void Dispose()
+        {
+            _server.Kill();
+            _server.WaitForExit();
+            Directory.Delete(_folder, true);
+        }
+    }
+
+    [CollectionDefinition("SQL Server")]
+    public class SqlServerCollection : ICollectionFixture<SqlServerFixture>
+    {
+    }
+}
