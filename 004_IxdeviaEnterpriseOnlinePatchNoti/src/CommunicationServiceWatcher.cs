@@ -47,11 +47,10 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierWatchdogApplication
                 _lastTimestamp = _systemSettings.CommunicationServerHeartbeatTimeStamp;
                 _lastCheck = clock.UtcNow;
 
-                int heartbeatIntervalMs;
-                // The setting is named in seconds but is used as milliseconds. An unparsable value
-                // keeps 60000.
-                if (int.TryParse(_systemSettings.CommunicationServerHeartbeatTimeSeconds, out heartbeatIntervalMs))
-                    _heartbeatIntervalMs = heartbeatIntervalMs;
+                int heartbeatIntervalSeconds;
+                // The setting is in seconds. An unparsable value keeps 60000 ms.
+                if (int.TryParse(_systemSettings.CommunicationServerHeartbeatTimeSeconds, out heartbeatIntervalSeconds))
+                    _heartbeatIntervalMs = heartbeatIntervalSeconds * 1000;
                 else
                     Log.Warn("TryParse error for heartbeat time");
                 Log.Info("Comms server heartbeat: {0} ms", _heartbeatIntervalMs);

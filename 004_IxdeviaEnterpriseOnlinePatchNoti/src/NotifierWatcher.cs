@@ -116,7 +116,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierWatchdogApplication
             {
                 foreach (var session in allSessions)
                 {
-                    if (session.AccountType == UserAccountType.Admin
+                    if (session.AccountType == UserAccountType.AdminUser
                         || String.IsNullOrEmpty(session.UserName)
                         || owners.Contains(session.UserName))
                         continue;

@@ -57,7 +57,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierWatchdogApplication
                     || !Throttle(ref _lastStartAttempt, 300000))
                     return;
 
-                var appFileName = Path.Combine(_registry.RendaLor, "POSOnlineMarketing.exe");
+                var appFileName = Path.Combine(_registry.IxdeviaInstallationPath, "POSOnlineMarketing.exe");
                 if (!_disk.FileExists(appFileName))
                 {
                     // The missing-file warning repeats at most every thirty minutes. With
@@ -77,7 +77,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierWatchdogApplication
                     var startInfo = new System.Diagnostics.ProcessStartInfo
                     {
                         FileName = appFileName,
-                        WorkingDirectory = _registry.RendaLor
+                        WorkingDirectory = _registry.IxdeviaInstallationPath
                     };
 
                     var process = _processController.CreateProcessForUser(startInfo, session);
@@ -106,7 +106,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierWatchdogApplication
             {
                 foreach (var session in allSessions)
                 {
-                    if (session.AccountType == UserAccountType.Admin
+                    if (session.AccountType == UserAccountType.AdminUser
                         || String.IsNullOrEmpty(session.UserName))
                         continue;
 

@@ -110,7 +110,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierWatchdogApplication
 
                 // A message loop with no form keeps the process alive while the timer fires on
                 // pool threads.
-                Application.Run();
+                System.Windows.Forms.Application.Run();
 
             }
         }
@@ -157,7 +157,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierWatchdogApplication
             }
 
             // Opening the name again succeeds as a new owner only once every other holder has
-            // gone. Until then this returns null.
+            // gone, this instance's own first handle included. Until then this returns null.
+            mutex.Dispose();
             mutex = new EventWaitHandle(false, EventResetMode.ManualReset, MutexName, out createdNew);
             if (!createdNew)
                 return null;
