@@ -415,8 +415,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                 // and NeverCheckUpgrade true gives AutoDownload.
                 return (_notification.ReadOnlyConfig.AutoInstall ? AutoInstallMode.AutoInstall :
                     (_notification.ReadOnlyConfig.AutoDownload ? AutoInstallMode.AutoDownload :
-                    (!_notification.ReadOnlyConfig.NeverCheckUpgrade ? AutoInstallMode.CheckOnly :
-                    AutoInstallMode.NeverCheck)));
+                    (!_notification.ReadOnlyConfig.NeverCheckUpgrade ? AutoInstallMode.AutoCheck :
+                    AutoInstallMode.None)));
             }
 
             set
@@ -426,7 +426,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                 // and NeverCheckUpgrade=false.
                 _notification.Config.AutoInstall = (value == AutoInstallMode.AutoInstall);
                 _notification.Config.AutoDownload = (value == AutoInstallMode.AutoDownload) || (value == AutoInstallMode.AutoInstall);
-                _notification.Config.NeverCheckUpgrade = (value == AutoInstallMode.NeverCheck);
+                _notification.Config.NeverCheckUpgrade = (value == AutoInstallMode.None);
             }
         }
 
@@ -442,8 +442,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                 // no checked button reads as NeverCheck.
                 return (rbAutoInstall.Checked ? AutoInstallMode.AutoInstall :
                     (rbAutoDownload.Checked ? AutoInstallMode.AutoDownload :
-                    (rbAutoCheck.Checked ? AutoInstallMode.CheckOnly :
-                    AutoInstallMode.NeverCheck)));
+                    (rbAutoCheck.Checked ? AutoInstallMode.AutoCheck :
+                    AutoInstallMode.None)));
             }
 
             set
@@ -458,7 +458,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                         rbAutoDownload.Select();
                         break;
 
-                    case AutoInstallMode.CheckOnly:
+                    case AutoInstallMode.AutoCheck:
                         rbAutoCheck.Select();
                         break;
 
@@ -606,21 +606,21 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
             AutoInstallMode mode = ControlAutoMode;
             // All three pickers are enabled for every mode except NeverCheck, including CheckOnly,
             // where the download and install times carry prompt labels.
-            dtInstallTime.Enabled = (mode != AutoInstallMode.NeverCheck);
-            dtDownloadTime.Enabled = (mode != AutoInstallMode.NeverCheck);
-            dtCheckTime.Enabled = (mode != AutoInstallMode.NeverCheck);
+            dtInstallTime.Enabled = (mode != AutoInstallMode.None);
+            dtDownloadTime.Enabled = (mode != AutoInstallMode.None);
+            dtCheckTime.Enabled = (mode != AutoInstallMode.None);
 
             // Only a mode that acts automatically gets the scheduled wording. Auto download
             // relabels the download time, and auto install relabels both the download and install
             // times; the other modes show prompt wording.
             switch (mode)
             {
-                case AutoInstallMode.NeverCheck:
+                case AutoInstallMode.None:
                     lblDownloadAt.Text = Strings.Get("PromptToDownloadAt");
                     lblInstallAt.Text = Strings.Get("PromptToInstallAt");
                     break;
 
-                case AutoInstallMode.CheckOnly:
+                case AutoInstallMode.AutoCheck:
                     lblDownloadAt.Text = Strings.Get("PromptToDownloadAt");
                     lblInstallAt.Text = Strings.Get("PromptToInstallAt");
                     break;

@@ -174,16 +174,16 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
             UpgraderApplicationStatus positronStatus = _notification.ApplicationStatus;
             // A download already in progress disables the choices; OK then only disposes the
             // dialog.
-            if (positronStatus == UpgraderApplicationStatus.Downloading || positronStatus == UpgraderApplicationStatus.NetworkBusy)
+            if (positronStatus == UpgraderApplicationStatus.Downloading || positronStatus == UpgraderApplicationStatus.Paused)
             {
-                lblUpdateStatus.Text = Strings.Get("Downloading", Strings.ProductName(SupportedProduct.Ixdevia), newVersion);
+                lblUpdateStatus.Text = Strings.Get("Downloading", Strings.ProductName(SupportedProduct.POS), newVersion);
                 grpboxStart.Enabled = false;
             }
             else if (newVersion.IsValid())
             {
                 // The deadline comes from the Available entry, matching the package shown in this
                 // branch.
-                var forceDate = _notification.ReadOnlyConfig.Pos[UpgradePackageVersionType.Available].SunsetDateTime;
+                var forceDate = _notification.ReadOnlyConfig.Pos[UpgradePackageVersionType.AvailableVersion].SunsetDateTime;
                 if (package.PatchStatus == PatchStatusCode.Mandatory && forceDate != null)
                 {
                     // The cast truncates toward zero: 36 hours left gives 1 day, while 20 hours
@@ -219,7 +219,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
             
             // Installing or waiting for a reboot disables the choices, just as an active download
             // does in the download branch.
-            if (positronStatus == UpgraderApplicationStatus.Installing || positronStatus == UpgraderApplicationStatus.RebootPending)
+            if (positronStatus == UpgraderApplicationStatus.UpgradeInProgress || positronStatus == UpgraderApplicationStatus.ResumingUpgrade)
             {
                 lblUpdateStatus.Text = Strings.Get("Installing", newVersion);
                 grpboxStart.Enabled = false;
@@ -227,7 +227,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
             else if (newVersion.IsValid())
             {
                 // The deadline is read from the Downloaded entry, unlike the download branch.
-                var forceDate = _notification.ReadOnlyConfig.Pos[UpgradePackageVersionType.Downloaded].SunsetDateTime;
+                var forceDate = _notification.ReadOnlyConfig.Pos[UpgradePackageVersionType.DownloadedVersion].SunsetDateTime;
                 if (package.PatchStatus == PatchStatusCode.Mandatory && forceDate != null)
                 {
                     int dayDif = (int)(forceDate.Value - DateTime.Now).TotalDays;
@@ -287,7 +287,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                         Log.Debug("NewUpdate: Trying to download update for {0}", _productToPrompt);
                         // A false return only shows a message; the timestamp below is still
                         // written.
-                        if (!_communicator.TryDownloadUpdates(InputSignal.UserPromptOk, _productToPrompt))
+                        if (!_communicator.TryDownloadUpdates(InputSignal.NoSignal, _productToPrompt))
                             FrmMessage.Show(Strings.Get("DownloadFailedToStart"), MessageButtons.OK);
                     }
                     else if (rbRemindAfter.Checked)

@@ -8,7 +8,7 @@ using System.Windows.Forms;
 using Ixdevia.Enterprise.OnlinePatch.Application;
 using Ixdevia.Enterprise.OnlinePatch.Config;
 using Ixdevia.Enterprise.OnlinePatch.Log;
-using VersionExtensions = Ixdevia.Enterprise.OnlinePatch.Application.VersionExtensions;
+using VersionExtensions = Ixdevia.Enterprise.OnlinePatch.VersionExtensions;
 
 namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
 {
@@ -28,7 +28,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
         /// Only these products are checked when looking for an update to offer; the first one with
         /// a valid version wins.
         /// </summary>
-        private static readonly SupportedProduct[] ProductsToPrompt = { SupportedProduct.Suite };
+        private static readonly SupportedProduct[] ProductsToPrompt = { SupportedProduct.POS };
         /// <summary>
         /// The timer ticks every 200 ms while state changes or an upgrade is running, and every
         /// 3000 ms otherwise.
@@ -50,7 +50,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
 
         private FrmUpdateManager _updateManager;
 
-        private InstallProgressStatus _progressCode = InstallProgressStatus.DefaultStatus;
+        private InstallProgressStatus _progressCode = InstallProgressStatus.Unknown;
         private UpgraderApplicationStatus _applicationStatus;
         private DateTime _lastStateUpdateUtc;
         private Version _targetVersion = NullVersion;
@@ -119,7 +119,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
             if (terminalStorage == null)
                 throw new ArgumentNullException("terminalStorage");
 
-            ServerMode = Mode.Inactive;
+            ServerMode = Mode.Unknown;
             _pinStorage = employeePinStorage;
             _terminalStorage = terminalStorage;
             _notificationManager = new NotificationManager(this, registry);
@@ -195,8 +195,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                     const int delayBeforeRetry = 5000;
                     const int maxRetryMinutes = 5;
                     var end = DateTime.UtcNow.AddMinutes(maxRetryMinutes);
-                    var mode = Mode.Inactive;
-                    while (DateTime.UtcNow < end && mode == Mode.Inactive)
+                    var mode = Mode.Unknown;
+                    while (DateTime.UtcNow < end && mode == Mode.Unknown)
                     {
                         // Each time the notifier is kicked off it will ask the Service to upgrade the connection and re-register call back methods.
                         // This is needed because the notifier may be reopened while the service has been running unattended for a while and the connection may have broken.
@@ -213,7 +213,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                             end = DateTime.UtcNow.AddMinutes(maxRetryMinutes);
                         }
                         
-                        if (mode == Mode.Inactive)
+                        if (mode == Mode.Unknown)
                             Thread.Sleep(delayBeforeRetry);
                     }
                     args.Result = mode;
@@ -223,7 +223,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                 // Runs on the thread that started the worker, which is normally the UI thread, so
                 // the form and menu can be touched here.
                 ServerMode = (Mode) args.Result;
-                if (ServerMode == Mode.Inactive)
+                if (ServerMode == Mode.Unknown)
                 {
                     Log.Fatal("Could not connect to upgrade service within 5 minutes");
                     // Exit ends the process, so the timer start and menu refresh below never run
@@ -234,7 +234,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                 _refreshTimer.Start();
                 // Product Unknown is passed on purpose; the notification manager decides for
                 // itself which update, if any, to announce.
-                _notificationManager.Show(NotificationMessageCode.NewUpdateAvailable, SupportedProduct.Unknown);
+                _notificationManager.Show(NotificationMessageCode.DownloadAvailable, SupportedProduct.SENTINEL);
                 RefreshContextMenu();
                 modeWorker.Dispose();
             };
@@ -275,7 +275,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
             {
                 // The backing field is set directly, not the property, so a lost service does not
                 // count as a state change or speed the timer up.
-                _applicationStatus = UpgraderApplicationStatus.NotRegistered;
+                _applicationStatus = UpgraderApplicationStatus.Unknown;
                 _updateManager.ShowCurrentState();
                 return;
             }
@@ -283,7 +283,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
             ProductToUpgrade = status.Product;
             
             // ignore product version if the product is unknown
-            if (ProductToUpgrade == SupportedProduct.Unknown)
+            if (ProductToUpgrade == SupportedProduct.SENTINEL)
                 _targetVersion = NullVersion;
             else
                 _targetVersion = ReadOnlyConfig[ProductToUpgrade].Downloaded.ProductVersion;
@@ -295,7 +295,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
 
             // The remote upgrade pop-up is kept open only while the service reports InDTS; any
             // other status closes it.
-            var stillShowingMessageChange = _notificationManager.IsShowingRemoteUpgrade && status.Status != UpgraderApplicationStatus.InDTS;
+            var stillShowingMessageChange = _notificationManager.IsShowingRemoteUpgrade && status.Status != UpgraderApplicationStatus.RemoteUpgradeInProgress;
             if (stillShowingMessageChange)
                 _notificationManager.CloseRemoteUpgrade();
         }
@@ -307,7 +307,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
         {
             // Idle clears stale progress text and closes the progress pop-up, but the checks below
             // still run so that a registry upgrade can take over.
-            if (ApplicationStatus == UpgraderApplicationStatus.Idle)
+            if (ApplicationStatus == UpgraderApplicationStatus.Normal)
             {
                 _notificationManager.CloseProgressNotification();
                 CurrentUpgradeProgress = string.Empty; // Clear the client progress
@@ -316,8 +316,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
             // Error and failure states keep reading registry progress, so the final install step
             // is still shown after something goes wrong.
             if (ApplicationStatus != UpgraderApplicationStatus.UpgradeInProgress &&
-                ApplicationStatus != UpgraderApplicationStatus.Error &&
-                ApplicationStatus != UpgraderApplicationStatus.UpgradeFailure)
+                ApplicationStatus != UpgraderApplicationStatus.UpgradeFailed &&
+                ApplicationStatus != UpgraderApplicationStatus.UpgradeFailed)
             {
                 // If state is unknown because the service either isn't responding to or isn't intalled,
                 // use the registry status to set messages
@@ -352,7 +352,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
         {
             using (Log.DebugScoped("Showing update form (downloaded {0})", alreadyDownloaded))
             {
-                var availableProduct = SupportedProduct.Unknown;
+                var availableProduct = SupportedProduct.SENTINEL;
                 foreach (var productToPrompt in ProductsToPrompt)
                 {
                     var version = alreadyDownloaded 

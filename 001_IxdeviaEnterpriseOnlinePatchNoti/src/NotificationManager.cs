@@ -48,7 +48,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
             var popup = new Popup();
             switch (messageCode)
             {
-                case NotificationMessageCode.ServiceStarted:
+                case NotificationMessageCode.Welcome:
                     popup.Message = Strings.Get("WelcomeMessage");
                     popup.TimeoutMs = 2000;
                     // The welcome text only opens the main form in server mode; elsewhere a click
@@ -71,14 +71,14 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                     popup.TimeoutMs = 4000;
                     break;
 
-                case NotificationMessageCode.UpgradeInstalled:
+                case NotificationMessageCode.InstallComplete:
                     switch (product)
                     {
-                        case SupportedProduct.SqlServer:
+                        case SupportedProduct.OnlineBackup:
                             // SQL Server installs set no message, so no popup is queued for them.
                             break;
 
-                        case SupportedProduct.Pos:
+                        case SupportedProduct.POS:
                             popup.Message = Strings.Get("NotificationInstalled", _registry.InstalledPosVersion);
                             break;
 
@@ -90,7 +90,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                     }
                     break;
 
-                case NotificationMessageCode.UpdateAvailable:
+                case NotificationMessageCode.DownloadAvailable:
                     // Assumes the config has an available entry for this product; a missing entry
                     // would throw here before any popup is built.
                     popup.Message = Strings.Get("NotificationUpdate", _notification.ReadOnlyConfig[product].Available.ProductVersion);
@@ -119,7 +119,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                     _notification.Config.NextDownloadStartTime = DateTime.Now.AddMinutes(120);
                     break;
 
-                case NotificationMessageCode.UpdateDownloaded:
+                case NotificationMessageCode.InstallAvailable:
                     popup.Message = GetInstallAvailableMessage(product, _notification.ReadOnlyConfig[product].Downloaded.PatchStatus);
 
                     popup.OnTextClicked = () =>
@@ -169,7 +169,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
             var productName = Strings.ProductName(product);
             switch (patchStatus)
             {
-                case PatchStatusCode.MandatoryHigh:
+                case PatchStatusCode.High:
                     return Strings.Get("NotificationDownloadedForHigh",
                         _notification.ReadOnlyConfig[product].Downloaded.ProductVersion,
                         productName);
@@ -218,7 +218,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                 TimeoutMs = 2000
             };
 
-            if (product != SupportedProduct.Pos)
+            if (product != SupportedProduct.POS)
             {
                 return;
             }
@@ -237,7 +237,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                     return PopupAction.Nothing;
                 }
 
-                var productName = Strings.ProductName(SupportedProduct.Pos);
+                var productName = Strings.ProductName(SupportedProduct.POS);
                 var diff = (int)(kickoffUtcTime - DateTime.UtcNow).TotalSeconds;
                 // round to 10s
                 diff += 5;
@@ -286,7 +286,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
 
             switch (progress)
             {
-                case InstallProgressStatus.Unknown:
+                case InstallProgressStatus.UpgradeInitialising:
                     status = text + Strings.Get("UpgradeInitialising");
                     break;
 
@@ -294,11 +294,11 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                     status = text + Strings.Get("RemovePrevious");
                     break;
 
-                case InstallProgressStatus.Upgrade:
+                case InstallProgressStatus.UpgradeApplication:
                     status = text + Strings.Get("UpgradeApplication");
                     break;
 
-                case InstallProgressStatus.Install:
+                case InstallProgressStatus.UpgradeDatabase:
                     status = text + Strings.Get("UpgradeDatabase");
                     break;
 
@@ -306,14 +306,14 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                     status = text + Strings.Get("RegisterComponent");
                     break;
 
-                case InstallProgressStatus.StartService:
+                case InstallProgressStatus.StartServices:
                     status = text + Strings.Get("StartServices");
                     break;
 
-                case InstallProgressStatus.Finalizing:
+                case InstallProgressStatus.FinalizeUpgrade:
                     status = text + Strings.Get("FinalizeUpgrade");
                     break;
-                case InstallProgressStatus.PrepareSqlInstall:
+                case InstallProgressStatus.PreparingToInstallSql:
                     status = text + Strings.Get("PreparingToInstallSql");
                     break;
                 case InstallProgressStatus.RemoveOldSqlInstance:
@@ -322,36 +322,36 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                 case InstallProgressStatus.InstallNewSqlInstance:
                     status = text + Strings.Get("InstallNewSqlInstance");
                     break;
-                case InstallProgressStatus.PendingReboots:
+                case InstallProgressStatus.PendingRestarts:
                     status = text + Strings.Get("PendingRestarts");
                     break;
-                case InstallProgressStatus.SQLVersion:
+                case InstallProgressStatus.FailedMinimumCheck:
                     status = text + Strings.Get("FailedMinimumCheck");
                     break;
                 // A Complete status reported here is shown as a failure.
-                case InstallProgressStatus.Complete:
+                case InstallProgressStatus.UpgradeFailed:
                     status = Strings.Get("UpgradeFailed");
                     error = true;
                     break;
-                case InstallProgressStatus.UpgraserApplication:
+                case InstallProgressStatus.Normal:
                     switch (_registry.UpgradeStatus)
                     {
-                        case UpgraderApplicationStatus.Running:
+                        case UpgraderApplicationStatus.UpgradeInProgress:
                             status = text + Strings.Get("UpgradeApplication");
                             break;
-                        case UpgraderApplicationStatus.Inactive:
+                        case UpgraderApplicationStatus.Normal:
                             // SQL Server has no installed version in the registry, so it shows a
                             // default Version.
                             Version v = new Version();
                             switch (product)
                             {
-                                case SupportedProduct.Pos:
+                                case SupportedProduct.POS:
                                     v = _registry.InstalledPosVersion;
                                     break;
                                 case SupportedProduct.UpgradeService:
                                     v = _registry.InstalledUpgradeServiceVersion;
                                     break;
-                                case SupportedProduct.SqlServer:
+                                case SupportedProduct.OnlineBackup:
                                     break;
                                 default:
                                     throw new ArgumentOutOfRangeException("product");
@@ -361,7 +361,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                             // out after 10 seconds instead of staying up.
                             error = true;
                             break;
-                        case UpgraderApplicationStatus.Failed:
+                        case UpgraderApplicationStatus.UpgradeFailed:
                             status = Strings.Get("UpgradeFailed");
                             error = true;
                             break;

@@ -33,13 +33,13 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
             OnlinePatchTrace.LoggerName = "NotifierLogger";
 
             // A non-interactive session has no desktop to show the tray icon, so the process exits
-            // at once with success.
-            if (!Environment.UserInteractive)
+            // at once with success. Mono always reports false here, so there it is not asked.
+            if (!Environment.UserInteractive && Type.GetType("Mono.Runtime") == null)
             {
                 return 0;
             }
 
-            Logger.TracerFactoryFunc = OnlinePatchTrace.BitsFactory;
+            BITS.Logger.TracerFactoryFunc = OnlinePatchTrace.BitsFactory;
 
             // Trigger Culture for non user assembly strings
             TrayNotifierMessages.Culture = Thread.CurrentThread.CurrentCulture;
@@ -82,8 +82,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
         {
             using (Log.LogicalOp("OlpNotifier - Version {0} ({1})", VersionUtil.GetExeVersion(), VersionUtil.GetExeRevision()))
             {
-                Application.EnableVisualStyles();
-                Application.SetCompatibleTextRenderingDefault(false);
+                System.Windows.Forms.Application.EnableVisualStyles();
+                System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
 
                 // Any of the four switches selects the simulated state instead of the live service
                 // connection.
@@ -112,7 +112,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                 {
                     // No main form is passed, so the loop runs until Application.Exit is called
                     // elsewhere.
-                    Application.Run();
+                    System.Windows.Forms.Application.Run();
                     return 0;
                 }
             }

@@ -60,7 +60,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                 Log.Error("Failed to register to upgrade service: {0}", ex.Message);
             }
 
-            return Mode.NetworkError;
+            return Mode.Unknown;
         }
 
         public bool TryCheckForUpdatesFromIxdevia()

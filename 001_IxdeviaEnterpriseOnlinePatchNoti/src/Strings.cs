@@ -163,7 +163,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
         {
             switch (product)
             {
-                case SupportedProduct.OPOS:
+                case SupportedProduct.POS:
                     return Strings.Get("ProductNamePos");
                 case SupportedProduct.OnlineBackup:
                     return Strings.Get("ProductNameOnlineBackup");

@@ -273,8 +273,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
         {
             Log.Debug( "Update manager closing" );
             if (
-                _notification.ApplicationStatus != UpgraderApplicationStatus.UpgradesAvailableHardwareMismatch &&
-                _notification.ApplicationStatus != UpgraderApplicationStatus.TerminalPatching)
+                _notification.ApplicationStatus != UpgraderApplicationStatus.UpgradeInitiated &&
+                _notification.ApplicationStatus != UpgraderApplicationStatus.UpgradeInProgress)
             {
                 this.Hide();
             }
@@ -394,7 +394,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
             {
                 Log.Debug("Download clicked");
                 ShowInitiatingDownloadState();
-                if (!_communicator.TryDownloadUpdates(InputSignal.Download, Product))
+                if (!_communicator.TryDownloadUpdates(InputSignal.NoSignal, Product))
                 {
                     FrmMessage.Show(Strings.Get("DownloadFailedToStart"), MessageButtons.OK);
                     return;
@@ -558,8 +558,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
             var applicationStatus = _notification.ApplicationStatus;
             // While the service is unreachable or a terminal is patching, the last-check label
             // keeps its earlier text.
-            if (applicationStatus != UpgraderApplicationStatus.UnableToConnect &&
-                applicationStatus != UpgraderApplicationStatus.TerminalPatching)
+            if (applicationStatus != UpgraderApplicationStatus.Unknown &&
+                applicationStatus != UpgraderApplicationStatus.UpgradeInProgress)
             {
                 lblCheckString.Text = Strings.Get("LastCheck", FormatLastCheckTime(_notification.ReadOnlyConfig.LastUpdateCheckTimestamp));
             }
@@ -568,7 +568,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
 
             switch (applicationStatus)
             {
-                case UpgraderApplicationStatus.UnableToConnect:
+                case UpgraderApplicationStatus.Unknown:
                     // Every bottom-row button is left visible but disabled, and only the
                     // connection message is shown.
                     Apply(new UiState
@@ -580,34 +580,34 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                         BtnOk = false
                     });
                     break;
-                case UpgraderApplicationStatus.Nil:
+                case UpgraderApplicationStatus.Normal:
                     ShowNormalState();
                     break;
-                case UpgraderApplicationStatus.UpdateDownloaded:
-                case UpgraderApplicationStatus.UpgradeDownloaded:
+                case UpgraderApplicationStatus.Downloading:
+                case UpgraderApplicationStatus.Paused:
                     // UpgradeDownloaded passes true for paused, so the download button reads
                     // Resume. UpdateDownloaded passes false, so it reads Pause.
-                    ShowDownloadingState(_notification.ApplicationStatus == UpgraderApplicationStatus.UpgradeDownloaded);
+                    ShowDownloadingState(_notification.ApplicationStatus == UpgraderApplicationStatus.Paused);
                     break;
-                case UpgraderApplicationStatus.UpgradesAvailableHardwareMismatch:
+                case UpgraderApplicationStatus.UpgradeInitiated:
                     Apply(new UiState
                     {
                         LblUpdateProgressString = Strings.Get("UpgradeInitiated", Strings.ProductName(_notification.ProductToUpgrade))
                     });
                     break;
-                case UpgraderApplicationStatus.TerminalApply:
-                case UpgraderApplicationStatus.DbmsApply:
+                case UpgraderApplicationStatus.DbMachineUpgradeInProgress:
+                case UpgraderApplicationStatus.RemoteUpgradeInProgress:
                     Apply(new UiState
                     {
                         LblUpdateProgressString = Strings.Get("UpgradeInProgressOnDBMS")
                     });
                     break;
-                case UpgraderApplicationStatus.TerminalPatching:
+                case UpgraderApplicationStatus.UpgradeInProgress:
                 {
                     // Shows the initialising message only when the registry reports DBPatching and
                     // no progress text has arrived yet. In every other case it shows installing
                     // progress.
-                    if (_registry.UpgradeProgress != InstallProgressStatus.DBPatching ||
+                    if (_registry.UpgradeProgress != InstallProgressStatus.UpgradeDatabase ||
                         (!string.IsNullOrEmpty(_notification.CurrentUpgradeProgress)))
                     {
                         ShowInstallingState();
@@ -621,8 +621,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                     }
                     break;
                 }
-                case UpgraderApplicationStatus.TerminalWaitingROP:
-                case UpgraderApplicationStatus.TerminalWaitingAuthentication:
+                case UpgraderApplicationStatus.ResumingUpgrade:
                     Apply(new UiState
                     {
                         LblUpdateProgressString = _notification.CurrentUpgradeProgress
@@ -779,10 +778,10 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
         {
             try
             {
-                if (_notification.ApplicationStatus == UpgraderApplicationStatus.Nil)
+                if (_notification.ApplicationStatus == UpgraderApplicationStatus.Normal)
                     return pbUpgrade.Maximum; // Anything, it won't be used.
 
-                if (_notification.ApplicationStatus == UpgraderApplicationStatus.TerminalPatching)
+                if (_notification.ApplicationStatus == UpgraderApplicationStatus.UpgradeInProgress)
                 {
                     int incrementValue = pbUpgrade.Value + IncrementUpgradeProgressBar;
                     return (incrementValue < pbUpgrade.Maximum) ?
@@ -941,11 +940,11 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
         {
             switch ( notification.ReadOnlyConfig.Pos.Downloaded.PatchStatus )
             {
-                case PatchStatusCode.OnDemand:
+                case PatchStatusCode.High:
                     return Strings.Get("NotificationDownloadedForHighOnUpdateManager");
 
                 case PatchStatusCode.Mandatory:
-                    DateTime? sunsetTimestamp = notification.ReadOnlyConfig.Pos[UpgradePackageVersionType.Downloaded].SunsetDateTime;
+                    DateTime? sunsetTimestamp = notification.ReadOnlyConfig.Pos[UpgradePackageVersionType.DownloadedVersion].SunsetDateTime;
 
                     if ( sunsetTimestamp == null )
                         return null;

@@ -61,13 +61,13 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
             AppendIfSet(output, "    LastDiscardedVersion", config.LastDiscardedVersion);
 
             output.WriteLine("    Available:");
-            AppendVersInfo(output, config[UpgradePackageVersionType.Available]);
+            AppendVersInfo(output, config[UpgradePackageVersionType.AvailableVersion]);
 
             output.WriteLine("    Downloaded:");
-            AppendVersInfo(output, config[UpgradePackageVersionType.Downloaded]);
+            AppendVersInfo(output, config[UpgradePackageVersionType.DownloadedVersion]);
 
             output.WriteLine("    Client:");
-            AppendVersInfo(output, config[UpgradePackageVersionType.Client]);
+            AppendVersInfo(output, config[UpgradePackageVersionType.ClientVersion]);
 
             AppendIfSet(output, "    RolloutActive", config.IsRolloutActive.ToString());
         }

@@ -57,7 +57,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
             // OfType both casts and filters the untyped array that Enum.GetValues returns, giving
             // a typed array suitable as a combo box data source.
             _states = Enum.GetValues(typeof(UpgraderApplicationStatus)).OfType<UpgraderApplicationStatus>().ToArray();
-            _products = Enum.GetValues(typeof(SupportedProduct)).OfType<SupportedProduct>().Where(x=>x!= SupportedProduct.Demos).ToArray();
+            _products = Enum.GetValues(typeof(SupportedProduct)).OfType<SupportedProduct>().Where(x=>x!= SupportedProduct.SENTINEL).ToArray();
             _mock = notification as MockNotifierState;
 
             // The parser gets this form as its IConsoleOutput, so HelpCommand, DebugCommands and
@@ -203,17 +203,17 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
 
         private void btnPos_Click(object sender, EventArgs e)
         {
-            DebugCommands.AppendProdInfo(this, _notification, SupportedProduct.Pos);
+            DebugCommands.AppendProdInfo(this, _notification, SupportedProduct.POS);
         }
 
         private void btnOlp_Click(object sender, EventArgs e)
         {
-            DebugCommands.AppendProdInfo(this, _notification, SupportedProduct.OnlinePatch);
+            DebugCommands.AppendProdInfo(this, _notification, SupportedProduct.UpgradeService);
         }
 
         private void btnBackup_Click(object sender, EventArgs e)
         {
-            DebugCommands.AppendProdInfo(this, _notification, SupportedProduct.Backup);
+            DebugCommands.AppendProdInfo(this, _notification, SupportedProduct.OnlineBackup);
         }
 
         private void btnSettings_Click(object sender, EventArgs e)
@@ -413,7 +413,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
             if (_mock.ProductToUpgrade <= 0)
                 return;
 
-            _mock.MockConfig[_mock.ProductToUpgrade].Clear();
+            ((MockConfig.MockConfigProduct)_mock.MockConfig[_mock.ProductToUpgrade]).Clear();
 
             _mock.FakeUpdate();
         }
@@ -428,7 +428,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
 
             // The Available/Downloaded buttons differ only in this flag: false here, true for the
             // buttons labelled "w/ Notes".
-            _mock.MockConfig[_mock.ProductToUpgrade].Available.Set(false);
+            ((MockConfig.MockConfigPackage)_mock.MockConfig[_mock.ProductToUpgrade].Available).Set(false);
             _mock.FakeUpdate();
         }
 
@@ -440,7 +440,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
             if (_mock.ProductToUpgrade <= 0)
                 return;
 
-            _mock.MockConfig[_mock.ProductToUpgrade].Available.Set(true);
+            ((MockConfig.MockConfigPackage)_mock.MockConfig[_mock.ProductToUpgrade].Available).Set(true);
 
             _mock.FakeUpdate();
         }
@@ -453,7 +453,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
             if (_mock.ProductToUpgrade <= 0)
                 return;
 
-            _mock.MockConfig[_mock.ProductToUpgrade].Downloaded.Set(false);
+            ((MockConfig.MockConfigPackage)_mock.MockConfig[_mock.ProductToUpgrade].Downloaded).Set(false);
             _mock.FakeUpdate();
         }
 
@@ -465,7 +465,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
             if (_mock.ProductToUpgrade <= 0)
                 return;
 
-            _mock.MockConfig[_mock.ProductToUpgrade].Downloaded.Set(true);
+            ((MockConfig.MockConfigPackage)_mock.MockConfig[_mock.ProductToUpgrade].Downloaded).Set(true);
             _mock.FakeUpdate();
         }
 
@@ -477,7 +477,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
             if (_mock.ProductToUpgrade <= 0)
                 return;
 
-            _mock.MockConfig[_mock.ProductToUpgrade].Client.Set(true);
+            ((MockConfig.MockConfigPackage)_mock.MockConfig[_mock.ProductToUpgrade].Client).Set(true);
             _mock.FakeUpdate();
         }
 
@@ -587,30 +587,30 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
             if (_mock == null)
                 return;
 
-            _mock.Config.Pos.InstallationInProgress = product == SupportedProduct.Pos;
-            _mock.Config.UpgradeService.InstallationInProgress = product == SupportedProduct.OnlinePatch;
-            _mock.Config.OnlineBackup.InstallationInProgress = product == SupportedProduct.Backup;
+            _mock.Config.Pos.InstallationInProgress = product == SupportedProduct.POS;
+            _mock.Config.UpgradeService.InstallationInProgress = product == SupportedProduct.UpgradeService;
+            _mock.Config.OnlineBackup.InstallationInProgress = product == SupportedProduct.OnlineBackup;
             _mock.FakeUpdate();
         }
 
         private void posInProgressToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            SetInProgress(SupportedProduct.Pos);
+            SetInProgress(SupportedProduct.POS);
         }
 
         private void olpInProgressToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            SetInProgress(SupportedProduct.OnlinePatch);
+            SetInProgress(SupportedProduct.UpgradeService);
         }
 
         private void onlineBackupInProgressToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            SetInProgress(SupportedProduct.Backup);
+            SetInProgress(SupportedProduct.OnlineBackup);
         }
 
         private void noneInProgressToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            SetInProgress(SupportedProduct.Demos);
+            SetInProgress(SupportedProduct.SENTINEL);
         }
 
         /// <summary>

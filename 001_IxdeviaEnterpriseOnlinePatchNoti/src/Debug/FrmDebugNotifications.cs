@@ -67,7 +67,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
 
         private void btnWelcome_Click(object sender, EventArgs e)
         {
-            Notify(NotificationMessageCode.WelcomeMessage);
+            Notify(NotificationMessageCode.Welcome);
         }
 
         private void btnDownloadAvail_Click(object sender, EventArgs e)
@@ -95,7 +95,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
             // Only Climsoft gets the shutdown grace period added. For example, with a grace period
             // of 15 minutes and UtcNow at 10:00, the effective time is 10:15; other products use
             // 10:00.
-            var effectiveTimeUtc = Product == SupportedProduct.Climsoft
+            var effectiveTimeUtc = Product == SupportedProduct.POS
                 ? _mock.Clock.UtcNow.AddMinutes(_mock.ReadOnlyConfig.ShutdownGracePeriodMinutes)
                 : _mock.Clock.UtcNow;
             _mock.ShowUpgradeInitiated(Product, effectiveTimeUtc);
@@ -103,68 +103,68 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
 
         private void btnUpgradeProgress_Click(object sender, EventArgs e)
         {
-            Notify(NotificationMessageCode.UpgradeProgress);
+            Notify(NotificationMessageCode.ShowUpgradeProgress);
         }
 
 
         private void btnProgressFailed_Click(object sender, EventArgs e)
         {
-            ShowProgress(InstallProgressStatus.Failed);
+            ShowProgress(InstallProgressStatus.UpgradeFailed);
         }
 
         private void btnProgressInit_Click(object sender, EventArgs e)
         {
-            ShowProgress(InstallProgressStatus.Initialising);
+            ShowProgress(InstallProgressStatus.UpgradeInitialising);
         }
 
         private void btnProgressPrepareSql_Click(object sender, EventArgs e)
         {
-            ShowProgress(InstallProgressStatus.PreparingSqlInstall);
+            ShowProgress(InstallProgressStatus.PreparingToInstallSql);
         }
 
         private void btnProgressRemoveSql_Click(object sender, EventArgs e)
         {
-            ShowProgress(InstallProgressStatus.RemovingOldSql);
+            ShowProgress(InstallProgressStatus.RemoveOldSqlInstance);
         }
 
         private void btnProgressInstallSql_Click(object sender, EventArgs e)
         {
-            ShowProgress(InstallProgressStatus.InstallingNewSql);
+            ShowProgress(InstallProgressStatus.InstallNewSqlInstance);
         }
 
         private void btnProgressRemovePrev_Click(object sender, EventArgs e)
         {
-            ShowProgress(InstallProgressStatus.RemovingPreviousVersion);
+            ShowProgress(InstallProgressStatus.RemovePrevious);
         }
 
         private void btnProgressUpgradeApp_Click(object sender, EventArgs e)
         {
-            ShowProgress(InstallProgressStatus.UpgradingApp);
+            ShowProgress(InstallProgressStatus.UpgradeApplication);
         }
 
         private void btnProgressDb_Click(object sender, EventArgs e)
         {
-            ShowProgress(InstallProgressStatus.UpgradingDb);
+            ShowProgress(InstallProgressStatus.UpgradeDatabase);
         }
 
         private void btnProgressRegister_Click(object sender, EventArgs e)
         {
-            ShowProgress(InstallProgressStatus.Registering);
+            ShowProgress(InstallProgressStatus.RegisterComponent);
         }
 
         private void btnProgressStartServices_Click(object sender, EventArgs e)
         {
-            ShowProgress(InstallProgressStatus.StartingServices);
+            ShowProgress(InstallProgressStatus.StartServices);
         }
 
         private void btnProgressFinalise_Click(object sender, EventArgs e)
         {
-            ShowProgress(InstallProgressStatus.Finalising);
+            ShowProgress(InstallProgressStatus.FinalizeUpgrade);
         }
 
         private void btnProgressComplete_Click(object sender, EventArgs e)
         {
-            ShowProgress(InstallProgressStatus.Complete);
+            ShowProgress(InstallProgressStatus.UpgradeComplete);
         }
 
         private void btnProgressNormal_Click(object sender, EventArgs e)
@@ -174,12 +174,12 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
 
         private void btnProgressPendingRestart_Click(object sender, EventArgs e)
         {
-            ShowProgress(InstallProgressStatus.PendingRestart);
+            ShowProgress(InstallProgressStatus.PendingRestarts);
         }
 
         private void btnProgressFailedCheck_Click(object sender, EventArgs e)
         {
-            ShowProgress(InstallProgressStatus.FailedCheck);
+            ShowProgress(InstallProgressStatus.FailedMinimumCheck);
         }
 
         private void btnNormalInProgress_Click(object sender, EventArgs e)

@@ -34,7 +34,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
         /// </summary>
         public MockConfig(DateTime creationTime)
         {
-            _pos = new MockConfigProduct(SupportedProduct.Pos);
+            _pos = new MockConfigProduct(SupportedProduct.POS);
             _onlineBackup = new MockConfigProduct(SupportedProduct.OnlineBackup);
             _upgradeService = new MockConfigProduct(SupportedProduct.UpgradeService);
             _products = new[] { _pos, _onlineBackup, _upgradeService };
@@ -74,7 +74,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
         {
             switch (product)
             {
-                case SupportedProduct.Pos:
+                case SupportedProduct.POS:
                     return _pos;
 
                 case SupportedProduct.OnlineBackup:
@@ -136,7 +136,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
         {
             switch (product)
             {
-                case SupportedProduct.Pos:
+                case SupportedProduct.POS:
                     Pos.Clear(versionType);
                     break;
 
@@ -199,13 +199,13 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
             {
                 switch (versionType)
                 {
-                    case UpgradePackageVersionType.Available:
+                    case UpgradePackageVersionType.AvailableVersion:
                         return _available;
 
-                    case UpgradePackageVersionType.Downloaded:
+                    case UpgradePackageVersionType.DownloadedVersion:
                         return _downloaded;
 
-                    case UpgradePackageVersionType.Client:
+                    case UpgradePackageVersionType.ClientVersion:
                         return _client;
 
                     default:
@@ -241,11 +241,11 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
             {
                 switch (versionType)
                 {
-                    case UpgradePackageVersionType.Available:
+                    case UpgradePackageVersionType.AvailableVersion:
                         Available.Clear();
                         break;
 
-                    case UpgradePackageVersionType.Downloaded:
+                    case UpgradePackageVersionType.DownloadedVersion:
                         Downloaded.Clear();
                         break;
                 }
@@ -315,7 +315,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
                 PackageFileSize = 0;
                 PatchName = null;
                 // A cleared package reports Unavailable rather than the enum default.
-                PatchStatus = PatchStatusCode.Unavailable;
+                PatchStatus = PatchStatusCode.Unknown;
                 PatchType = null;
                 // The version comes from XmlUtil's parse of a missing value so cleared packages
                 // match whatever it yields for absent data.
@@ -341,7 +341,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
                 // 7549747 bytes is roughly 7.2 MiB, giving a realistic size for progress display.
                 PackageFileSize = 7549747;
                 PatchName = "Some patch";
-                PatchStatus = PatchStatusCode.Untested;
+                PatchStatus = PatchStatusCode.Pending;
                 PatchType = "Full";
                 ProductVersion = new Version("8.1.5.6");
                 ReleaseNotes = releaseNotes ? "http://example.com/release_notes.html" : null;

@@ -8,9 +8,8 @@ using System.Windows.Forms;
 using Ixdevia.Enterprise.OnlinePatch.Application;
 using Ixdevia.Enterprise.OnlinePatch.Abstraction;
 using Ixdevia.Enterprise.OnlinePatch.Config;
-using Ixdevia.Enterprise.OnlinePatch.Debug;
 using Ixdevia.Enterprise.OnlinePatch.Log;
-using VersionExtensions = Ixdevia.Enterprise.OnlinePatch.Application.VersionExtensions;
+using VersionExtensions = Ixdevia.Enterprise.OnlinePatch.VersionExtensions;
 
 namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
 {
@@ -18,7 +17,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
     {
         private static readonly OnlinePatchTrace Log = new OnlinePatchTrace("NotifierApplication.MockNotifierState", "MockNotifier");
 
-        private static readonly SupportedProduct[] ProductsToPrompt = { SupportedProduct.Suite };
+        private static readonly SupportedProduct[] ProductsToPrompt = { SupportedProduct.POS };
         /// <summary>
         /// Only this alias with pin 1111 has upgrade rights; the other alias is there to try the
         /// access-denied path.
@@ -42,7 +41,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
 
             // Starts in Normal mode instead of going through registration, so the screens open at
             // once.
-            ServerMode = Mode.Normal;
+            ServerMode = Mode.Server;
             MockConfig = new MockConfig(clock.LocalNow);
             OlpSystemSettings = new MockOlpSystemSettings();
             Registry = new OlpRegistry(disk);
@@ -224,7 +223,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
         {
             using (Log.DebugScoped("Showing update form (downloaded {0})", alreadyDownloaded))
             {
-                var availableProduct = SupportedProduct.Unknown;
+                var availableProduct = SupportedProduct.SENTINEL;
                 foreach (var productToPrompt in ProductsToPrompt)
                 {
                     var version = alreadyDownloaded 

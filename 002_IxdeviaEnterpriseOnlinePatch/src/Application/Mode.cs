@@ -14,6 +14,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.Application
         [EnumMember]
         Client,
         [EnumMember]
-        Unknown
+        Unknown,
+        [EnumMember]
+        PackageCreation
     }
 }
