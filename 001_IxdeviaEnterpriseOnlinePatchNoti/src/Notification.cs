@@ -232,9 +232,10 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                 }
 
                 _refreshTimer.Start();
-                // Product Unknown is passed on purpose; the notification manager decides for
-                // itself which update, if any, to announce.
-                _notificationManager.Show(NotificationMessageCode.DownloadAvailable, SupportedProduct.SENTINEL);
+                // An update is announced only for a product the notifier prompts for that has an
+                // available version; the notification manager needs a product with configuration.
+                foreach (var product in ProductsToPrompt.Where(p => ReadOnlyConfig[p].Available.ProductVersion.IsValid()))
+                    _notificationManager.Show(NotificationMessageCode.DownloadAvailable, product);
                 RefreshContextMenu();
                 modeWorker.Dispose();
             };
