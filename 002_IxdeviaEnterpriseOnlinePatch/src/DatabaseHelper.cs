@@ -341,7 +341,7 @@ namespace Ixdevia.Enterprise.OnlinePatch
 			{
 				connectionString = string.Format(
 					CultureInfo.InvariantCulture,
-					"Persist Security Info=False;Integrated Security=false;Database=master;Connect Timeout={0};Server={1};User ID={2};Password={3}",
+					"Persist Security Info=False;Integrated Security=false;Database=master;Connect Timeout={0};Server={1};User ID={2};Password={3};Enlist=false",
 					15, server, username, decryptedPassword);
 				using (var connection = new System.Data.SqlClient.SqlConnection(connectionString))
 				{
@@ -379,7 +379,7 @@ namespace Ixdevia.Enterprise.OnlinePatch
 			{
 				connectionString = string.Format(
 					CultureInfo.InvariantCulture,
-					"Persist Security Info=False;Integrated Security=SSPI;Database=master;Connect Timeout={0};Server={1}",
+					"Persist Security Info=False;Integrated Security=SSPI;Database=master;Connect Timeout={0};Server={1};Enlist=false",
 					15, server);
 
 				using (var connection = new System.Data.SqlClient.SqlConnection(connectionString))
