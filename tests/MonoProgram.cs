@@ -13,6 +13,30 @@ namespace UpgradeSystem.Tests
     public static class MonoProgram
     {
         /// <summary>
+        /// The repository's root folder, where the stand-ins are built.
+        /// </summary>
+        public static string RepositoryRoot()
+        {
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "UpgradeSystem.slnx")))
+                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            return root;
+        }
+
+        /// <summary>
+        /// A log file as a running program may still be writing it, from the given offset on.
+        /// </summary>
+        public static string ReadLog(string path, long from = 0)
+        {
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(stream))
+            {
+                stream.Seek(from, SeekOrigin.Begin);
+                return reader.ReadToEnd();
+            }
+        }
+
+        /// <summary>
         /// What the POS installer leaves in the registry: its folder, the network status (server)
         /// and the installer's status values.
         /// </summary>

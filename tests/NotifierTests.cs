@@ -32,9 +32,7 @@ namespace UpgradeSystem.Tests
                 process.Kill();
                 process.WaitForExit();
             }
-            string log;
-            using (var reader = new StreamReader(new FileStream(logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                log = reader.ReadToEnd();
+            var log = MonoProgram.ReadLog(logPath);
             Assert.Contains("OlpNotifier - Version", log);
             Assert.Contains("Load update manager dialog", log);
         }

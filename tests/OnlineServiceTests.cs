@@ -27,9 +27,7 @@ namespace UpgradeSystem.Tests
 
         public OnlineServiceFixture()
         {
-            var root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "UpgradeSystem.slnx")))
-                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            var root = MonoProgram.RepositoryRoot();
             var source = Path.Combine(root, "stubs", "OnlineUpgradeService", "data");
             Directory.CreateDirectory(Path.Combine(Data, "patches"));
             foreach (var file in new[] { "catalogue.json", "sites.json", "enterprise.json" })

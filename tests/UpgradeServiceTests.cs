@@ -43,13 +43,7 @@ namespace UpgradeSystem.Tests
                 Assert.True(process.WaitForExit(30000));
                 Assert.Equal(0, process.ExitCode);
             }
-            string log;
-            using (var stream = new FileStream(logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            using (var reader = new StreamReader(stream))
-            {
-                stream.Seek(logStart, SeekOrigin.Begin);
-                log = reader.ReadToEnd();
-            }
+            var log = MonoProgram.ReadLog(logPath, logStart);
             Assert.Contains("Initialising UpgraderCore", log);
             Assert.Contains("Opened WCF service host for NotifierServer", log);
             Assert.Contains("<Stopping due to user pressing 'q'>", log);

@@ -35,9 +35,7 @@ namespace UpgradeSystem.Tests
                 process.Kill();
                 process.WaitForExit();
             }
-            string log;
-            using (var reader = new StreamReader(new FileStream(logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                log = reader.ReadToEnd();
+            var log = MonoProgram.ReadLog(logPath);
 
             Assert.Contains("Starting", log);
             Assert.Contains("Comms server heartbeat: 60000 ms", log);

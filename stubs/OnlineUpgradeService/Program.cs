@@ -77,7 +77,10 @@ namespace OnlineUpgradeServiceStandIn
             {
                 using (var key = RSA.Create(2048))
                 {
-                    var request = new CertificateRequest("CN=" + host, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                    // Each certificate gets a subject of its own, so that a client trusting several
+                    // never takes one for the issuer of another.
+                    var subject = "CN=" + host + ", O=Stand-in " + Guid.NewGuid().ToString("N").Substring(0, 8);
+                    var request = new CertificateRequest(subject, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                     var names = new SubjectAlternativeNameBuilder();
                     names.AddDnsName(host);
                     request.CertificateExtensions.Add(names.Build());
