@@ -58,6 +58,7 @@ namespace UpgradeSystem.Tests
     public class OnlineServiceTests : IClassFixture<OnlineServiceFixture>, IDisposable
     {
         private readonly DatabaseHelper _database = new DatabaseHelper(new OlpRegistry(new FileSystem()), new OlpEnvironment(), new Clock());
+        private readonly SqlServerFixture _server;
         private readonly Process _service;
         private readonly INotifierServer _notifier;
 
@@ -65,8 +66,9 @@ namespace UpgradeSystem.Tests
         /// Runs the upgrade service in console mode as the server terminal, from a fresh
         /// configuration, and talks to it as the notifier does.
         /// </summary>
-        public OnlineServiceTests(OnlineServiceFixture online)
+        public OnlineServiceTests(OnlineServiceFixture online, SqlServerFixture server)
         {
+            _server = server;
             MonoProgram.SeedInstall();
             File.Delete(Constants.ConfigurationFilePath);
             if (Directory.Exists(Constants.PendingUpgradePath))
@@ -138,6 +140,38 @@ namespace UpgradeSystem.Tests
             finally
             {
                 _database.Write("LicenseServer.SerialNumber", "123456789012");
+            }
+        }
+
+        [Fact]
+        public void AHeadOfficeSiteTakesItsScheduleFromTheOnlineService()
+        {
+            SetDataAgent(1);
+            _database.Write("OnlinePatch.ConfigurationFileUpdatedDateTime", DateTime.Now.AddMinutes(-5));
+            try
+            {
+                OnOwnThread(_notifier.TryCheckForUpdatesFromIxdevia);
+                var downloadTime = OnOwnThread(() => _notifier.GetConfigurationValue(SupportedProduct.SENTINEL, "", "DownloadStartTime"));
+                Assert.Equal(TimeSpan.FromHours(7), DateTime.Parse(downloadTime, System.Globalization.CultureInfo.InvariantCulture).TimeOfDay);
+                Assert.Equal("True", OnOwnThread(() => _notifier.GetConfigurationValue(SupportedProduct.SENTINEL, "", "TerminalRollout")));
+            }
+            finally
+            {
+                SetDataAgent(0);
+            }
+        }
+
+        /// <summary>
+        /// The site is head-office controlled while the Data Agent communication process is active.
+        /// </summary>
+        private void SetDataAgent(int active)
+        {
+            using (var admin = new System.Data.SqlClient.SqlConnection(string.Format("Data Source=127.0.0.1,{0};User Id=sa;Password={1}", _server.Port, SqlServerFixture.SaPassword)))
+            {
+                admin.Open();
+                var command = new System.Data.SqlClient.SqlCommand("update CommunicationProcess set IsActive = @active where ProcessName = 'DataAgent'", admin);
+                command.Parameters.AddWithValue("active", active);
+                command.ExecuteNonQuery();
             }
         }
 

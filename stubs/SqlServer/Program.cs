@@ -673,6 +673,10 @@ namespace SqlServerStandIn
             using (var reader = command.ExecuteReader())
             {
                 var names = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToArray();
+                // SQLite has no bit type: a column declared BIT, or an expression named after one
+                // (as in "ISNULL(IsActive, 0) IsActive"), goes out as bit, as SQL Server sends it.
+                var bitColumns = BitColumns(_db);
+                var bits = names.Select((n, i) => string.Equals(reader.GetDataTypeName(i), "BIT", StringComparison.OrdinalIgnoreCase) || bitColumns.Contains(n)).ToArray();
                 var rows = new List<object[]>();
                 while (reader.Read())
                 {
@@ -681,9 +685,22 @@ namespace SqlServerStandIn
                     rows.Add(row);
                 }
                 _rowCount = rows.Count;
-                _output.AddRange(Tokens.ResultSet(names, rows));
+                _output.AddRange(Tokens.ResultSet(names, rows, bits));
                 _output.AddRange(Tokens.Done(0x0010 | 0x0001, rows.Count, _inProcedure));
             }
+        }
+
+        private static HashSet<string> BitColumns(SqliteConnection db)
+        {
+            var columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            using (var command = db.CreateCommand())
+            {
+                command.CommandText = "SELECT p.name FROM sqlite_master m, pragma_table_info(m.name) p WHERE m.type = 'table' AND upper(p.type) = 'BIT'";
+                using (var reader = command.ExecuteReader())
+                    while (reader.Read())
+                        columns.Add(reader.GetString(0));
+            }
+            return columns;
         }
 
         private object Scalar(string sql, Dictionary<string, object> parameters = null)
@@ -833,16 +850,17 @@ namespace SqlServerStandIn
         }
 
         /// <summary>
-        /// Each column's type follows its values: whole numbers as int (bigint when one does not
-        /// fit), reals as float, blobs as varbinary, anything else as nvarchar.
+        /// Each column's type follows its values: bit columns as bit, whole numbers as int (bigint
+        /// when one does not fit), reals as float, blobs as varbinary, anything else as nvarchar.
         /// </summary>
-        public static byte[] ResultSet(string[] names, List<object[]> rows)
+        public static byte[] ResultSet(string[] names, List<object[]> rows, bool[] bits)
         {
             var kinds = new char[names.Length];
             for (var c = 0; c < names.Length; c++)
             {
                 var values = rows.Select(r => r[c]).Where(v => v != null && v != DBNull.Value).ToList();
-                kinds[c] = values.Count == 0 ? 's'
+                kinds[c] = bits[c] && values.All(v => v is long) ? 'x'
+                    : values.Count == 0 ? 's'
                     : values.All(v => v is long) ? (values.All(v => (long)v >= int.MinValue && (long)v <= int.MaxValue) ? 'i' : 'l')
                     : values.All(v => v is double || v is long) ? 'f'
                     : values.All(v => v is byte[]) ? 'b' : 's';
@@ -858,6 +876,7 @@ namespace SqlServerStandIn
                     w.Write((ushort)0x0001);
                     switch (kinds[c])
                     {
+                        case 'x': w.Write((byte)0x68); w.Write((byte)1); break;
                         case 'i': w.Write((byte)0x26); w.Write((byte)4); break;
                         case 'l': w.Write((byte)0x26); w.Write((byte)8); break;
                         case 'f': w.Write((byte)0x6D); w.Write((byte)8); break;
@@ -875,6 +894,9 @@ namespace SqlServerStandIn
                         var value = row[c] == DBNull.Value ? null : row[c];
                         switch (kinds[c])
                         {
+                            case 'x':
+                                if (value == null) { w.Write((byte)0); break; }
+                                w.Write((byte)1); w.Write((byte)((long)value != 0 ? 1 : 0)); break;
                             case 'i':
                                 if (value == null) { w.Write((byte)0); break; }
                                 w.Write((byte)4); w.Write((int)(long)value); break;

@@ -1,13 +1,13 @@
 -- Schema and seed data of the SQL Server stand-in: the tables of the POS database that the
 -- programs read and write, and the server's logins and files. {MACHINE_NAME} is this machine.
 
-CREATE TABLE employs (Id INTEGER PRIMARY KEY, [Alias] TEXT COLLATE NOCASE, [Password] TEXT, SecurityLevel INTEGER, [Active] INTEGER);
+CREATE TABLE employs (Id INTEGER PRIMARY KEY, [Alias] TEXT COLLATE NOCASE, [Password] TEXT, SecurityLevel INTEGER, [Active] BIT);
 CREATE TABLE SecurityDescriptor (ID INTEGER PRIMARY KEY, Description TEXT);
 -- A row denies the security item (SecurityId) to the security level (ItemId).
 CREATE TABLE SecurityAccess (ItemId INTEGER, SecurityId INTEGER);
-CREATE TABLE Terminals (TerminalName TEXT COLLATE NOCASE, NetName TEXT COLLATE NOCASE, [Active] INTEGER);
+CREATE TABLE Terminals (TerminalName TEXT COLLATE NOCASE, NetName TEXT COLLATE NOCASE, [Active] BIT);
 CREATE TABLE SystemSettings (Id INTEGER, [Key] TEXT COLLATE NOCASE, [Value] TEXT);
-CREATE TABLE CommunicationProcess (ProcessName TEXT COLLATE NOCASE, IsActive INTEGER);
+CREATE TABLE CommunicationProcess (ProcessName TEXT COLLATE NOCASE, IsActive BIT);
 CREATE TABLE sysfiles (filename TEXT);
 CREATE TABLE syslogins (loginname TEXT COLLATE NOCASE PRIMARY KEY, password TEXT, sysadmin INTEGER DEFAULT 0);
 CREATE VIEW information_schema_tables AS SELECT name COLLATE NOCASE AS Table_Name FROM sqlite_master WHERE type = 'table';
