@@ -58,6 +58,7 @@ namespace UpgradeSystem.Tests
     public class OnlineServiceTests : IClassFixture<OnlineServiceFixture>, IDisposable
     {
         private readonly DatabaseHelper _database = new DatabaseHelper(new OlpRegistry(new FileSystem()), new OlpEnvironment(), new Clock());
+        private readonly OnlineServiceFixture _online;
         private readonly SqlServerFixture _server;
         private readonly Process _service;
         private readonly INotifierServer _notifier;
@@ -69,6 +70,7 @@ namespace UpgradeSystem.Tests
         public OnlineServiceTests(OnlineServiceFixture online, SqlServerFixture server)
         {
             _server = server;
+            _online = online;
             MonoProgram.SeedInstall();
             File.Delete(Constants.ConfigurationFilePath);
             if (Directory.Exists(Constants.PendingUpgradePath))
@@ -140,6 +142,25 @@ namespace UpgradeSystem.Tests
             finally
             {
                 _database.Write("LicenseServer.SerialNumber", "123456789012");
+            }
+        }
+
+        [Fact]
+        public void AWithdrawnPatchIsDroppedInsteadOfDownloaded()
+        {
+            Assert.True(OnOwnThread(_notifier.TryCheckForUpdatesFromIxdevia));
+            var catalogue = Path.Combine(_online.Data, "catalogue.json");
+            var published = File.ReadAllText(catalogue);
+            File.WriteAllText(catalogue, published.Replace("\"status\": \"Normal\"", "\"status\": \"Withdrawn\""));
+            try
+            {
+                Assert.False(OnOwnThread(() => _notifier.TryDownloadUpdates(InputSignal.NoSignal, SupportedProduct.POS)));
+                Assert.Equal("", Version("AvailableVersion"));
+                Assert.False(File.Exists(Path.Combine(Constants.PendingUpgradePath, "POS-7.31.12.5.msp")));
+            }
+            finally
+            {
+                File.WriteAllText(catalogue, published);
             }
         }
 
