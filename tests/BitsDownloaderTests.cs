@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
 using Ixdevia.Enterprise.OnlinePatch.Abstraction;
@@ -24,10 +23,7 @@ namespace UpgradeSystem.Tests
         public LoopbackFileServer(string folder)
         {
             _folder = folder;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = MonoProgram.FreePort();
             _listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
             _listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();

@@ -74,9 +74,8 @@ namespace UpgradeSystem.Tests
                 CredentialCrypto.DecryptString(registry.TerminalPassword, out password, SecureAccess.SecureAccessKey);
                 Assert.StartsWith("sc", username);
 
-                using (var admin = new SqlConnection(string.Format("Data Source=127.0.0.1,{0};User Id=sa;Password={1}", _server.Port, SqlServerFixture.SaPassword)))
+                using (var admin = _server.OpenAdmin())
                 {
-                    admin.Open();
                     new SqlCommand(string.Format("CREATE LOGIN [{0}] WITH PASSWORD = '{1}', DEFAULT_DATABASE=master", username, password), admin).ExecuteNonQuery();
                 }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Ixdevia.Enterprise.OnlinePatch;
 using Microsoft.Win32;
 
@@ -21,6 +22,36 @@ namespace UpgradeSystem.Tests
             while (!File.Exists(Path.Combine(root, "UpgradeSystem.slnx")))
                 root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
             return root;
+        }
+
+        /// <summary>
+        /// A loopback port that nothing listens on now.
+        /// </summary>
+        public static int FreePort()
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Runs a program that keeps running (a message loop) for a while, checks that it still
+        /// runs, stops it, and returns what it wrote to its log in that time.
+        /// </summary>
+        public static string RunAndReadLog(string exe, string arguments, string logFile, int milliseconds)
+        {
+            var logPath = Path.Combine(Constants.LogsPath, logFile);
+            File.Delete(logPath);
+            using (var process = Start(exe, arguments))
+            {
+                Thread.Sleep(milliseconds);
+                Xunit.Assert.False(process.HasExited);
+                process.Kill();
+                process.WaitForExit();
+            }
+            return ReadLog(logPath);
         }
 
         /// <summary>

@@ -23,16 +23,7 @@ namespace UpgradeSystem.Tests
         public void DebugModeStartsTheNotifierWithItsUpdateManager()
         {
             MonoProgram.SeedInstall();
-            var logPath = Path.Combine(Constants.LogsPath, Constants.NotifierLogFilename);
-            File.Delete(logPath);
-            using (var process = MonoProgram.Start("NotifierApplication.exe", "--debug"))
-            {
-                Thread.Sleep(5000);
-                Assert.False(process.HasExited);
-                process.Kill();
-                process.WaitForExit();
-            }
-            var log = MonoProgram.ReadLog(logPath);
+            var log = MonoProgram.RunAndReadLog("NotifierApplication.exe", "--debug", Constants.NotifierLogFilename, 5000);
             Assert.Contains("OlpNotifier - Version", log);
             Assert.Contains("Load update manager dialog", log);
         }

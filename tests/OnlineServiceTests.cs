@@ -187,9 +187,8 @@ namespace UpgradeSystem.Tests
         /// </summary>
         private void SetDataAgent(int active)
         {
-            using (var admin = new System.Data.SqlClient.SqlConnection(string.Format("Data Source=127.0.0.1,{0};User Id=sa;Password={1}", _server.Port, SqlServerFixture.SaPassword)))
+            using (var admin = _server.OpenAdmin())
             {
-                admin.Open();
                 var command = new System.Data.SqlClient.SqlCommand("update CommunicationProcess set IsActive = @active where ProcessName = 'DataAgent'", admin);
                 command.Parameters.AddWithValue("active", active);
                 command.ExecuteNonQuery();

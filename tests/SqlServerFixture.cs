@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Ixdevia.Enterprise.OnlinePatch;
 using Microsoft.Win32;
@@ -23,10 +21,7 @@ namespace UpgradeSystem.Tests
         public SqlServerFixture()
         {
             Directory.CreateDirectory(_folder);
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = MonoProgram.FreePort();
 
             var root = MonoProgram.RepositoryRoot();
             var dll = Path.Combine(root, "stubs", "SqlServer", "bin", "Debug", "SqlServerStandIn.dll");
@@ -50,6 +45,16 @@ namespace UpgradeSystem.Tests
         }
 
         public int Port { get; private set; }
+
+        /// <summary>
+        /// An open connection as the administrator login, for changes no program under test makes.
+        /// </summary>
+        public System.Data.SqlClient.SqlConnection OpenAdmin()
+        {
+            var connection = new System.Data.SqlClient.SqlConnection(string.Format("Data Source=127.0.0.1,{0};User Id=sa;Password={1}", Port, SaPassword));
+            connection.Open();
+            return connection;
+        }
 
         public static void UseSaLogin(RegistryKey database)
         {

@@ -27,15 +27,7 @@ namespace UpgradeSystem.Tests
         public void EverySecondEachWatcherRunsInOrderAndOneFailureStopsNoOther()
         {
             MonoProgram.SeedInstall();
-            var logPath = Path.Combine(Constants.LogsPath, Constants.WatchdogLogFilename);
-            File.Delete(logPath);
-            using (var process = MonoProgram.Start("IxdeviaWatchdogApplication.exe", ""))
-            {
-                Thread.Sleep(4500);
-                process.Kill();
-                process.WaitForExit();
-            }
-            var log = MonoProgram.ReadLog(logPath);
+            var log = MonoProgram.RunAndReadLog("IxdeviaWatchdogApplication.exe", "", Constants.WatchdogLogFilename, 4500);
 
             Assert.Contains("Starting", log);
             Assert.Contains("Comms server heartbeat: 60000 ms", log);

@@ -70,7 +70,6 @@ namespace SqlServerStandIn
         private const byte SqlBatch = 0x01, Rpc = 0x03, TabularResult = 0x04, Attention = 0x06, TransactionManager = 0x0E, Login7 = 0x10, PreLogin = 0x12;
         private const int PacketSize = 4096;
         private const int SpExecuteSql = 10;
-        private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
         private readonly TcpClient _client;
         private readonly string _connectionString;
@@ -268,7 +267,7 @@ namespace SqlServerStandIn
             _login = user;
             var response = new List<byte>();
             response.AddRange(Tokens.EnvChange(1, database.Length > 0 ? database : "master", "master"));
-            response.AddRange(Tokens.EnvChangeBytes(7, Collation));
+            response.AddRange(Tokens.EnvChangeBytes(7, Tokens.Collation));
             response.AddRange(Tokens.LoginAck());
             response.AddRange(Tokens.EnvChange(4, PacketSize.ToString(), PacketSize.ToString()));
             response.AddRange(Tokens.Done(0, 0));
@@ -741,7 +740,10 @@ namespace SqlServerStandIn
     /// </summary>
     internal static class Tokens
     {
-        private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+        /// <summary>
+        /// Latin1_General_CI_AS: the server's default collation, also that of its nvarchar columns.
+        /// </summary>
+        public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
         private static byte[] Build(Action<BinaryWriter> write)
         {
