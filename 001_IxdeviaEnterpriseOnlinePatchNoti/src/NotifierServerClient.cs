@@ -15,6 +15,18 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
         {
         }
 
+        /// <summary>
+        /// A client that never opened is let go quietly, as Windows closes it; Mono's net.tcp
+        /// client would make its channel here, and that connects and throws.
+        /// </summary>
+        public new void Close()
+        {
+            if (State == CommunicationState.Created)
+                ChannelFactory.Abort();
+            else
+                base.Close();
+        }
+
         public Mode RegisterNotifierCallbackChannel()
         {
             return Channel.RegisterNotifierCallbackChannel();

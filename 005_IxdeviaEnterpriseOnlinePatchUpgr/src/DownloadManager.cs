@@ -116,14 +116,14 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService {
 
                 switch (_job.DownloadStatus)
                 {
+                    // A paused job stays held, so it can be resumed or cancelled later.
                     case DownloadStatus.Downloading:
+                    case DownloadStatus.Paused:
                         trace.Result = "InProgress: " + _job.DownloadStatus;
                         return DownloadCompletionStatus.InProgress;
 
-                    // Suspended counts as failed here, and the job is dropped, so a paused
-                    // download cannot be resumed later through this manager.
                     case DownloadStatus.Error:
-                    case DownloadStatus.Paused:
+                    case DownloadStatus.Cancelled:
                         trace.Result = "Failed: " + _job.DownloadStatus;
                         ResetJob();
                         return DownloadCompletionStatus.Failed;
@@ -208,10 +208,10 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService {
                         handler(this, args);
                     }
 
-                    // Suspended, Transferred and Error end this job's event flow here, and the job
-                    // is disposed inside the handler; TryToComplete still reads _job afterwards,
+                    // Transferred and Error end this job's event flow here, and the job is
+                    // disposed inside the handler; TryToComplete still reads _job afterwards,
                     // so the fields it uses must stay readable after disposal.
-                    if (_job.DownloadStatus == DownloadStatus.Paused || _job.DownloadStatus == DownloadStatus.Downloaded || _job.DownloadStatus == DownloadStatus.Error)
+                    if (_job.DownloadStatus == DownloadStatus.Downloaded || _job.DownloadStatus == DownloadStatus.Error)
                     {
                         _job.StatusChanged -= StatusChanged;
                         _job.Dispose();

@@ -10,7 +10,8 @@
  *   patches/         the patch files, served at /patches/<file> for the BITS download
  * Each ReportUpgradeStatus is appended to reports.log in the data folder.
  *
- * Usage: OnlineUpgradeServiceStandIn <data folder> <https port> <host name>
+ * Usage: OnlineUpgradeServiceStandIn <data folder> <https port> <host name> [<bytes a second>]
+ * With a rate, the patch files are served at most that fast, so that a download lasts.
  * The certificate for the host name is made at the first start and kept in the data folder as
  * standin.pfx and standin.crt (the latter for the client's trust store).
  */
@@ -45,11 +46,12 @@ namespace OnlineUpgradeServiceStandIn
         {
             if (args.Length < 3)
             {
-                Console.Error.WriteLine("Usage: OnlineUpgradeServiceStandIn <data folder> <https port> <host name>");
+                Console.Error.WriteLine("Usage: OnlineUpgradeServiceStandIn <data folder> <https port> <host name> [<bytes a second>]");
                 Environment.Exit(1);
             }
             var data = Path.GetFullPath(args[0]);
             var certificate = Certificate(data, args[2]);
+            var rate = args.Length > 3 ? int.Parse(args[3]) : 0;
 
             var builder = WebApplication.CreateBuilder();
             builder.Logging.ClearProviders();
@@ -59,7 +61,10 @@ namespace OnlineUpgradeServiceStandIn
             app.MapGet("/patches/{file}", (string file) =>
             {
                 var path = Path.Combine(data, "patches", Path.GetFileName(file));
-                return File.Exists(path) ? Results.File(path, "application/octet-stream", enableRangeProcessing: true) : Results.NotFound();
+                if (!File.Exists(path))
+                    return Results.NotFound();
+                return rate > 0 ? Results.Stream(new SlowFile(path, rate), "application/octet-stream", enableRangeProcessing: true)
+                    : Results.File(path, "application/octet-stream", enableRangeProcessing: true);
             });
             app.MapPost("/Service/OnlineUpgradeService.svc/OnlineUpgradeService.svc", context => Answer(context, data));
 
@@ -274,6 +279,26 @@ namespace OnlineUpgradeServiceStandIn
             member("PatchDownloadBehaviourCode", configuration.DownloadBehaviour);
             member("StartDownloadTime", XmlConvert.ToString(TimeSpan.Parse(configuration.StartDownloadTime)));
             member("StartInstallTime", XmlConvert.ToString(TimeSpan.Parse(configuration.StartInstallTime)));
+        }
+    }
+
+    /// <summary>
+    /// A patch file that reads at most rate bytes a second.
+    /// </summary>
+    public sealed class SlowFile : FileStream
+    {
+        private readonly int _rate;
+
+        public SlowFile(string path, int rate) : base(path, FileMode.Open, FileAccess.Read, FileShare.Read)
+        {
+            _rate = rate;
+        }
+
+        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, System.Threading.CancellationToken cancel = default)
+        {
+            var chunk = Math.Max(1, _rate / 10);
+            await Task.Delay(1000 * chunk / _rate, cancel);
+            return await base.ReadAsync(buffer.Slice(0, Math.Min(buffer.Length, chunk)), cancel);
         }
     }
 
