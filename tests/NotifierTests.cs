@@ -1,8 +1,11 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Globalization;
 using System.IO;
 using System.Threading;
 using Ixdevia.Enterprise.OnlinePatch;
+using Ixdevia.Enterprise.OnlinePatch.Abstraction;
 using Ixdevia.Enterprise.OnlinePatch.Application;
 using Ixdevia.Enterprise.OnlinePatch.NotifierApplication;
 using Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug;
@@ -26,6 +29,34 @@ namespace UpgradeSystem.Tests
             var log = MonoProgram.RunAndReadLog("NotifierApplication.exe", "--debug", Constants.NotifierLogFilename, 5000);
             Assert.Contains("OlpNotifier - Version", log);
             Assert.Contains("Load update manager dialog", log);
+        }
+
+        [Fact]
+        public void TheUpdateManagerShowsTheServiceStatus()
+        {
+            MonoProgram.SeedInstall();
+            var state = new MockNotifierState(new FileSystem(), new Clock());
+            var manager = System.Windows.Forms.Application.OpenForms.OfType<FrmUpdateManager>().Single();
+            Func<string, System.Windows.Forms.Control> control = name => manager.Controls.Find(name, true).Single();
+            try
+            {
+                state.ProductToUpgrade = SupportedProduct.POS;
+                state.ApplicationStatus = UpgraderApplicationStatus.Downloading;
+                Assert.Equal("Pause", control("btnDownload").Text);
+                state.ApplicationStatus = UpgraderApplicationStatus.Paused;
+                Assert.Equal("Resume", control("btnDownload").Text);
+                Assert.True(control("btnCancel").Visible);
+
+                state.ApplicationStatus = UpgraderApplicationStatus.Unknown;
+                Assert.Equal(Strings.Get("UnableToConnect"), control("lblUpdateProgressString").Text);
+                Assert.False(control("btnCheckNow").Enabled);
+                state.ApplicationStatus = UpgraderApplicationStatus.RemoteUpgradeInProgress;
+                Assert.Equal(Strings.Get("UpgradeInProgressOnDBMS"), control("lblUpdateProgressString").Text);
+            }
+            finally
+            {
+                manager.Close();
+            }
         }
 
         [Fact]

@@ -10,7 +10,7 @@ using Ixdevia.Enterprise.OnlinePatch.Config;
 using Ixdevia.Enterprise.OnlinePatch.Log;
 using Ixdevia.Enterprise.OnlinePatch.UpgradeService;
 using Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders;
-using System.ServiceModel;
+using Ixdevia.Enterprise.OnlinePatch.NotifierApplication;
 using Xunit;
 
 namespace UpgradeSystem.Tests
@@ -18,7 +18,8 @@ namespace UpgradeSystem.Tests
     /// <summary>
     /// Starts the online upgrade service stand-in on https://update.vendor.example (port 443, the
     /// host name resolving to this machine as the README sets it up) with a copy of its data, and
-    /// has Mono trust its certificate.
+    /// has Mono trust its certificate. It serves the patch at 40 bytes a second, so that a download
+    /// lasts long enough to pause.
     /// </summary>
     public sealed class OnlineServiceFixture : IDisposable
     {
@@ -36,7 +37,7 @@ namespace UpgradeSystem.Tests
                 File.Copy(file, Path.Combine(Data, "patches", Path.GetFileName(file)));
 
             var dll = Path.Combine(root, "stubs", "OnlineUpgradeService", "bin", "Debug", "OnlineUpgradeServiceStandIn.dll");
-            _server = Process.Start(new ProcessStartInfo("dotnet", string.Format("\"{0}\" \"{1}\" 443 update.vendor.example", dll, Data))
+            _server = Process.Start(new ProcessStartInfo("dotnet", string.Format("\"{0}\" \"{1}\" 443 update.vendor.example 40", dll, Data))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
@@ -60,41 +61,55 @@ namespace UpgradeSystem.Tests
         private readonly DatabaseHelper _database = new DatabaseHelper(new OlpRegistry(new FileSystem()), new OlpEnvironment(), new Clock());
         private readonly OnlineServiceFixture _online;
         private readonly SqlServerFixture _server;
-        private readonly Process _service;
-        private readonly INotifierServer _notifier;
+        private ServiceCommunicator _notifier;
+        private Process _service;
 
         /// <summary>
         /// Runs the upgrade service in console mode as the server terminal, from a fresh
-        /// configuration, and talks to it as the notifier does.
+        /// configuration, and talks to it through the notifier's own communicator.
         /// </summary>
         public OnlineServiceTests(OnlineServiceFixture online, SqlServerFixture server)
         {
             _server = server;
             _online = online;
             MonoProgram.SeedInstall();
-            File.Delete(Constants.ConfigurationFilePath);
+            // A fresh configuration in which a server never checks on its schedule (so never
+            // downloads on it either), whatever the time of day: only the tests' calls act.
+            Directory.CreateDirectory(Path.GetDirectoryName(Constants.ConfigurationFilePath));
+            File.WriteAllText(Constants.ConfigurationFilePath, "<Configuration><NeverCheckUpgrade>true</NeverCheckUpgrade></Configuration>");
             if (Directory.Exists(Constants.PendingUpgradePath))
                 Directory.Delete(Constants.PendingUpgradePath, true);
+            StartService();
+        }
+
+        /// <summary>
+        /// Starts the service and registers as a newly started notifier does, again while the
+        /// service starts.
+        /// </summary>
+        private void StartService()
+        {
+            _notifier = OnOwnThread(() => new ServiceCommunicator(new UpgradeServiceCallback()));
             _service = MonoProgram.Start("UpgradeService.exe", "-console", true);
-            // Mono leaves an ambient transaction on a thread that opens a WCF channel: the calls to
-            // the service run on threads of their own, so the test's own database calls stay plain.
-            var factory = new DuplexChannelFactory<INotifierServer>(new InstanceContext(new Ixdevia.Enterprise.OnlinePatch.NotifierApplication.UpgradeServiceCallback()),
-                new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:8586/NotifierServer");
-            for (var i = 0; _notifier == null; i++)
+            for (var i = 0; Register() != Mode.Server; i++)
             {
-                try
-                {
-                    var channel = OnOwnThread(factory.CreateChannel);
-                    Assert.Equal(Mode.Server, OnOwnThread(channel.RegisterNotifierCallbackChannel));
-                    _notifier = channel;
-                }
-                catch (Exception) when (i < 40)
-                {
-                    Thread.Sleep(500);
-                }
+                Assert.True(i < 40);
+                Thread.Sleep(500);
             }
         }
 
+        private Mode Register()
+        {
+            return OnOwnThread(() =>
+            {
+                _notifier.Reconnect();
+                return _notifier.RegisterNotifierCallbackChannel();
+            });
+        }
+
+        /// <summary>
+        /// Mono leaves an ambient transaction on a thread that opens a WCF channel: the calls to
+        /// the service run on threads of their own, so the test's own database calls stay plain.
+        /// </summary>
         private static T OnOwnThread<T>(Func<T> call)
         {
             var result = default(T);
@@ -111,23 +126,85 @@ namespace UpgradeSystem.Tests
             return result;
         }
 
-        private string Version(string versionType)
+        private static void WaitFor(Func<bool> condition)
+        {
+            var until = DateTime.UtcNow.AddSeconds(30);
+            while (!condition() && DateTime.UtcNow < until)
+                Thread.Sleep(500);
+            Assert.True(condition());
+        }
+
+        private string Version(UpgradePackageVersionType versionType)
         {
             return OnOwnThread(() => _notifier.GetConfigurationValue(SupportedProduct.POS, versionType, "ProductVersion"));
+        }
+
+        private bool Download(InputSignal signal)
+        {
+            return OnOwnThread(() => _notifier.TryDownloadUpdates(signal, SupportedProduct.POS));
+        }
+
+        private string PatchFile
+        {
+            get { return Path.Combine(Constants.PendingUpgradePath, "POS-7.31.12.5.msp"); }
+        }
+
+        [Fact]
+        public void TheNotifierRegistersOnceALateServiceStarts()
+        {
+            StopService();
+            _notifier = OnOwnThread(() => new ServiceCommunicator(new UpgradeServiceCallback()));
+            Assert.Equal(Mode.Unknown, Register());
+            StartService();
         }
 
         [Fact]
         public void ACheckFindsThePatchAndTheDownloadLandsWithItsChecksumVerified()
         {
             Assert.True(OnOwnThread(_notifier.TryCheckForUpdatesFromIxdevia));
-            Assert.Equal("7.31.12.5", Version("AvailableVersion"));
+            Assert.Equal("7.31.12.5", Version(UpgradePackageVersionType.AvailableVersion));
 
-            Assert.True(OnOwnThread(() => _notifier.TryDownloadUpdates(InputSignal.NoSignal, SupportedProduct.POS)));
-            var until = DateTime.UtcNow.AddSeconds(30);
-            while (Version("DownloadedVersion") != "7.31.12.5" && DateTime.UtcNow < until)
-                Thread.Sleep(500);
-            Assert.Equal("7.31.12.5", Version("DownloadedVersion"));
-            Assert.True(File.Exists(Path.Combine(Constants.PendingUpgradePath, "POS-7.31.12.5.msp")));
+            Assert.True(Download(InputSignal.NoSignal));
+            WaitFor(() => Version(UpgradePackageVersionType.DownloadedVersion) == "7.31.12.5");
+            Assert.True(File.Exists(PatchFile));
+        }
+
+        [Fact]
+        public void APausedDownloadIsKeptAndResumesToItsVerifiedEnd()
+        {
+            Assert.True(OnOwnThread(_notifier.TryCheckForUpdatesFromIxdevia));
+            Assert.True(Download(InputSignal.NoSignal));
+            Assert.True(Download(InputSignal.Pause));
+            // Longer than the whole patch takes at the stand-in's rate.
+            Thread.Sleep(3000);
+            Assert.Equal(UpgraderApplicationStatus.Paused, OnOwnThread(_notifier.GetStatus).Status);
+            Assert.Single(Directory.GetFiles(Constants.PendingUpgradePath, "BIT*.tmp"));
+
+            Assert.True(Download(InputSignal.Resume));
+            WaitFor(() => Version(UpgradePackageVersionType.DownloadedVersion) == "7.31.12.5");
+            Assert.True(File.Exists(PatchFile));
+        }
+
+        [Fact]
+        public void ACancelledDownloadEndsBackInNormal()
+        {
+            Assert.True(OnOwnThread(_notifier.TryCheckForUpdatesFromIxdevia));
+            Assert.True(Download(InputSignal.NoSignal));
+            Assert.True(Download(InputSignal.Cancel));
+            WaitFor(() => OnOwnThread(_notifier.GetStatus).Status == UpgraderApplicationStatus.Normal);
+            Assert.Equal("", Version(UpgradePackageVersionType.AvailableVersion));
+            Assert.Empty(Directory.GetFiles(Constants.PendingUpgradePath));
+        }
+
+        [Fact]
+        public void SettingsAreWrittenToTheConfigurationAndReadBack()
+        {
+            var config = new ConfigHelper(_notifier.GetConfigurationValue, _notifier.SetConfigurationValue);
+            OnOwnThread(() => config.AutoDownload = false);
+            OnOwnThread(() => config.InstallStartTime = DateTime.Today.AddHours(23));
+            Assert.False(OnOwnThread(() => config.AutoDownload));
+            Assert.Equal(TimeSpan.FromHours(23), OnOwnThread(() => config.InstallStartTime).TimeOfDay);
+            Assert.Contains("<AutoDownload>false</AutoDownload>", File.ReadAllText(Constants.ConfigurationFilePath));
         }
 
         [Fact]
@@ -137,7 +214,7 @@ namespace UpgradeSystem.Tests
             try
             {
                 Assert.False(OnOwnThread(_notifier.TryCheckForUpdatesFromIxdevia));
-                Assert.Equal("", Version("AvailableVersion"));
+                Assert.Equal("", Version(UpgradePackageVersionType.AvailableVersion));
             }
             finally
             {
@@ -154,9 +231,9 @@ namespace UpgradeSystem.Tests
             File.WriteAllText(catalogue, published.Replace("\"status\": \"Normal\"", "\"status\": \"Withdrawn\""));
             try
             {
-                Assert.False(OnOwnThread(() => _notifier.TryDownloadUpdates(InputSignal.NoSignal, SupportedProduct.POS)));
-                Assert.Equal("", Version("AvailableVersion"));
-                Assert.False(File.Exists(Path.Combine(Constants.PendingUpgradePath, "POS-7.31.12.5.msp")));
+                Assert.False(Download(InputSignal.NoSignal));
+                Assert.Equal("", Version(UpgradePackageVersionType.AvailableVersion));
+                Assert.False(File.Exists(PatchFile));
             }
             finally
             {
@@ -172,9 +249,9 @@ namespace UpgradeSystem.Tests
             try
             {
                 OnOwnThread(_notifier.TryCheckForUpdatesFromIxdevia);
-                var downloadTime = OnOwnThread(() => _notifier.GetConfigurationValue(SupportedProduct.SENTINEL, "", "DownloadStartTime"));
+                var downloadTime = OnOwnThread(() => _notifier.GetConfigurationValue(SupportedProduct.SENTINEL, null, "DownloadStartTime"));
                 Assert.Equal(TimeSpan.FromHours(7), DateTime.Parse(downloadTime, System.Globalization.CultureInfo.InvariantCulture).TimeOfDay);
-                Assert.Equal("True", OnOwnThread(() => _notifier.GetConfigurationValue(SupportedProduct.SENTINEL, "", "TerminalRollout")));
+                Assert.Equal("True", OnOwnThread(() => _notifier.GetConfigurationValue(SupportedProduct.SENTINEL, null, "TerminalRollout")));
             }
             finally
             {
@@ -196,6 +273,11 @@ namespace UpgradeSystem.Tests
         }
 
         public void Dispose()
+        {
+            StopService();
+        }
+
+        private void StopService()
         {
             _service.StandardInput.Write("q");
             _service.StandardInput.Flush();

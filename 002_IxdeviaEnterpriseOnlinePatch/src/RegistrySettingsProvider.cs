@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Threading;
 using Microsoft.Win32;
 using Ixdevia.Enterprise.OnlinePatch.Log;
 
@@ -18,10 +19,29 @@ namespace Ixdevia.Enterprise.OnlinePatch
         private RegistryKey _registry = null;
         private readonly List<RegistryKey> _keysToDispose = new List<RegistryKey>();
 
+        /// <summary>
+        /// Mono's registry marks a key deleted for every open handle when one of them closes, so
+        /// under Mono one provider at a time holds handles, from its start to its Dispose.
+        /// </summary>
+        private static readonly object MonoHandles = Type.GetType("Mono.Runtime") == null ? null : new object();
+        private bool _holdsHandles;
+
         public RegistrySettingsProvider(string subKeyPath, bool writeable)
         {
             _isWritable = writeable;
-            OpenKey(subKeyPath, writeable);
+            if (MonoHandles != null)
+            {
+                Monitor.Enter(MonoHandles, ref _holdsHandles);
+            }
+            try
+            {
+                OpenKey(subKeyPath, writeable);
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         /// <summary>
@@ -154,6 +174,16 @@ namespace Ixdevia.Enterprise.OnlinePatch
         /// </summary>
         public void Dispose()
         {
+            CloseKeys();
+            if (_holdsHandles)
+            {
+                _holdsHandles = false;
+                Monitor.Exit(MonoHandles);
+            }
+        }
+
+        private void CloseKeys()
+        {
             foreach (var key in _keysToDispose)
             {
                 key.Close();
@@ -168,7 +198,7 @@ namespace Ixdevia.Enterprise.OnlinePatch
         /// <param name="writeable">Should this key be opened as writable?</param>
         private void OpenKey(string subKeyPath, bool writeable)
         {
-            Dispose();
+            CloseKeys();
             _registry = Registry.LocalMachine;
             _keysToDispose.Add(_registry);
             var keys = (subKeyPath ?? "").Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
