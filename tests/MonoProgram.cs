@@ -68,13 +68,14 @@ namespace UpgradeSystem.Tests
         }
 
         /// <summary>
-        /// What the POS installer leaves in the registry: its folder, the network status (server)
-        /// and the installer's status values.
+        /// What the POS installer leaves in the registry: its folder (the README's, whose Data
+        /// folder holds the stand-in's database file), the network status (server) and the
+        /// installer's status values.
         /// </summary>
         public static void SeedInstall()
         {
             using (var key = Registry.LocalMachine.CreateSubKey(RegistryKeys.RegistryDirectoriesKeyPath))
-                key.SetValue("Short Cuts", Path.Combine(Path.GetTempPath(), "pos-install", "POS"));
+                key.SetValue("Short Cuts", "/var/opt/pos");
             using (var key = Registry.LocalMachine.CreateSubKey(RegistryKeys.RegistryGeneralKeyPath))
                 key.SetValue("Network Status", 1);
             using (var key = Registry.LocalMachine.CreateSubKey(RegistryKeys.RegistryInstallerKeyPath))
