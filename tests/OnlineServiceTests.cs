@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Globalization;
 using System.Threading;
 using Ixdevia.Enterprise.OnlinePatch;
 using Ixdevia.Enterprise.OnlinePatch.Abstraction;
@@ -11,6 +13,7 @@ using Ixdevia.Enterprise.OnlinePatch.Log;
 using Ixdevia.Enterprise.OnlinePatch.UpgradeService;
 using Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders;
 using Ixdevia.Enterprise.OnlinePatch.NotifierApplication;
+using Microsoft.Win32;
 using Xunit;
 
 namespace UpgradeSystem.Tests
@@ -62,7 +65,14 @@ namespace UpgradeSystem.Tests
         private readonly OnlineServiceFixture _online;
         private readonly SqlServerFixture _server;
         private ServiceCommunicator _notifier;
+        private UpgradeServiceCallback _callback;
         private Process _service;
+
+        /// <summary>
+        /// A server that never checks on its schedule (so never downloads on it either), whatever
+        /// the time of day: only the tests' calls act.
+        /// </summary>
+        private const string NoScheduledCheck = "<NeverCheckUpgrade>true</NeverCheckUpgrade>";
 
         /// <summary>
         /// Runs the upgrade service in console mode as the server terminal, from a fresh
@@ -73,12 +83,25 @@ namespace UpgradeSystem.Tests
             _server = server;
             _online = online;
             MonoProgram.SeedInstall();
-            // A fresh configuration in which a server never checks on its schedule (so never
-            // downloads on it either), whatever the time of day: only the tests' calls act.
-            Directory.CreateDirectory(Path.GetDirectoryName(Constants.ConfigurationFilePath));
-            File.WriteAllText(Constants.ConfigurationFilePath, "<Configuration><NeverCheckUpgrade>true</NeverCheckUpgrade></Configuration>");
             if (Directory.Exists(Constants.PendingUpgradePath))
                 Directory.Delete(Constants.PendingUpgradePath, true);
+            WriteConfiguration(NoScheduledCheck);
+            StartService();
+        }
+
+        /// <summary>
+        /// A fresh configuration with the given elements; the service fills in the rest.
+        /// </summary>
+        private static void WriteConfiguration(string elements)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Constants.ConfigurationFilePath));
+            File.WriteAllText(Constants.ConfigurationFilePath, "<Configuration>" + elements + "</Configuration>");
+        }
+
+        private void RestartWith(string configuration)
+        {
+            StopService();
+            WriteConfiguration(configuration);
             StartService();
         }
 
@@ -88,7 +111,8 @@ namespace UpgradeSystem.Tests
         /// </summary>
         private void StartService()
         {
-            _notifier = OnOwnThread(() => new ServiceCommunicator(new UpgradeServiceCallback()));
+            _callback = new UpgradeServiceCallback();
+            _notifier = OnOwnThread(() => new ServiceCommunicator(_callback));
             _service = MonoProgram.Start("UpgradeService.exe", "-console", true);
             for (var i = 0; Register() != Mode.Server; i++)
             {
@@ -126,9 +150,9 @@ namespace UpgradeSystem.Tests
             return result;
         }
 
-        private static void WaitFor(Func<bool> condition)
+        private static void WaitFor(Func<bool> condition, int seconds = 30)
         {
-            var until = DateTime.UtcNow.AddSeconds(30);
+            var until = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition() && DateTime.UtcNow < until)
                 Thread.Sleep(500);
             Assert.True(condition());
@@ -256,6 +280,88 @@ namespace UpgradeSystem.Tests
             finally
             {
                 SetDataAgent(0);
+            }
+        }
+
+        /// <summary>
+        /// The downloaded POS patch (its file in PendingUpgrades), with more of the product's
+        /// elements.
+        /// </summary>
+        private string DownloadedPatch(string productElements)
+        {
+            Directory.CreateDirectory(Constants.PendingUpgradePath);
+            File.Copy(Path.Combine(_online.Data, "patches", "POS-7.31.12.5.msp"), PatchFile, true);
+            return "<ProductDetails><POS><DownloadedVersion><ProductVersion>7.31.12.5</ProductVersion>"
+                + "<PackageFileName>POS-7.31.12.5.msp</PackageFileName><PatchDetailsId>501</PatchDetailsId>"
+                + "<PatchType>Full</PatchType><PatchStatus>Normal</PatchStatus></DownloadedVersion>" + productElements + "</POS></ProductDetails>";
+        }
+
+        [Fact]
+        public void AnAutoInstallStartsWhenItsTimeComesOnceADayAndAFailedHandOverEndsInNormal()
+        {
+            var initiated = new System.Collections.Concurrent.ConcurrentQueue<SupportedProduct>();
+            RestartWith(NoScheduledCheck + "<AutoInstall>true</AutoInstall><ShutdownGracePeriodMinutes>0</ShutdownGracePeriodMinutes><NextInstallStartTime>"
+                + DateTime.Now.AddDays(1).ToString(CultureInfo.InvariantCulture) + "</NextInstallStartTime>" + DownloadedPatch(""));
+            _callback.UpgradeInitiated += (mode, product, kickoff) => initiated.Enqueue(product);
+
+            // A user's request is refused while the database lies outside the POS folder's Data.
+            using (var key = Registry.LocalMachine.CreateSubKey(RegistryKeys.RegistryDirectoriesKeyPath))
+                key.SetValue("Short Cuts", "/var/opt/elsewhere");
+            Assert.False(OnOwnThread(() => _notifier.TryInstallUpdates(SupportedProduct.POS)));
+            MonoProgram.SeedInstall();
+
+            Thread.Sleep(3000);
+            Assert.Empty(initiated);
+            OnOwnThread(() =>
+            {
+                _notifier.SetConfigurationValue(SupportedProduct.SENTINEL, null, "NextInstallStartTime", DateTime.Now.AddMinutes(-1).ToString(CultureInfo.InvariantCulture));
+                return true;
+            });
+            WaitFor(() => initiated.Contains(SupportedProduct.POS));
+
+            // Mono shares no named semaphore with the worker, so its hand-over times out.
+            var logStart = new FileInfo(Constants.UpgradeServiceLogPath).Length;
+            WaitFor(() => MonoProgram.ReadLog(Constants.UpgradeServiceLogPath, logStart).Contains("changed from UpgradeFailed to Normal"), 90);
+            Assert.Contains("changed from UpgradeInitiated to UpgradeFailed", MonoProgram.ReadLog(Constants.UpgradeServiceLogPath, logStart));
+            using (var key = Registry.LocalMachine.OpenSubKey(RegistryKeys.RegistryInstallerKeyPath))
+                Assert.Equal(0, key.GetValue("UpgradeStatus"));
+            Thread.Sleep(3000);
+            Assert.Single(initiated);
+        }
+
+        [Fact]
+        public void AFinishedInstallIsArchivedLoggedRolledOutAndReported()
+        {
+            SetTerminal2Active(0);
+            try
+            {
+                // The state a finished worker leaves before it starts the service again.
+                RestartWith(NoScheduledCheck + "<ServiceStatus>UpgradeInProgress</ServiceStatus>"
+                    + DownloadedPatch("<InstallationInProgress>true</InstallationInProgress>"));
+                WaitFor(() => OnOwnThread(() => _notifier.GetConfigurationValue(SupportedProduct.POS, UpgradePackageVersionType.ClientVersion, "ProductVersion")) == "7.31.12.5");
+                Assert.True(File.Exists(Path.Combine(Constants.ArchivedInstallerPath, "POS-7.31.12.5.msp")));
+                Assert.False(File.Exists(PatchFile));
+                Assert.Contains("501", File.ReadAllText(Constants.InstallationLogPath));
+                Assert.Equal("true", OnOwnThread(() => _notifier.GetConfigurationValue(SupportedProduct.POS, null, "IsRolloutActive")));
+
+                // With no client terminal to wait for, the server reports its own result at once.
+                var reports = Path.Combine(_online.Data, "reports.log");
+                WaitFor(() => File.Exists(reports) && File.ReadAllText(reports).Contains("\"PatchDetailsId\":\"501\""));
+                Assert.Contains("\"IsInstallationSuccessful\":\"true\"", File.ReadAllText(reports));
+            }
+            finally
+            {
+                SetTerminal2Active(1);
+            }
+        }
+
+        private void SetTerminal2Active(int active)
+        {
+            using (var admin = _server.OpenAdmin())
+            {
+                var command = new System.Data.SqlClient.SqlCommand("update Terminals set [Active] = @active where TerminalName = 'Terminal 2'", admin);
+                command.Parameters.AddWithValue("active", active);
+                command.ExecuteNonQuery();
             }
         }
 

@@ -9,8 +9,9 @@ using Xunit;
 namespace UpgradeSystem.Tests
 {
     /// <summary>
-    /// Starts the SQL Server stand-in on a free loopback port with a new database, and points the
-    /// registry's live data source and terminal credentials (the seeded sa login) at it.
+    /// Starts the SQL Server stand-in on SQL Server's port with a new database, and points the
+    /// registry's live data source at it as "(local)" (the server terminal is the database machine,
+    /// as in the README) and its terminal credentials at the seeded sa login.
     /// </summary>
     public sealed class SqlServerFixture : IDisposable
     {
@@ -21,7 +22,6 @@ namespace UpgradeSystem.Tests
         public SqlServerFixture()
         {
             Directory.CreateDirectory(_folder);
-            Port = MonoProgram.FreePort();
 
             var root = MonoProgram.RepositoryRoot();
             var dll = Path.Combine(root, "stubs", "SqlServer", "bin", "Debug", "SqlServerStandIn.dll");
@@ -39,12 +39,12 @@ namespace UpgradeSystem.Tests
             }
             using (var live = Registry.LocalMachine.CreateSubKey(RegistryKeys.RegistryDatabaseKeyPath + @"\Test"))
             {
-                live.SetValue("Server", "127.0.0.1," + Port);
+                live.SetValue("Server", "(local)");
                 live.SetValue("Database", "POS");
             }
         }
 
-        public int Port { get; private set; }
+        public const int Port = 1433;
 
         /// <summary>
         /// An open connection as the administrator login, for changes no program under test makes.

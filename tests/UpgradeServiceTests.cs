@@ -9,6 +9,7 @@ using Ixdevia.Enterprise.OnlinePatch;
 using Ixdevia.Enterprise.OnlinePatch.Abstraction;
 using Ixdevia.Enterprise.OnlinePatch.Application;
 using Ixdevia.Enterprise.OnlinePatch.UpgradeService;
+using Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders;
 using Moq;
 using Xunit;
 
@@ -241,6 +242,48 @@ namespace UpgradeSystem.Tests
         public void Dispose()
         {
             Directory.Delete(_folder, true);
+        }
+    }
+
+    public class ReportTimerTests
+    {
+        [Fact]
+        public void TheReportTimerSendsTheServersOwnResult()
+        {
+            var settings = new Mock<IOlpSystemSettings>();
+            settings.Setup(x => x.SerialNumber).Returns("123456789012");
+            var database = new Mock<IDatabaseHelper>();
+            database.Setup(d => d.TotalClientTerminals).Returns(1);
+            var api = new Mock<IOlsClientProvider>();
+            Action<IOnlineUpgradeService> sent = null;
+            api.Setup(a => a.TryPerformApiCall("ReportUpgradeStatus", It.IsAny<Action<IOnlineUpgradeService>>()))
+                .Callback((string name, Action<IOnlineUpgradeService> call) => sent = call).Returns(true);
+            var registry = new Mock<IOlpRegistry>();
+            var disk = new FileSystem();
+            var clock = new Clock();
+            var config = new Ixdevia.Enterprise.OnlinePatch.Config.OlpConfig(new Ixdevia.Enterprise.OnlinePatch.Config.OlpConfigProvider(
+                new Ixdevia.Enterprise.OnlinePatch.Config.InMemoryOlpConfigSource(System.Text.Encoding.UTF8.GetBytes("<Configuration />")), new Ixdevia.Enterprise.OnlinePatch.Config.OlpConfigInitialiser(clock)), clock);
+            var core = new UpgraderCore(database.Object, disk, clock, new Mock<IOlpEnvironment>().Object, new Mock<IProcessController>().Object,
+                registry.Object, new Mock<ISessionInfoProvider>().Object, config, new Mock<IDownloadManager>().Object, new Mock<IErrorReportLog>().Object,
+                new Mock<INotifierClientManager>().Object, api.Object, new Mock<IPeerClientManager>().Object, new Mock<IServerProvider>().Object,
+                new Mock<IServerProvider>().Object, settings.Object, new Mock<IProcessKiller>().Object, new Mock<IServiceModeDiscovery>().Object,
+                new Mock<IUpgradeClient>().Object, new Mock<IUpgradeWorkerSetup>().Object, new ProductManager(settings.Object, registry.Object, disk));
+            // The server terminal's state once its role is known.
+            typeof(UpgraderCore).GetProperty("ServiceMode").SetValue(core, Mode.Server);
+            typeof(UpgraderCore).GetField("_communicator", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(core,
+                new ServerCommunicator(core, settings.Object, config,
+                    new Mock<INotifierClientManager>().Object, new Mock<IPeerClientManager>().Object, new Mock<IDownloadManager>().Object, api.Object, disk, clock));
+
+            // With a client terminal to wait for, the server's own result waits for the timer.
+            core.ReportUpgradeStatus(UpgraderApplicationStatus.UpgradeSuccess, "", "", 501, true, "TILL1");
+            Assert.Null(sent);
+            typeof(UpgraderCore).GetMethod("ReportUpgradeStatusTimerElapsed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(core, new object[] { null, null });
+
+            var service = new Mock<IOnlineUpgradeService>();
+            sent(service.Object);
+            service.Verify(x => x.ReportUpgradeStatus(It.Is<ixdevia.com.au.Enterprise.OnlineServices.Administration._7._31._12.UpgradeStatusContract.UpgradeStatusContract>(
+                r => r.PatchDetailsId == 501 && r.IsInstallationSuccessful && r.IsServer && r.TerminalName == "TILL1")));
         }
     }
 }

@@ -723,6 +723,11 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                     {
                         ReportToIxdevia(upgradeStatus);
                     }
+                    else if (isServerMode || !isInstallationSuccessful)
+                    {
+                        // The report timer sends the server's own result, or a terminal's failure.
+                        _upgradeStatus = upgradeStatus;
+                    }
                 }
 
                 // The error log is written on every server-side report, successful or not.
