@@ -1,0 +1,128 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+
+namespace UpgradeSystem.Tests
+{
+    /// <summary>
+    /// Two terminals on this machine, as the README's "A client terminal" runs them: network
+    /// namespaces joined by a veth pair, each with a host name, a /usr/share/Ixdevia Software and a
+    /// Mono registry of its own (as root, which CI is).
+    /// </summary>
+    public sealed class Terminals : IDisposable
+    {
+        public const string Server = "olp-server";
+        public const string Client = "olp-client";
+        private const string Patch = "POS-7.31.12.5.msp";
+
+        public Terminals()
+        {
+            Dispose();
+            Shell("ip netns add olp-server; ip netns add olp-client\n"
+                + "ip link add veth-olps netns olp-server type veth peer name veth-olpc netns olp-client\n"
+                + "ip -n olp-server addr add 10.78.0.1/24 dev veth-olps; ip -n olp-server link set veth-olps up; ip -n olp-server link set lo up\n"
+                + "ip -n olp-client addr add 10.78.0.2/24 dev veth-olpc; ip -n olp-client link set veth-olpc up; ip -n olp-client link set lo up\n"
+                + "for ns in olp-server olp-client; do mkdir -p /etc/netns/$ns /tmp/$ns/share/Logs /tmp/$ns/registry\n"
+                + "  printf '127.0.0.1 localhost\\n10.78.0.1 olp-server\\n10.78.0.2 olp-client\\n' > /etc/netns/$ns/hosts; done");
+        }
+
+        public static string Folder(string terminal, string path)
+        {
+            return Path.Combine("/tmp", terminal, "share", path);
+        }
+
+        public static string Log(string terminal)
+        {
+            var path = Folder(terminal, "Logs/UpgradeService.log");
+            return File.Exists(path) ? MonoProgram.ReadLog(path) : "";
+        }
+
+        private static void Shell(string script)
+        {
+            using (var shell = Process.Start(new ProcessStartInfo("sh", "-c '" + script.Replace("'", "'\\''") + "'") { UseShellExecute = false }))
+                shell.WaitForExit();
+        }
+
+        /// <summary>
+        /// Runs a command as the terminal (its namespace, host name, share and registry) and
+        /// returns at once.
+        /// </summary>
+        public static Process Run(string terminal, string command)
+        {
+            var script = Path.Combine("/tmp", terminal, "run-" + Guid.NewGuid().ToString("N") + ".sh");
+            File.WriteAllText(script, "hostname " + terminal + "\nmount --bind /tmp/" + terminal + "/share '/usr/share/Ixdevia Software'\n"
+                + "export MONO_REGISTRY_PATH=/tmp/" + terminal + "/registry\ncd '" + AppDomain.CurrentDomain.BaseDirectory + "'\n" + command + "\n");
+            return Process.Start(new ProcessStartInfo("ip", "netns exec " + terminal + " unshare -u -m sh " + script)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+        }
+
+        /// <summary>
+        /// The registry a POS install leaves: the network status, and the database server with the
+        /// stand-in's sa login.
+        /// </summary>
+        public static void Seed(string terminal, int networkStatus, string databaseServer)
+        {
+            var seed = Path.Combine("/tmp", terminal, "seed.cs");
+            File.WriteAllText(seed, "using Microsoft.Win32; using Ixdevia.Enterprise.OnlinePatch; using UpgradeSystem.Tests;\n"
+                + "MonoProgram.SeedInstall();\n"
+                + "using (var k = Registry.LocalMachine.CreateSubKey(RegistryKeys.RegistryGeneralKeyPath)) k.SetValue(\"Network Status\", " + networkStatus + ");\n"
+                + "using (var k = Registry.LocalMachine.CreateSubKey(RegistryKeys.RegistryDatabaseKeyPath)) { k.SetValue(\"LiveData\", \"Main\"); SqlServerFixture.UseSaLogin(k); }\n"
+                + "using (var k = Registry.LocalMachine.CreateSubKey(RegistryKeys.RegistryDatabaseKeyPath + \"\\\\Main\")) { k.SetValue(\"Server\", \"" + databaseServer + "\"); k.SetValue(\"Database\", \"POS\"); }\n");
+            using (var csharp = Run(terminal, "csharp -r:Ixdevia.Enterprise.OnlinePatch.dll -r:UpgradeSystem.Tests.dll " + seed))
+                csharp.WaitForExit();
+        }
+
+        /// <summary>
+        /// The SQL Server stand-in on the terminal; its host name is the seeded upgrade master.
+        /// </summary>
+        public static void StartDatabase(string terminal)
+        {
+            var dll = Path.Combine(MonoProgram.RepositoryRoot(), "stubs", "SqlServer", "bin", "Debug", "SqlServerStandIn.dll");
+            Run(terminal, "exec dotnet '" + dll + "' 1433 /tmp/" + terminal + "/pos.db").StandardOutput.ReadLine();
+        }
+
+        /// <summary>
+        /// The state that a finished install of the POS patch leaves (its package in
+        /// PendingUpgrades): the service finishes it at its start and rolls it out.
+        /// </summary>
+        public static void SeedFinishedInstall(string terminal, string patchFolder)
+        {
+            Directory.CreateDirectory(Folder(terminal, "OnlinePatch/PendingUpgrades"));
+            File.Copy(Path.Combine(patchFolder, Patch), Folder(terminal, "OnlinePatch/PendingUpgrades/" + Patch));
+            File.WriteAllText(Folder(terminal, "OnlinePatch/Configuration.xml"), "<Configuration><NeverCheckUpgrade>true</NeverCheckUpgrade>"
+                + "<ServiceStatus>UpgradeInProgress</ServiceStatus><ProductDetails><POS><DownloadedVersion><ProductVersion>7.31.12.5</ProductVersion>"
+                + "<PackageFileName>" + Patch + "</PackageFileName><PackageFileLocation>https://update.vendor.example/patches/" + Patch + "</PackageFileLocation>"
+                + "<PatchDetailsId>501</PatchDetailsId><PatchType>Full</PatchType><PatchStatus>Normal</PatchStatus>"
+                + "<FileChecksum>tYuhty1Z9Yq3YSijGcNWMMW9g8iGoBS7TEkQsKevGqE=</FileChecksum></DownloadedVersion>"
+                + "<InstallationInProgress>true</InstallationInProgress></POS></ProductDetails></Configuration>");
+        }
+
+        public static void StartService(string terminal)
+        {
+            Run(terminal, "mono-service -l:/tmp/" + terminal + "/service.lock UpgradeService.exe").WaitForExit();
+        }
+
+        public static void StopService(string terminal)
+        {
+            Shell("kill -TERM $(cat /tmp/" + terminal + "/service.lock); for i in $(seq 150); do [ -e /tmp/" + terminal + "/service.lock ] || break; sleep 0.2; done");
+        }
+
+        public static void WaitFor(Func<bool> condition, int seconds)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition() && DateTime.UtcNow < until)
+                Thread.Sleep(500);
+            Xunit.Assert.True(condition());
+        }
+
+        public void Dispose()
+        {
+            Shell("for ns in olp-server olp-client; do ip netns pids $ns 2>/dev/null | xargs -r kill -9; ip netns del $ns 2>/dev/null\n"
+                + "  rm -rf /etc/netns/$ns /tmp/$ns; done");
+        }
+    }
+}
