@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using Xunit;
 
@@ -24,6 +25,70 @@ namespace UpgradeSystem.Tests
             Terminals.WaitFor(() => Terminals.Log(Terminals.Client).Contains("DownloadedVersion/ProductVersion to \"7.31.12.5\""), 60);
             Assert.True(File.Exists(Terminals.Folder(Terminals.Client, "OnlinePatch/PendingUpgrades/POS-7.31.12.5.msp")));
             Assert.Contains("Client 10.78.0.2 has registered", Terminals.Log(Terminals.Server));
+        }
+
+        /// <summary>
+        /// The database on the client terminal: the server terminal's patch is due for
+        /// auto-install at once.
+        /// </summary>
+        private void SeedDatabaseOnTheClient()
+        {
+            Terminals.Seed(Terminals.Client, 2, "(local)");
+            Terminals.Seed(Terminals.Server, 1, Terminals.Client);
+            Terminals.StartDatabase(Terminals.Client);
+            Terminals.WriteSetting(Terminals.Client, "OnlinePatch.UpgradeMaster", Terminals.Server);
+            Terminals.SeedDownloadedPatch(Terminals.Server, _patches, "<AutoInstall>true</AutoInstall><ShutdownGracePeriodMinutes>0</ShutdownGracePeriodMinutes>"
+                + "<NextInstallStartTime>" + DateTime.Today.ToString(CultureInfo.InvariantCulture) + "</NextInstallStartTime>", "");
+        }
+
+        [Fact]
+        public void TheDatabaseMachineInstallsFirst()
+        {
+            SeedDatabaseOnTheClient();
+            Terminals.StartService(Terminals.Client);
+            // The database machine is up (its first tick done) before the server asks it.
+            Terminals.WaitFor(() => Terminals.Log(Terminals.Client).Contains("Finished OLP: TimerElapsed 0"), 30);
+            Terminals.StartService(Terminals.Server);
+
+            // The client fetches the package from the server and starts its own install.
+            Terminals.WaitFor(() => Terminals.Log(Terminals.Client).Contains("Setting up copy of service to act as upgrade worker"), 60);
+            var log = Terminals.Log(Terminals.Client);
+            Assert.Contains("called StartInstallOnDatabaseTerminal(POS, 501)", log);
+            Assert.Contains("DownloadedVersion/ProductVersion to \"7.31.12.5\"", log);
+            Assert.Contains("changed from Normal to DbMachineUpgradeInProgress", Terminals.Log(Terminals.Server));
+            Assert.DoesNotContain("Setting up copy of service", Terminals.Log(Terminals.Server));
+        }
+
+        [Fact]
+        public void AnUnreachableDatabaseMachineIsReportedAndTheServerInstallsItself()
+        {
+            SeedDatabaseOnTheClient();
+            var online = Terminals.StartOnlineService(Terminals.Server);
+            Terminals.StartService(Terminals.Server);
+
+            Terminals.WaitFor(() => Terminals.Log(Terminals.Server).Contains("Setting up copy of service to act as upgrade worker"), 60);
+            var report = Assert.Single(File.ReadAllLines(Path.Combine(online, "reports.log")));
+            Assert.Contains("database hosted machine is not reachable", report);
+        }
+
+        [Fact]
+        public void AClientTerminalTakesOverOnlyFromASilentServer()
+        {
+            Terminals.Seed(Terminals.Client, 2, "(local)");
+            Terminals.StartDatabase(Terminals.Client);
+            Terminals.WriteSetting(Terminals.Client, "OnlinePatch.UpgradeMaster", Terminals.Server);
+            Terminals.WriteSetting(Terminals.Client, "OnlinePatch.LastServerHeartbeatTime", DateTime.Now.ToString(CultureInfo.InvariantCulture));
+            Terminals.StartService(Terminals.Client);
+            Terminals.WaitFor(() => Terminals.Log(Terminals.Client).Contains("ServiceMode: Client"), 30);
+            System.Threading.Thread.Sleep(5000);
+            Assert.DoesNotContain("switched to Server", Terminals.Log(Terminals.Client));
+            Terminals.StopService(Terminals.Client);
+
+            // A heartbeat older than the server rediscovery period (5 days).
+            Terminals.WriteSetting(Terminals.Client, "OnlinePatch.LastServerHeartbeatTime", DateTime.Now.AddDays(-6).ToString(CultureInfo.InvariantCulture));
+            Terminals.StartService(Terminals.Client);
+            Terminals.WaitFor(() => Terminals.Log(Terminals.Client).Contains("Service running mode switched to Server"), 30);
+            Assert.Contains("Write OnlinePatch.UpgradeMaster: olp-client", Terminals.Log(Terminals.Client));
         }
 
         public void Dispose()

@@ -24,7 +24,7 @@ namespace UpgradeSystem.Tests
                 + "ip -n olp-server addr add 10.78.0.1/24 dev veth-olps; ip -n olp-server link set veth-olps up; ip -n olp-server link set lo up\n"
                 + "ip -n olp-client addr add 10.78.0.2/24 dev veth-olpc; ip -n olp-client link set veth-olpc up; ip -n olp-client link set lo up\n"
                 + "for ns in olp-server olp-client; do mkdir -p /etc/netns/$ns /tmp/$ns/share/Logs /tmp/$ns/registry\n"
-                + "  printf '127.0.0.1 localhost\\n10.78.0.1 olp-server\\n10.78.0.2 olp-client\\n' > /etc/netns/$ns/hosts; done");
+                + "  printf '127.0.0.1 localhost update.vendor.example\\n10.78.0.1 olp-server\\n10.78.0.2 olp-client\\n' > /etc/netns/$ns/hosts; done");
         }
 
         public static string Folder(string terminal, string path)
@@ -86,19 +86,55 @@ namespace UpgradeSystem.Tests
         }
 
         /// <summary>
+        /// A SystemSettings value, written by the terminal's own DatabaseHelper.
+        /// </summary>
+        public static void WriteSetting(string terminal, string key, string value)
+        {
+            var script = Path.Combine("/tmp", terminal, "setting.cs");
+            File.WriteAllText(script, "using Ixdevia.Enterprise.OnlinePatch; using Ixdevia.Enterprise.OnlinePatch.Abstraction;\n"
+                + "new DatabaseHelper(new OlpRegistry(new FileSystem()), new OlpEnvironment(), new Clock()).Write(\"" + key + "\", \"" + value + "\");\n");
+            using (var csharp = Run(terminal, "csharp -r:Ixdevia.Enterprise.OnlinePatch.dll " + script))
+                csharp.WaitForExit();
+        }
+
+        /// <summary>
+        /// The online service stand-in on the terminal, on a copy of its data; Mono trusts its
+        /// certificate.
+        /// </summary>
+        public static string StartOnlineService(string terminal)
+        {
+            var root = MonoProgram.RepositoryRoot();
+            var data = Path.Combine("/tmp", terminal, "ols");
+            Shell("cp -r '" + Path.Combine(root, "stubs", "OnlineUpgradeService", "data") + "' " + data);
+            Run(terminal, "exec dotnet '" + Path.Combine(root, "stubs", "OnlineUpgradeService", "bin", "Debug", "OnlineUpgradeServiceStandIn.dll")
+                + "' " + data + " 443 update.vendor.example").StandardOutput.ReadLine();
+            Shell("cert-sync --quiet " + data + "/standin.crt");
+            return data;
+        }
+
+        /// <summary>
         /// The state that a finished install of the POS patch leaves (its package in
         /// PendingUpgrades): the service finishes it at its start and rolls it out.
         /// </summary>
         public static void SeedFinishedInstall(string terminal, string patchFolder)
         {
+            SeedDownloadedPatch(terminal, patchFolder, "<ServiceStatus>UpgradeInProgress</ServiceStatus>", "<InstallationInProgress>true</InstallationInProgress>");
+        }
+
+        /// <summary>
+        /// The downloaded POS patch (its package in PendingUpgrades) with more of the
+        /// configuration's and the product's elements; no check on the schedule.
+        /// </summary>
+        public static void SeedDownloadedPatch(string terminal, string patchFolder, string configuration, string product)
+        {
             Directory.CreateDirectory(Folder(terminal, "OnlinePatch/PendingUpgrades"));
             File.Copy(Path.Combine(patchFolder, Patch), Folder(terminal, "OnlinePatch/PendingUpgrades/" + Patch));
             File.WriteAllText(Folder(terminal, "OnlinePatch/Configuration.xml"), "<Configuration><NeverCheckUpgrade>true</NeverCheckUpgrade>"
-                + "<ServiceStatus>UpgradeInProgress</ServiceStatus><ProductDetails><POS><DownloadedVersion><ProductVersion>7.31.12.5</ProductVersion>"
+                + configuration + "<ProductDetails><POS><DownloadedVersion><ProductVersion>7.31.12.5</ProductVersion>"
                 + "<PackageFileName>" + Patch + "</PackageFileName><PackageFileLocation>https://update.vendor.example/patches/" + Patch + "</PackageFileLocation>"
                 + "<PatchDetailsId>501</PatchDetailsId><PatchType>Full</PatchType><PatchStatus>Normal</PatchStatus>"
                 + "<FileChecksum>tYuhty1Z9Yq3YSijGcNWMMW9g8iGoBS7TEkQsKevGqE=</FileChecksum></DownloadedVersion>"
-                + "<InstallationInProgress>true</InstallationInProgress></POS></ProductDetails></Configuration>");
+                + product + "</POS></ProductDetails></Configuration>");
         }
 
         public static void StartService(string terminal)

@@ -383,11 +383,12 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
         {
             // For POS on a server that is not the database machine, the database machine must be
             // upgraded first. The request is redirected there, and this machine does not start its
-            // own install.
+            // own install, unless the database machine was found unreachable.
             if (productToUpgrade == SupportedProduct.POS
                 && ServiceMode == Mode.Server
                 && _databaseMachineName != _environment.LocalMachineName
-                && !IsDatabaseMachineUpgraded)
+                && !IsDatabaseMachineUpgraded
+                && IsDatabaseMachineReachable)
             {
                 Log.Debug("Trying to install POS on database machine");
                 if (TryInstallOnDatabaseMachine(SupportedProduct.POS))
@@ -535,6 +536,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             Log.Info("Initiating DB machine upgrade");
             ApplicationStatus = UpgraderApplicationStatus.DbMachineUpgradeInProgress;
             _configSettings.ServiceStatus = ApplicationStatus;
+            _registry.UpgradeStatus = ApplicationStatus;
             IsDatabaseMachineUpgradeReported = false;
         }
 
@@ -1704,6 +1706,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             // installing.
             if (_communicator.DownloadInstallerPackage(SupportedProduct.POS, false))
             {
+                ProductToUpgrade = SupportedProduct.POS;
                 Log.Info("Application status set to downloading");
                 Log.Debug("The patch was successfully downloaded on database server machine");
                 return UpgraderApplicationStatus.Downloading;
