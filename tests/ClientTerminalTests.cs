@@ -24,7 +24,7 @@ namespace UpgradeSystem.Tests
             // The client keeps the package as downloaded once its checksum is verified.
             Terminals.WaitFor(() => Terminals.Log(Terminals.Client).Contains("DownloadedVersion/ProductVersion to \"7.31.12.5\""), 60);
             Assert.True(File.Exists(Terminals.Folder(Terminals.Client, "OnlinePatch/PendingUpgrades/POS-7.31.12.5.msp")));
-            Assert.Contains("Client 10.78.0.2 has registered", Terminals.Log(Terminals.Server));
+            Terminals.WaitFor(() => Terminals.Log(Terminals.Server).Contains("Client 10.78.0.2 has registered"), 30);
         }
 
         /// <summary>
