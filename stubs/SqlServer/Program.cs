@@ -1,11 +1,11 @@
 /*
  * STAND-IN for Microsoft SQL Server holding the point-of-sale database, which can't be had here.
- * It speaks TDS 7.4 on every interface, where other terminals reach it, as SqlClient needs it
- * (pre-login without encryption, SQL logins checked against its syslogins table, SQL batches and
- * RPC calls, result sets, row counts and errors) and runs the statements against an SQLite file.
- * It turns only the T-SQL that 002's DatabaseHelper sends into SQLite: bracketed names, IF / ELSE
- * IF EXISTS ... BEGIN ... END blocks, @@ROWCOUNT, ISNULL, "insert T(...)", dbo.sysfiles,
- * Information_Schema.Tables, master.dbo.syslogins, CREATE LOGIN ... WITH PASSWORD and sp_addsrvrolemember.
+ * It speaks TDS 7.4 on every interface as SqlClient needs it (pre-login without encryption, SQL logins
+ * checked against its syslogins table, SQL batches and RPC calls, result sets, row counts and
+ * errors) and runs the statements against an SQLite file. It turns only the T-SQL that 002's
+ * DatabaseHelper sends into SQLite: bracketed names, IF / ELSE IF EXISTS ... BEGIN ... END blocks,
+ * @@ROWCOUNT, ISNULL, "insert T(...)", dbo.sysfiles, Information_Schema.Tables,
+ * master.dbo.syslogins, CREATE LOGIN ... WITH PASSWORD and sp_addsrvrolemember.
  *
  * Usage: SqlServerStandIn <port> <database file>
  * A new database file gets schema.sql (beside the program), with {MACHINE_NAME} replaced by this
