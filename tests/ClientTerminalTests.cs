@@ -22,9 +22,9 @@ namespace UpgradeSystem.Tests
             Terminals.StartService(Terminals.Client);
 
             // The client keeps the package as downloaded once its checksum is verified.
-            Terminals.WaitFor(() => Terminals.Log(Terminals.Client).Contains("DownloadedVersion/ProductVersion to \"7.31.12.5\""), 60);
+            MonoProgram.WaitFor(() => Terminals.Log(Terminals.Client).Contains("DownloadedVersion/ProductVersion to \"7.31.12.5\""), 60);
             Assert.True(File.Exists(Terminals.Folder(Terminals.Client, "OnlinePatch/PendingUpgrades/POS-7.31.12.5.msp")));
-            Terminals.WaitFor(() => Terminals.Log(Terminals.Server).Contains("Client 10.78.0.2 has registered"), 30);
+            MonoProgram.WaitFor(() => Terminals.Log(Terminals.Server).Contains("Client 10.78.0.2 has registered"), 30);
         }
 
         /// <summary>
@@ -47,11 +47,11 @@ namespace UpgradeSystem.Tests
             SeedDatabaseOnTheClient();
             Terminals.StartService(Terminals.Client);
             // The database machine is up (its first tick done) before the server asks it.
-            Terminals.WaitFor(() => Terminals.Log(Terminals.Client).Contains("Finished OLP: TimerElapsed 0"), 30);
+            MonoProgram.WaitFor(() => Terminals.Log(Terminals.Client).Contains("Finished OLP: TimerElapsed 0"), 30);
             Terminals.StartService(Terminals.Server);
 
             // The client fetches the package from the server and starts its own install.
-            Terminals.WaitFor(() => Terminals.Log(Terminals.Client).Contains("Setting up copy of service to act as upgrade worker"), 60);
+            MonoProgram.WaitFor(() => Terminals.Log(Terminals.Client).Contains("Setting up copy of service to act as upgrade worker"), 60);
             var log = Terminals.Log(Terminals.Client);
             Assert.Contains("called StartInstallOnDatabaseTerminal(POS, 501)", log);
             Assert.Contains("DownloadedVersion/ProductVersion to \"7.31.12.5\"", log);
@@ -66,7 +66,7 @@ namespace UpgradeSystem.Tests
             var online = Terminals.StartOnlineService(Terminals.Server);
             Terminals.StartService(Terminals.Server);
 
-            Terminals.WaitFor(() => Terminals.Log(Terminals.Server).Contains("Setting up copy of service to act as upgrade worker"), 60);
+            MonoProgram.WaitFor(() => Terminals.Log(Terminals.Server).Contains("Setting up copy of service to act as upgrade worker"), 60);
             var report = Assert.Single(File.ReadAllLines(Path.Combine(online, "reports.log")));
             Assert.Contains("database hosted machine is not reachable", report);
         }
@@ -79,7 +79,7 @@ namespace UpgradeSystem.Tests
             Terminals.WriteSetting(Terminals.Client, "OnlinePatch.UpgradeMaster", Terminals.Server);
             Terminals.WriteSetting(Terminals.Client, "OnlinePatch.LastServerHeartbeatTime", DateTime.Now.ToString(CultureInfo.InvariantCulture));
             Terminals.StartService(Terminals.Client);
-            Terminals.WaitFor(() => Terminals.Log(Terminals.Client).Contains("ServiceMode: Client"), 30);
+            MonoProgram.WaitFor(() => Terminals.Log(Terminals.Client).Contains("ServiceMode: Client"), 30);
             System.Threading.Thread.Sleep(5000);
             Assert.DoesNotContain("switched to Server", Terminals.Log(Terminals.Client));
             Terminals.StopService(Terminals.Client);
@@ -87,7 +87,7 @@ namespace UpgradeSystem.Tests
             // A heartbeat older than the server rediscovery period (5 days).
             Terminals.WriteSetting(Terminals.Client, "OnlinePatch.LastServerHeartbeatTime", DateTime.Now.AddDays(-6).ToString(CultureInfo.InvariantCulture));
             Terminals.StartService(Terminals.Client);
-            Terminals.WaitFor(() => Terminals.Log(Terminals.Client).Contains("Service running mode switched to Server"), 30);
+            MonoProgram.WaitFor(() => Terminals.Log(Terminals.Client).Contains("Service running mode switched to Server"), 30);
             Assert.Contains("Write OnlinePatch.UpgradeMaster: olp-client", Terminals.Log(Terminals.Client));
         }
 

@@ -55,6 +55,17 @@ namespace UpgradeSystem.Tests
         }
 
         /// <summary>
+        /// Waits up to the given seconds for a condition that a running program brings about.
+        /// </summary>
+        public static void WaitFor(Func<bool> condition, int seconds = 30)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition() && DateTime.UtcNow < until)
+                Thread.Sleep(500);
+            Xunit.Assert.True(condition());
+        }
+
+        /// <summary>
         /// A log file as a running program may still be writing it, from the given offset on.
         /// </summary>
         public static string ReadLog(string path, long from = 0)

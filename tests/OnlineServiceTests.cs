@@ -150,14 +150,6 @@ namespace UpgradeSystem.Tests
             return result;
         }
 
-        private static void WaitFor(Func<bool> condition, int seconds = 30)
-        {
-            var until = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition() && DateTime.UtcNow < until)
-                Thread.Sleep(500);
-            Assert.True(condition());
-        }
-
         private string Version(UpgradePackageVersionType versionType)
         {
             return OnOwnThread(() => _notifier.GetConfigurationValue(SupportedProduct.POS, versionType, "ProductVersion"));
@@ -189,7 +181,7 @@ namespace UpgradeSystem.Tests
             Assert.Equal("7.31.12.5", Version(UpgradePackageVersionType.AvailableVersion));
 
             Assert.True(Download(InputSignal.NoSignal));
-            WaitFor(() => Version(UpgradePackageVersionType.DownloadedVersion) == "7.31.12.5");
+            MonoProgram.WaitFor(() => Version(UpgradePackageVersionType.DownloadedVersion) == "7.31.12.5");
             Assert.True(File.Exists(PatchFile));
         }
 
@@ -205,7 +197,7 @@ namespace UpgradeSystem.Tests
             Assert.Single(Directory.GetFiles(Constants.PendingUpgradePath, "BIT*.tmp"));
 
             Assert.True(Download(InputSignal.Resume));
-            WaitFor(() => Version(UpgradePackageVersionType.DownloadedVersion) == "7.31.12.5");
+            MonoProgram.WaitFor(() => Version(UpgradePackageVersionType.DownloadedVersion) == "7.31.12.5");
             Assert.True(File.Exists(PatchFile));
         }
 
@@ -215,7 +207,7 @@ namespace UpgradeSystem.Tests
             Assert.True(OnOwnThread(_notifier.TryCheckForUpdatesFromIxdevia));
             Assert.True(Download(InputSignal.NoSignal));
             Assert.True(Download(InputSignal.Cancel));
-            WaitFor(() => OnOwnThread(_notifier.GetStatus).Status == UpgraderApplicationStatus.Normal);
+            MonoProgram.WaitFor(() => OnOwnThread(_notifier.GetStatus).Status == UpgraderApplicationStatus.Normal);
             Assert.Equal("", Version(UpgradePackageVersionType.AvailableVersion));
             Assert.Empty(Directory.GetFiles(Constants.PendingUpgradePath));
         }
@@ -317,11 +309,11 @@ namespace UpgradeSystem.Tests
                 _notifier.SetConfigurationValue(SupportedProduct.SENTINEL, null, "NextInstallStartTime", DateTime.Now.AddMinutes(-1).ToString(CultureInfo.InvariantCulture));
                 return true;
             });
-            WaitFor(() => initiated.Contains(SupportedProduct.POS));
+            MonoProgram.WaitFor(() => initiated.Contains(SupportedProduct.POS));
 
             // Mono shares no named semaphore with the worker, so its hand-over times out.
             var logStart = new FileInfo(Constants.UpgradeServiceLogPath).Length;
-            WaitFor(() => MonoProgram.ReadLog(Constants.UpgradeServiceLogPath, logStart).Contains("changed from UpgradeFailed to Normal"), 90);
+            MonoProgram.WaitFor(() => MonoProgram.ReadLog(Constants.UpgradeServiceLogPath, logStart).Contains("changed from UpgradeFailed to Normal"), 90);
             Assert.Contains("changed from UpgradeInitiated to UpgradeFailed", MonoProgram.ReadLog(Constants.UpgradeServiceLogPath, logStart));
             using (var key = Registry.LocalMachine.OpenSubKey(RegistryKeys.RegistryInstallerKeyPath))
                 Assert.Equal(0, key.GetValue("UpgradeStatus"));
@@ -338,7 +330,7 @@ namespace UpgradeSystem.Tests
                 // The state a finished worker leaves before it starts the service again.
                 RestartWith(NoScheduledCheck + "<ServiceStatus>UpgradeInProgress</ServiceStatus>"
                     + DownloadedPatch("<InstallationInProgress>true</InstallationInProgress>"));
-                WaitFor(() => OnOwnThread(() => _notifier.GetConfigurationValue(SupportedProduct.POS, UpgradePackageVersionType.ClientVersion, "ProductVersion")) == "7.31.12.5");
+                MonoProgram.WaitFor(() => OnOwnThread(() => _notifier.GetConfigurationValue(SupportedProduct.POS, UpgradePackageVersionType.ClientVersion, "ProductVersion")) == "7.31.12.5");
                 Assert.True(File.Exists(Path.Combine(Constants.ArchivedInstallerPath, "POS-7.31.12.5.msp")));
                 Assert.False(File.Exists(PatchFile));
                 Assert.Contains("501", File.ReadAllText(Constants.InstallationLogPath));
@@ -346,7 +338,7 @@ namespace UpgradeSystem.Tests
 
                 // With no client terminal to wait for, the server reports its own result at once.
                 var reports = Path.Combine(_online.Data, "reports.log");
-                WaitFor(() => File.Exists(reports) && File.ReadAllText(reports).Contains("\"PatchDetailsId\":\"501\""));
+                MonoProgram.WaitFor(() => File.Exists(reports) && File.ReadAllText(reports).Contains("\"PatchDetailsId\":\"501\""));
                 Assert.Contains("\"IsInstallationSuccessful\":\"true\"", File.ReadAllText(reports));
             }
             finally

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 
 namespace UpgradeSystem.Tests
 {
@@ -145,14 +144,6 @@ namespace UpgradeSystem.Tests
         public static void StopService(string terminal)
         {
             Shell("kill -TERM $(cat /tmp/" + terminal + "/service.lock); for i in $(seq 150); do [ -e /tmp/" + terminal + "/service.lock ] || break; sleep 0.2; done");
-        }
-
-        public static void WaitFor(Func<bool> condition, int seconds)
-        {
-            var until = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition() && DateTime.UtcNow < until)
-                Thread.Sleep(500);
-            Xunit.Assert.True(condition());
         }
 
         public void Dispose()
