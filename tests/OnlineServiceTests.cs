@@ -283,9 +283,7 @@ namespace UpgradeSystem.Tests
         {
             Directory.CreateDirectory(Constants.PendingUpgradePath);
             File.Copy(Path.Combine(_online.Data, "patches", "POS-7.31.12.5.msp"), PatchFile, true);
-            return "<ProductDetails><POS><DownloadedVersion><ProductVersion>7.31.12.5</ProductVersion>"
-                + "<PackageFileName>POS-7.31.12.5.msp</PackageFileName><PatchDetailsId>501</PatchDetailsId>"
-                + "<PatchType>Full</PatchType><PatchStatus>Normal</PatchStatus></DownloadedVersion>" + productElements + "</POS></ProductDetails>";
+            return Terminals.DownloadedPatch(productElements);
         }
 
         [Fact]

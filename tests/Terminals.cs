@@ -129,11 +129,20 @@ namespace UpgradeSystem.Tests
             Directory.CreateDirectory(Folder(terminal, "OnlinePatch/PendingUpgrades"));
             File.Copy(Path.Combine(patchFolder, Patch), Folder(terminal, "OnlinePatch/PendingUpgrades/" + Patch));
             File.WriteAllText(Folder(terminal, "OnlinePatch/Configuration.xml"), "<Configuration><NeverCheckUpgrade>true</NeverCheckUpgrade>"
-                + configuration + "<ProductDetails><POS><DownloadedVersion><ProductVersion>7.31.12.5</ProductVersion>"
+                + configuration + DownloadedPatch(product) + "</Configuration>");
+        }
+
+        /// <summary>
+        /// The configuration's details of the downloaded POS patch, with more of the product's
+        /// elements.
+        /// </summary>
+        public static string DownloadedPatch(string product)
+        {
+            return "<ProductDetails><POS><DownloadedVersion><ProductVersion>7.31.12.5</ProductVersion>"
                 + "<PackageFileName>" + Patch + "</PackageFileName><PackageFileLocation>https://update.vendor.example/patches/" + Patch + "</PackageFileLocation>"
                 + "<PatchDetailsId>501</PatchDetailsId><PatchType>Full</PatchType><PatchStatus>Normal</PatchStatus>"
                 + "<FileChecksum>tYuhty1Z9Yq3YSijGcNWMMW9g8iGoBS7TEkQsKevGqE=</FileChecksum></DownloadedVersion>"
-                + product + "</POS></ProductDetails></Configuration>");
+                + product + "</POS></ProductDetails>";
         }
 
         public static void StartService(string terminal)
