@@ -174,15 +174,28 @@ namespace UpgradeSystem.Tests
             StartService();
         }
 
+        /// <summary>
+        /// The service announces the landed patch, and the notifier's handler reads its version
+        /// from the service there and then, as NotificationManager.Show does.
+        /// </summary>
         [Fact]
         public void ACheckFindsThePatchAndTheDownloadLandsWithItsChecksumVerified()
         {
+            string announced = null;
+            _callback.ShowPopup += (code, mode, product) =>
+            {
+                if (code == NotificationMessageCode.InstallAvailable)
+                    announced = _notifier.GetConfigurationValue(product, UpgradePackageVersionType.DownloadedVersion, "ProductVersion");
+            };
             Assert.True(OnOwnThread(_notifier.TryCheckForUpdatesFromIxdevia));
             Assert.Equal("7.31.12.5", Version(UpgradePackageVersionType.AvailableVersion));
 
             Assert.True(Download(InputSignal.NoSignal));
             MonoProgram.WaitFor(() => Version(UpgradePackageVersionType.DownloadedVersion) == "7.31.12.5");
             Assert.True(File.Exists(PatchFile));
+            MonoProgram.WaitFor(() => announced != null, 10);
+            Assert.Equal("7.31.12.5", announced);
+            Assert.NotNull(OnOwnThread(_notifier.GetStatus));
         }
 
         [Fact]
