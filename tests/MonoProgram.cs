@@ -111,8 +111,15 @@ namespace UpgradeSystem.Tests
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true
             };
+            start.EnvironmentVariables["MONO_THREADS_PER_CPU"] = ThreadsPerCpu;
             return Process.Start(start);
         }
+
+        /// <summary>
+        /// Mono's thread pool starts with one worker a CPU, and a WCF host holds one for each open
+        /// connection; Mono's HttpWebRequest then waits for a free worker (README, Upgrade service).
+        /// </summary>
+        public const string ThreadsPerCpu = "8";
 
         public static int Run(string exe, string arguments, out string output)
         {

@@ -51,7 +51,7 @@ namespace UpgradeSystem.Tests
         {
             var script = Path.Combine("/tmp", terminal, "run-" + Guid.NewGuid().ToString("N") + ".sh");
             File.WriteAllText(script, "hostname " + terminal + "\nmount --bind /tmp/" + terminal + "/share '/usr/share/Ixdevia Software'\n"
-                + "export MONO_REGISTRY_PATH=/tmp/" + terminal + "/registry\ncd '" + AppDomain.CurrentDomain.BaseDirectory + "'\n" + command + "\n");
+                + "export MONO_REGISTRY_PATH=/tmp/" + terminal + "/registry MONO_THREADS_PER_CPU=" + MonoProgram.ThreadsPerCpu + "\ncd '" + AppDomain.CurrentDomain.BaseDirectory + "'\n" + command + "\n");
             return Process.Start(new ProcessStartInfo("ip", "netns exec " + terminal + " unshare -u -m sh " + script)
             {
                 UseShellExecute = false,
