@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace UpgradeSystem.Tests
@@ -42,7 +43,7 @@ namespace UpgradeSystem.Tests
         }
 
         [Fact]
-        public void TheDatabaseMachineInstallsFirst()
+        public void TheDatabaseMachineInstallsFirstAndThenTheServer()
         {
             SeedDatabaseOnTheClient();
             Terminals.StartService(Terminals.Client);
@@ -53,10 +54,24 @@ namespace UpgradeSystem.Tests
             // The client fetches the package from the server and starts its own install.
             MonoProgram.WaitFor(() => Terminals.Log(Terminals.Client).Contains("Setting up copy of service to act as upgrade worker"), 60);
             var log = Terminals.Log(Terminals.Client);
-            Assert.Contains("called StartInstallOnDatabaseTerminal(POS, 501)", log);
             Assert.Contains("DownloadedVersion/ProductVersion to \"7.31.12.5\"", log);
             Assert.Contains("changed from Normal to DbMachineUpgradeInProgress", Terminals.Log(Terminals.Server));
+
+            // The server keeps the POS programs closed, through its next tick, and asks once.
+            MonoProgram.WaitFor(() => Terminals.Log(Terminals.Server).Contains("RemoteUpgradeInProgress in"), 40);
+            Assert.DoesNotContain("changed from RemoteUpgradeInProgress", Terminals.Log(Terminals.Server));
+            Assert.Single(Regex.Matches(Terminals.Log(Terminals.Client), "DEBUG Client \\(local\\) called StartInstallOnDatabaseTerminal"));
             Assert.DoesNotContain("Setting up copy of service", Terminals.Log(Terminals.Server));
+
+            // The state the database machine's finished worker leaves, with POS 7.31.12.5 installed:
+            // its success lets the server install.
+            Terminals.KillService(Terminals.Client);
+            Terminals.Seed(Terminals.Client, 2, "(local)");
+            Terminals.InstallPos(Terminals.Client, "7.31.12.5");
+            Terminals.SeedFinishedInstall(Terminals.Client, _patches);
+            Terminals.StartService(Terminals.Client);
+            MonoProgram.WaitFor(() => Terminals.Log(Terminals.Server).Contains("Setting up copy of service to act as upgrade worker"), 60);
+            Assert.Contains("ReportToIxdevia(Svr:False, Succ:True, T:olp-client", Terminals.Log(Terminals.Server));
         }
 
         [Fact]

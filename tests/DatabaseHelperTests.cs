@@ -30,7 +30,7 @@ namespace UpgradeSystem.Tests
         [Fact]
         public void TerminalsAndDatabaseFacts()
         {
-            Assert.Equal("Terminal 1", _database.TerminalName);
+            Assert.Equal(System.Environment.MachineName, _database.TerminalName);
             Assert.Equal(1, _database.TotalClientTerminals);
             Assert.Equal("/var/opt/pos/Data", _database.DatabaseFilePath);
             Assert.True(_database.DoesTableExist("CommunicationProcess"));

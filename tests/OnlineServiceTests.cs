@@ -335,37 +335,20 @@ namespace UpgradeSystem.Tests
         [Fact]
         public void AFinishedInstallIsArchivedLoggedRolledOutAndReported()
         {
-            SetTerminal2Active(0);
-            try
-            {
-                // The state a finished worker leaves before it starts the service again.
-                RestartWith(NoScheduledCheck + "<ServiceStatus>UpgradeInProgress</ServiceStatus>"
-                    + DownloadedPatch("<InstallationInProgress>true</InstallationInProgress>"));
-                MonoProgram.WaitFor(() => OnOwnThread(() => _notifier.GetConfigurationValue(SupportedProduct.POS, UpgradePackageVersionType.ClientVersion, "ProductVersion")) == "7.31.12.5");
-                Assert.True(File.Exists(Path.Combine(Constants.ArchivedInstallerPath, "POS-7.31.12.5.msp")));
-                Assert.False(File.Exists(PatchFile));
-                Assert.Contains("501", File.ReadAllText(Constants.InstallationLogPath));
-                Assert.Equal("true", OnOwnThread(() => _notifier.GetConfigurationValue(SupportedProduct.POS, null, "IsRolloutActive")));
+            // The state a finished worker leaves before it starts the service again.
+            RestartWith(NoScheduledCheck + "<ServiceStatus>UpgradeInProgress</ServiceStatus>"
+                + DownloadedPatch("<InstallationInProgress>true</InstallationInProgress>"));
+            MonoProgram.WaitFor(() => OnOwnThread(() => _notifier.GetConfigurationValue(SupportedProduct.POS, UpgradePackageVersionType.ClientVersion, "ProductVersion")) == "7.31.12.5");
+            Assert.True(File.Exists(Path.Combine(Constants.ArchivedInstallerPath, "POS-7.31.12.5.msp")));
+            Assert.False(File.Exists(PatchFile));
+            Assert.Contains("501", File.ReadAllText(Constants.InstallationLogPath));
+            Assert.Equal("true", OnOwnThread(() => _notifier.GetConfigurationValue(SupportedProduct.POS, null, "IsRolloutActive")));
 
-                // With no client terminal to wait for, the server reports its own result at once.
-                var reports = Path.Combine(_online.Data, "reports.log");
-                MonoProgram.WaitFor(() => File.Exists(reports) && File.ReadAllText(reports).Contains("\"PatchDetailsId\":\"501\""));
-                Assert.Contains("\"IsInstallationSuccessful\":\"true\"", File.ReadAllText(reports));
-            }
-            finally
-            {
-                SetTerminal2Active(1);
-            }
-        }
-
-        private void SetTerminal2Active(int active)
-        {
-            using (var admin = _server.OpenAdmin())
-            {
-                var command = new System.Data.SqlClient.SqlCommand("update Terminals set [Active] = @active where TerminalName = 'Terminal 2'", admin);
-                command.Parameters.AddWithValue("active", active);
-                command.ExecuteNonQuery();
-            }
+            // The server is the database machine here, and that machine's result is reported at
+            // once, while a client terminal is still to install.
+            var reports = Path.Combine(_online.Data, "reports.log");
+            MonoProgram.WaitFor(() => File.Exists(reports) && File.ReadAllText(reports).Contains("\"PatchDetailsId\":\"501\""));
+            Assert.Contains("\"IsInstallationSuccessful\":\"true\"", File.ReadAllText(reports));
         }
 
         /// <summary>

@@ -85,6 +85,21 @@ namespace UpgradeSystem.Tests
         }
 
         /// <summary>
+        /// What a POS installer leaves: Ixdevia.exe of the given version, here in a POS folder of
+        /// the terminal's own that the registry's Short Cuts names.
+        /// </summary>
+        public static void InstallPos(string terminal, string version)
+        {
+            var folder = Path.Combine("/tmp", terminal, "pos");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(folder + "/Ixdevia.cs", "[assembly: System.Reflection.AssemblyInformationalVersion(\"" + version + "\")] class Ixdevia { static void Main() { } }");
+            File.WriteAllText(folder + "/folder.cs", "using Microsoft.Win32; using Ixdevia.Enterprise.OnlinePatch;\n"
+                + "using (var k = Registry.LocalMachine.CreateSubKey(RegistryKeys.RegistryDirectoriesKeyPath)) k.SetValue(\"Short Cuts\", \"" + folder + "\");\n");
+            using (var csharp = Run(terminal, "mcs -out:" + folder + "/Ixdevia.exe " + folder + "/Ixdevia.cs; csharp -r:Ixdevia.Enterprise.OnlinePatch.dll " + folder + "/folder.cs"))
+                csharp.WaitForExit();
+        }
+
+        /// <summary>
         /// A SystemSettings value, written by the terminal's own DatabaseHelper.
         /// </summary>
         public static void WriteSetting(string terminal, string key, string value)
@@ -127,7 +142,7 @@ namespace UpgradeSystem.Tests
         public static void SeedDownloadedPatch(string terminal, string patchFolder, string configuration, string product)
         {
             Directory.CreateDirectory(Folder(terminal, "OnlinePatch/PendingUpgrades"));
-            File.Copy(Path.Combine(patchFolder, Patch), Folder(terminal, "OnlinePatch/PendingUpgrades/" + Patch));
+            File.Copy(Path.Combine(patchFolder, Patch), Folder(terminal, "OnlinePatch/PendingUpgrades/" + Patch), true);
             File.WriteAllText(Folder(terminal, "OnlinePatch/Configuration.xml"), "<Configuration><NeverCheckUpgrade>true</NeverCheckUpgrade>"
                 + configuration + DownloadedPatch(product) + "</Configuration>");
         }
@@ -153,6 +168,14 @@ namespace UpgradeSystem.Tests
         public static void StopService(string terminal)
         {
             Shell("kill -TERM $(cat /tmp/" + terminal + "/service.lock); for i in $(seq 150); do [ -e /tmp/" + terminal + "/service.lock ] || break; sleep 0.2; done");
+        }
+
+        /// <summary>
+        /// Ends the terminal's service at once, as the upgrade worker's hand-over stops it.
+        /// </summary>
+        public static void KillService(string terminal)
+        {
+            Shell("kill -9 $(cat /tmp/" + terminal + "/service.lock); rm /tmp/" + terminal + "/service.lock");
         }
 
         public void Dispose()

@@ -1558,9 +1558,13 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 
         private UpgraderApplicationStatus? State_RemoteInProgress()
         {
-            // Registration is repeated on every tick while waiting, so the database machine keeps
-            // this terminal's address current.
-            _upgradeClient.RegisterClientTerminal(_environment.LocalMachineIpAddress);
+            // A client terminal repeats its registration on every tick while waiting, so the
+            // server keeps its address current. The server itself does not register with itself,
+            // as in VerifyServerAlive.
+            if (ServiceMode != Mode.Server)
+            {
+                _upgradeClient.RegisterClientTerminal(_environment.LocalMachineIpAddress);
+            }
 
             // The wait is measured from entering WaitingForRemoteInstall. After more than 60
             // minutes without a stop request, the status returns to Normal.

@@ -24,7 +24,8 @@ INSERT INTO employs VALUES (1, 'Manager', '1234', 1, 1);
 INSERT INTO employs VALUES (2, 'Cashier', '5678', 2, 1);
 INSERT INTO employs VALUES (3, 'Former', '4321', 1, 0);
 
-INSERT INTO Terminals VALUES ('Terminal 1', '{MACHINE_NAME}', 1);
+-- This machine's row is named by its name, as the server matches a report from the database machine.
+INSERT INTO Terminals VALUES ('{MACHINE_NAME}', '{MACHINE_NAME}', 1);
 INSERT INTO Terminals VALUES ('Terminal 2', 'TILL2', 1);
 INSERT INTO Terminals VALUES ('Terminal 3', 'TILL3', 0);
 
