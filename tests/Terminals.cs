@@ -65,13 +65,22 @@ namespace UpgradeSystem.Tests
         /// </summary>
         public static void Seed(string terminal, int networkStatus, string databaseServer)
         {
-            var seed = Path.Combine("/tmp", terminal, "seed.cs");
-            File.WriteAllText(seed, "using Microsoft.Win32; using Ixdevia.Enterprise.OnlinePatch; using UpgradeSystem.Tests;\n"
+            CSharp(terminal, "seed", "using Microsoft.Win32; using Ixdevia.Enterprise.OnlinePatch; using UpgradeSystem.Tests;\n"
                 + "MonoProgram.SeedInstall();\n"
                 + "using (var k = Registry.LocalMachine.CreateSubKey(RegistryKeys.RegistryGeneralKeyPath)) k.SetValue(\"Network Status\", " + networkStatus + ");\n"
                 + "using (var k = Registry.LocalMachine.CreateSubKey(RegistryKeys.RegistryDatabaseKeyPath)) { k.SetValue(\"LiveData\", \"Main\"); SqlServerFixture.UseSaLogin(k); }\n"
                 + "using (var k = Registry.LocalMachine.CreateSubKey(RegistryKeys.RegistryDatabaseKeyPath + \"\\\\Main\")) { k.SetValue(\"Server\", \"" + databaseServer + "\"); k.SetValue(\"Database\", \"POS\"); }\n");
-            using (var csharp = Run(terminal, "csharp -r:Ixdevia.Enterprise.OnlinePatch.dll -r:UpgradeSystem.Tests.dll " + seed))
+        }
+
+        /// <summary>
+        /// Runs C# statements as the terminal (csharp), with the shared library and the tests'
+        /// helpers at hand.
+        /// </summary>
+        private static void CSharp(string terminal, string name, string code)
+        {
+            var script = Path.Combine("/tmp", terminal, name + ".cs");
+            File.WriteAllText(script, code);
+            using (var csharp = Run(terminal, "csharp -r:Ixdevia.Enterprise.OnlinePatch.dll -r:UpgradeSystem.Tests.dll " + script))
                 csharp.WaitForExit();
         }
 
@@ -93,10 +102,10 @@ namespace UpgradeSystem.Tests
             var folder = Path.Combine("/tmp", terminal, "pos");
             Directory.CreateDirectory(folder);
             File.WriteAllText(folder + "/Ixdevia.cs", "[assembly: System.Reflection.AssemblyInformationalVersion(\"" + version + "\")] class Ixdevia { static void Main() { } }");
-            File.WriteAllText(folder + "/folder.cs", "using Microsoft.Win32; using Ixdevia.Enterprise.OnlinePatch;\n"
+            using (var mcs = Run(terminal, "mcs -out:" + folder + "/Ixdevia.exe " + folder + "/Ixdevia.cs"))
+                mcs.WaitForExit();
+            CSharp(terminal, "folder", "using Microsoft.Win32; using Ixdevia.Enterprise.OnlinePatch;\n"
                 + "using (var k = Registry.LocalMachine.CreateSubKey(RegistryKeys.RegistryDirectoriesKeyPath)) k.SetValue(\"Short Cuts\", \"" + folder + "\");\n");
-            using (var csharp = Run(terminal, "mcs -out:" + folder + "/Ixdevia.exe " + folder + "/Ixdevia.cs; csharp -r:Ixdevia.Enterprise.OnlinePatch.dll " + folder + "/folder.cs"))
-                csharp.WaitForExit();
         }
 
         /// <summary>
@@ -104,11 +113,8 @@ namespace UpgradeSystem.Tests
         /// </summary>
         public static void WriteSetting(string terminal, string key, string value)
         {
-            var script = Path.Combine("/tmp", terminal, "setting.cs");
-            File.WriteAllText(script, "using Ixdevia.Enterprise.OnlinePatch; using Ixdevia.Enterprise.OnlinePatch.Abstraction;\n"
+            CSharp(terminal, "setting", "using Ixdevia.Enterprise.OnlinePatch; using Ixdevia.Enterprise.OnlinePatch.Abstraction;\n"
                 + "new DatabaseHelper(new OlpRegistry(new FileSystem()), new OlpEnvironment(), new Clock()).Write(\"" + key + "\", \"" + value + "\");\n");
-            using (var csharp = Run(terminal, "csharp -r:Ixdevia.Enterprise.OnlinePatch.dll " + script))
-                csharp.WaitForExit();
         }
 
         /// <summary>
