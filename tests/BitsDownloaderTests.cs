@@ -162,6 +162,16 @@ namespace UpgradeSystem.Tests
             Thread.Sleep(500);
             Assert.Empty(Directory.GetFiles(_target, "BIT*.tmp"));
             Assert.False(File.Exists(second.DestinationPath));
+
+            _server.Gate.Reset();
+            var held = _downloader.CreateDownload(Path.Combine(_target, "held.msp"), Url("patch.msp"), _checksum, 7);
+            _downloader.Dispose();
+            using (var restarted = new BitsDownloader(new FileSystem(), Path.Combine(_folder, "BitsJobInformation.xml")))
+            {
+                var loaded = restarted.GetJobById(held.Guid);
+                loaded.Cancel();
+                WaitFor(loaded, DownloadStatus.Cancelled);
+            }
         }
 
         [Fact]

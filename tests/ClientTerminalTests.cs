@@ -2,6 +2,11 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
+using Ixdevia.Enterprise.OnlinePatch;
+using Ixdevia.Enterprise.OnlinePatch.Abstraction;
+using Ixdevia.Enterprise.OnlinePatch.Config;
+using Ixdevia.Enterprise.OnlinePatch.UpgradeService;
+using Moq;
 using Xunit;
 
 namespace UpgradeSystem.Tests
@@ -104,6 +109,14 @@ namespace UpgradeSystem.Tests
             Terminals.StartService(Terminals.Client);
             MonoProgram.WaitFor(() => Terminals.Log(Terminals.Client).Contains("Service running mode switched to Server"), 30);
             Assert.Contains("Write OnlinePatch.UpgradeMaster: olp-client", Terminals.Log(Terminals.Client));
+
+            // The database machine is known by its name whatever the letter case.
+            var environment = new Mock<IOlpEnvironment>();
+            environment.Setup(e => e.LocalMachineName).Returns("SHOPDB");
+            var registry = new Mock<IOlpRegistry>();
+            registry.Setup(r => r.LiveDataSource).Returns(new DataSource("SHOPDB\\SQLEXPRESS", "Pos"));
+            registry.Setup(r => r.NetworkStatus).Returns(NetworkStatus.Client);
+            Assert.True(new ServiceModeDiscovery(new Mock<IOlpConfig>().Object, environment.Object, registry.Object, new Clock(), new Mock<IOlpSystemSettings>().Object).TryFindServerFromRegistry(false));
         }
 
         public void Dispose()

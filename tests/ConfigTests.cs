@@ -20,6 +20,8 @@ namespace UpgradeSystem.Tests
             var reloaded = new OlpConfig(new OlpConfigProvider(source, new OlpConfigInitialiser(new Clock())), new Clock());
             Assert.False(reloaded.AutoDownload);
             Assert.Equal(new Version(7, 31, 12, 4), ((IReadOnlyOlpConfig)reloaded)[SupportedProduct.POS].Available.ProductVersion);
+            var empty = new OlpConfig(new OlpConfigProvider(new InMemoryOlpConfigSource(new byte[0]), new OlpConfigInitialiser(new Clock())), new Clock());
+            Assert.True(empty.AutoDownload);
         }
     }
 }

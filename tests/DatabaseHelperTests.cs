@@ -46,11 +46,14 @@ namespace UpgradeSystem.Tests
             string missing;
             Assert.False(_database.TryRead("No.Such.Setting", out missing));
 
+            int active;
             _database.Write("OnlinePatch.TestValue", 5);
             _database.Write("OnlinePatch.TestValue", 6);
             Assert.Equal(6, _database.Read<int>("OnlinePatch.TestValue"));
+            _database.Write<string>("OnlinePatch.TestValue", null);
+            Assert.Equal(7, _database.Read("OnlinePatch.TestValue", 7));
+            Assert.False(_database.TryRead("OnlinePatch.TestValue", out active));
 
-            int active;
             Assert.True(_database.TryReadCommunicationProcessIsActive("AuditTrail", out active));
             Assert.Equal(1, active);
             Assert.False(_database.TryReadCommunicationProcessIsActive("NoSuchProcess", out active));

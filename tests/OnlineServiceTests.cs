@@ -189,10 +189,14 @@ namespace UpgradeSystem.Tests
             };
             Assert.True(OnOwnThread(_notifier.TryCheckForUpdatesFromIxdevia));
             Assert.Equal("7.31.12.5", Version(UpgradePackageVersionType.AvailableVersion));
+            // Another product's installer whose name holds the POS name is kept.
+            var other = Path.Combine(Directory.CreateDirectory(Constants.PendingUpgradePath).FullName, "POSNET-6.9.0.1.msi");
+            File.WriteAllText(other, "");
 
             Assert.True(Download(InputSignal.NoSignal));
             MonoProgram.WaitFor(() => Version(UpgradePackageVersionType.DownloadedVersion) == "7.31.12.5");
             Assert.True(File.Exists(PatchFile));
+            Assert.True(File.Exists(other));
             MonoProgram.WaitFor(() => announced != null, 10);
             Assert.Equal("7.31.12.5", announced);
             Assert.NotNull(OnOwnThread(_notifier.GetStatus));
@@ -228,9 +232,14 @@ namespace UpgradeSystem.Tests
         [Fact]
         public void SettingsAreWrittenToTheConfigurationAndReadBack()
         {
+            // A service on a day-before-month machine reads the notifier's invariant times as sent.
+            var lang = Environment.GetEnvironmentVariable("LANG");
+            Environment.SetEnvironmentVariable("LANG", "en_GB.UTF-8");
+            RestartWith(NoScheduledCheck);
+            Environment.SetEnvironmentVariable("LANG", lang);
             var config = new ConfigHelper(_notifier.GetConfigurationValue, _notifier.SetConfigurationValue);
             OnOwnThread(() => config.AutoDownload = false);
-            OnOwnThread(() => config.InstallStartTime = DateTime.Today.AddHours(23));
+            OnOwnThread(() => config.InstallStartTime = new DateTime(2026, 1, 13, 23, 0, 0));
             Assert.False(OnOwnThread(() => config.AutoDownload));
             Assert.Equal(TimeSpan.FromHours(23), OnOwnThread(() => config.InstallStartTime).TimeOfDay);
             Assert.Contains("<AutoDownload>false</AutoDownload>", File.ReadAllText(Constants.ConfigurationFilePath));
@@ -330,6 +339,13 @@ namespace UpgradeSystem.Tests
                 Assert.Equal(0, key.GetValue("UpgradeStatus"));
             Thread.Sleep(3000);
             Assert.Single(initiated);
+
+            // A restart within 15 minutes of an initiated install starts it again.
+            logStart = new FileInfo(Constants.UpgradeServiceLogPath).Length;
+            _database.Write("OnlinePatch.ConfigurationFileUpdatedDateTime", DateTime.Now.ToString(CultureInfo.InvariantCulture));
+            RestartWith(NoScheduledCheck + "<ServiceStatus>UpgradeInitiated</ServiceStatus><ShutdownGracePeriodMinutes>0</ShutdownGracePeriodMinutes>"
+                + DownloadedPatch("<InstallationInProgress>true</InstallationInProgress>"));
+            MonoProgram.WaitFor(() => MonoProgram.ReadLog(Constants.UpgradeServiceLogPath, logStart).Contains("An installation for POS was about to start"));
         }
 
         [Fact]

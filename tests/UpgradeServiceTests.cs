@@ -81,6 +81,10 @@ namespace UpgradeSystem.Tests
 
             Assert.Throws<FormatException>(() => new CommandLineOptions(new[] { "-upgrade", "POS" }));
             Assert.Throws<FormatException>(() => new CommandLineOptions(new[] { "-upgrade", "pos", "server" }));
+
+            // A finished run lets go of the mutex, so the next run is not taken for a second copy.
+            Assert.Equal(0, InterprocessHandover.WithMutex("Global\\OlpTestRun", () => 2, () => 0));
+            Assert.Equal(0, InterprocessHandover.WithMutex("Global\\OlpTestRun", () => 2, () => 0));
         }
     }
 
@@ -277,6 +281,7 @@ namespace UpgradeSystem.Tests
             // With a client terminal to wait for, the server's own result waits for the timer.
             core.ReportUpgradeStatus(UpgraderApplicationStatus.UpgradeSuccess, "", "", 501, true, "TILL1");
             Assert.Null(sent);
+            core.StartReportUpgradeStatusTimer();
             typeof(UpgraderCore).GetMethod("ReportUpgradeStatusTimerElapsed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                 .Invoke(core, new object[] { null, null });
 
@@ -284,6 +289,8 @@ namespace UpgradeSystem.Tests
             sent(service.Object);
             service.Verify(x => x.ReportUpgradeStatus(It.Is<ixdevia.com.au.Enterprise.OnlineServices.Administration._7._31._12.UpgradeStatusContract.UpgradeStatusContract>(
                 r => r.PatchDetailsId == 501 && r.IsInstallationSuccessful && r.IsServer && r.TerminalName == "TILL1")));
+            // Every terminal has reported, so the timer that repeats until then stops.
+            Assert.False(((System.Timers.Timer)typeof(UpgraderCore).GetField("_reportUpgradeStatusTimer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(core)).Enabled);
         }
     }
 }

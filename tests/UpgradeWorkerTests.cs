@@ -55,7 +55,9 @@ namespace UpgradeSystem.Tests
 
             // Without a serial, POS gets the minor-upgrade arguments; a /V option's inner text is
             // what msiexec gets.
-            Assert.Contains("REINSTALL=ALL REINSTALLMODE=vomus /norestart /qn /l*v " + _log, Prepare("POS.msi", "", null).Arguments);
+            var msi = Prepare("POS.msi", "", null).Arguments;
+            Assert.StartsWith("/i \"", msi);
+            Assert.Contains("REINSTALL=ALL REINSTALLMODE=vomus /norestart /qn /l*v " + _log, msi);
             var setup = Prepare("setup.exe", "/S /V\"/qn /l* other.log\"", null);
             Assert.Equal(Path.Combine(Constants.PendingUpgradePath, "setup.exe"), setup.FileName);
             Assert.StartsWith("/S /V\"", setup.Arguments);
@@ -74,10 +76,21 @@ namespace UpgradeSystem.Tests
         }
 
         [Fact]
-        public void AMissingPackageIsRefused()
+        public void AMissingPackageIsRefusedAndAnAbortWaitsOnTheSetup()
         {
             Assert.False(new ProductUpgrader(new FileSystem(), new Clock(), _controller.Object).PrepareUpgrade(SupportedProduct.POS, "POS-missing.msp", "", "1"));
             Assert.Empty(_created);
+
+            // An abort that finds no child to kill waits between its looks instead of spinning.
+            File.WriteAllText(Path.Combine(Constants.PendingUpgradePath, "POS.msp"), "");
+            var setup = new Mock<IProcess>();
+            setup.SetupSequence(p => p.HasExited).Returns(false).Returns(false).Returns(true);
+            _controller.Setup(c => c.Create(It.IsAny<ProcessStartInfo>())).Returns(setup.Object);
+            _controller.Setup(c => c.GetChildren(setup.Object)).Returns(new IProcess[0]);
+            var upgrader = new ProductUpgrader(new FileSystem(), new Clock(), _controller.Object);
+            Assert.True(upgrader.PrepareUpgrade(SupportedProduct.POS, "POS.msp", "", "1"));
+            upgrader.Abort();
+            setup.Verify(p => p.WaitForExit(It.IsAny<int>()), Times.Exactly(2));
         }
 
         public void Dispose()

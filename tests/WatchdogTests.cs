@@ -45,7 +45,7 @@ namespace UpgradeSystem.Tests
         {
             var database = new DatabaseHelper(new OlpRegistry(new FileSystem()), new OlpEnvironment(), new Clock());
             database.Write("CommunicationServer.HeartbeatTimeSeconds", 60);
-            database.Write("CommunicationServer.HostAddress", System.Net.Dns.GetHostName());
+            database.Write("CommunicationServer.HostAddress", System.Net.Dns.GetHostName().ToUpperInvariant());
             var settings = new SystemSettings(new GlobalSettingsProvider(database), database, _clock.Object);
             var watcher = new CommunicationServiceWatcher(settings, _clock.Object);
 

@@ -540,12 +540,14 @@ namespace Ixdevia.Enterprise.OnlinePatch
 					+ "insert SystemSettings([Id], [Key], [Value]) values (@id, @settingKey, @settingValue) "
 					+ "end";
 
-				TypeConverter converter = TypeDescriptor.GetConverter(value);
+				// A null value has no converter and uses the empty representation.
+				TypeConverter converter = value == null ? null : TypeDescriptor.GetConverter(value);
 				// Enums skip the converter and use the trimmed representation. The converter's
-				// output is not trimmed to ValueFieldLength.
+				// output is trimmed to ValueFieldLength too.
 				if (!typeof(T).IsEnum && converter != null && converter.IsValid(value) && converter.CanConvertTo(typeof(string)))
 				{
-					updateCommand.Parameters.Add(new System.Data.SqlClient.SqlParameter("@settingValue", converter.ConvertToString(value)));
+					string converted = converter.ConvertToString(value);
+					updateCommand.Parameters.Add(new System.Data.SqlClient.SqlParameter("@settingValue", converted.Length > ValueFieldLength ? converted.Substring(0, ValueFieldLength) : converted));
 				}
 				else
 				{
@@ -625,10 +627,17 @@ namespace Ixdevia.Enterprise.OnlinePatch
 				// Attempt to use an existing converter that can understand the result
 				if (converter != null && converter.CanConvertFrom(typeof(string)))
 				{
-					// A string the converter cannot parse throws here and is not caught by the
-					// handlers below.
-					result = (T)converter.ConvertFromString(stringValue);
-					return true;
+					// A string the converter cannot parse counts as no value.
+					try
+					{
+						result = (T)converter.ConvertFromString(stringValue);
+						return true;
+					}
+					catch (Exception)
+					{
+						result = default(T);
+						return false;
+					}
 				}
 			}
 

@@ -38,6 +38,11 @@ namespace Ixdevia.Enterprise.OnlinePatch
                 {
                     mutex.ReleaseMutex();
                 }
+
+                if (mutex != null)
+                {
+                    mutex.Dispose();
+                }
             }
         }
 

@@ -61,6 +61,7 @@ namespace Ixdevia.Enterprise.OnlinePatch
             if (!WindowsIdentity.GetCurrent().IsSystem)
             {
                 Log.Info("Not running as system user so can only uninstall for the current user.");
+                RestoreConfig(disk);
                 return;
             }
             // The list is materialized so the same session objects are disposed in the finally

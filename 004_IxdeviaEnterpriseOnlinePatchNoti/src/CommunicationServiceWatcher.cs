@@ -132,15 +132,15 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierWatchdogApplication
         }
 
         /// <summary>
-        /// True when the configured host address equals the machine name or one of its IP strings,
-        /// compared ordinally and case-sensitively. DNS failures propagate out of the constructor.
+        /// True when the configured host address equals the machine name, compared without case, or
+        /// one of its IP strings. DNS failures propagate out of the constructor.
         /// </summary>
         private bool IsServerMachine()
         {
             var communicationServerAddress = _systemSettings.CommunicationServerHostAddress;
             var hostName = Dns.GetHostName();
             var hostInfo = Dns.GetHostEntry(hostName);
-            return String.CompareOrdinal(communicationServerAddress, hostName) == 0
+            return String.Compare(communicationServerAddress, hostName, StringComparison.OrdinalIgnoreCase) == 0
                 || hostInfo.AddressList.Any(ip => String.CompareOrdinal(communicationServerAddress, ip.ToString()) == 0);
         }
 

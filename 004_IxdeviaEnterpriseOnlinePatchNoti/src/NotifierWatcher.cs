@@ -101,8 +101,10 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierWatchdogApplication
                     return;
             }
 
-            var process = _processController.Create(BuildNotifierStartInfo());
-            process.Start();
+            using (var process = _processController.Create(BuildNotifierStartInfo()))
+            {
+                process.Start();
+            }
             Log.Info("Successfully started Notifier Application for user \"{0}\"", Environment.UserName);
         }
 

@@ -85,6 +85,9 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierWatchdogApplication
                         Log.Info("Successfully started Online Marketing Application for user \"{0}\"", session.UserName);
                     else
                         Log.Warn("Could not start Online Marketing Application for user \"{0}\"", session.UserName);
+
+                    if (process != null)
+                        process.Dispose();
                 });
             }
             catch (Exception)

@@ -145,9 +145,13 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierWatchdogApplication
 
                     var instanceOwner = processController.GetProcessOwner(instance.Id);
                     // Only same-named instances not owned by SYSTEM are killed. Another SYSTEM
-                    // instance keeps the name, so this one exits.
+                    // instance keeps the name, so this one exits. A killed instance holds the
+                    // name until it has exited, so the kill is awaited.
                     if (instanceOwner.ToUpper() != "SYSTEM")
+                    {
                         instance.Kill();
+                        instance.WaitForExit();
+                    }
                 }
             }
             finally

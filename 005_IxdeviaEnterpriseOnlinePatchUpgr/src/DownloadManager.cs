@@ -193,7 +193,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService {
             }
             else
             {
-                _job.StatusChanged += (sender, args) =>
+                EventHandler<EventArgs> onStatusChanged = null;
+                onStatusChanged = (sender, args) =>
                 {
                     // The check drops events from a job this manager no longer holds, so a
                     // disposed or replaced job cannot raise StatusChanged for the current one.
@@ -210,13 +211,15 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService {
 
                     // Transferred and Error end this job's event flow here, and the job is
                     // disposed inside the handler; TryToComplete still reads _job afterwards,
-                    // so the fields it uses must stay readable after disposal.
-                    if (_job.DownloadStatus == DownloadStatus.Downloaded || _job.DownloadStatus == DownloadStatus.Error)
+                    // so the fields it uses must stay readable after disposal. The job is read
+                    // from the parameter, as a handler above may already have let go of it.
+                    if (job.DownloadStatus == DownloadStatus.Downloaded || job.DownloadStatus == DownloadStatus.Error)
                     {
-                        _job.StatusChanged -= StatusChanged;
-                        _job.Dispose();
+                        job.StatusChanged -= onStatusChanged;
+                        job.Dispose();
                     }
                 };
+                _job.StatusChanged += onStatusChanged;
             }
         }
 

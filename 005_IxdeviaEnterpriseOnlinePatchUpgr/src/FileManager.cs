@@ -202,7 +202,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
         {
             int index;
             var info = string.Empty;
-            while ((index = logString.IndexOf(valueToFind, StringComparison.Ordinal)) > 0)
+            while ((index = logString.IndexOf(valueToFind, StringComparison.Ordinal)) >= 0)
             {
                 int start;
                 int length;
@@ -212,12 +212,12 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                     start = 0;
                     length = logString.Length;
                 }
-                else if (index < 3000 && logString.Length - index > 3000)
+                else if (index < 3000 && logString.Length - index >= 3000)
                 {
                     start = 0;
                     length = index + 3000;
                 }
-                else if (index > 3000 && logString.Length - index < 3000)
+                else if (index >= 3000 && logString.Length - index < 3000)
                 {
                     start = index - 3000;
                     length = 3000 + (logString.Length - index);

@@ -140,11 +140,11 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             using (Log.DebugScoped("Notifier Client {0} called TryInstallUpdates({1})", ClientAddress, product))
             {
                 // Unless the registry allows any database directory, installing is refused when
-                // the database file path differs from the default SQL data directory. The string
-                // comparison is exact and case-sensitive.
+                // the database file path differs from the default SQL data directory. Windows
+                // paths are compared without case.
                 if (!_registry.OlpAllowAnyDbDirectory)
                 {
-                    if (!_databaseHelper.DatabaseFilePath.Equals(_registry.DefaultSqlDataDirectory))
+                    if (!_databaseHelper.DatabaseFilePath.Equals(_registry.DefaultSqlDataDirectory, StringComparison.OrdinalIgnoreCase))
                     {
                         Log.Error("Installation stopped: Ixdevia database is located at a different location. Contact Northwind helpdesk for assistance.");
                         return false;
@@ -267,24 +267,23 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                     {
                         case "UpdateCheckTime":
                             DateTime updateCheckTime;
-                            // Parsing uses the current culture, unlike GetConfigurationValue,
-                            // which writes invariant text. A time-only string such as "15:00:00"
-                            // takes today's date.
-                            if (!DateTime.TryParse(value, out updateCheckTime))
+                            // Parsed in the invariant culture that GetConfigurationValue writes.
+                            // A time-only string such as "15:00:00" takes today's date.
+                            if (!DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out updateCheckTime))
                                 DateTime.TryParse("15:00:00", out updateCheckTime);
 
                             _configSettings.UpdateCheckTime = updateCheckTime;
                             break;
                         case "DownloadStartTime":
                             DateTime downloadStartTime;
-                            if (!DateTime.TryParse(value, out downloadStartTime))
+                            if (!DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out downloadStartTime))
                                 DateTime.TryParse("16:00:00", out downloadStartTime);
 
                             _configSettings.DownloadStartTime = downloadStartTime;
                             break;
                         case "InstallStartTime":
                             DateTime installStartTime;
-                            if (!DateTime.TryParse(value, out installStartTime))
+                            if (!DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out installStartTime))
                                 DateTime.TryParse("17:00:00", out installStartTime);
 
                             _configSettings.InstallStartTime = installStartTime;
@@ -347,14 +346,14 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                             break;
                         case "NextDownloadStartTime":
                             DateTime nextDownloadStartTime;
-                            if (!DateTime.TryParse(value, out nextDownloadStartTime))
+                            if (!DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out nextDownloadStartTime))
                                 DateTime.TryParse("16:00:00", out nextDownloadStartTime);
 
                             _configSettings.NextDownloadStartTime = nextDownloadStartTime;
                             break;
                         case "NextInstallStartTime":
                             DateTime nextInstallStartTime;
-                            if (!DateTime.TryParse(value, out nextInstallStartTime))
+                            if (!DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out nextInstallStartTime))
                                 DateTime.TryParse("17:00:00", out nextInstallStartTime);
 
                             _configSettings.NextInstallStartTime = nextInstallStartTime;

@@ -81,6 +81,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService {
 					return UpgraderApplicationStatus.UpgradeSuccess;
 				}
 
+				// Only the file name is kept, so the package stays inside the pending folder.
+				patchDetails.PackageFileName = Path.GetFileName( patchDetails.PackageFileName );
 				if (upgraderApplicationStatus == UpgraderApplicationStatus.Normal) {
 					string installerPath = Constants.PendingUpgradePath + @"\" + patchDetails.PackageFileName;
 					if (_disk.FileExists( installerPath )) {

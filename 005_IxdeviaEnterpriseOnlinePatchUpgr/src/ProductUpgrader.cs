@@ -214,6 +214,9 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                         break;
                     }
                 }
+
+                // Nothing killed yet: wait a second before looking for children again.
+                this._setupProcess.WaitForExit(1000);
             }
 
             Log.Debug("Aborted install");
@@ -416,9 +419,9 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 
                 case InstallerType.Msi:
                 case InstallerType.Msp:
-                    // Fully argumented MSI
+                    // Fully argumented MSI: a full package is installed (/i), a patch applied (/p)
                     setupInfo.FileName = "msiexec.exe";
-                    setupInfo.Arguments = ReplaceOrAddInstallerPath(msiArgs, path);
+                    setupInfo.Arguments = ReplaceOrAddInstallerPath(msiArgs, path, installerType == InstallerType.Msi ? "/i" : "/p");
                     break;
 
                 case InstallerType.UpdateExe:
@@ -487,18 +490,18 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             return false;
         }
 
-        private static string ReplaceOrAddInstallerPath(string arguments, string installerPath)
+        private static string ReplaceOrAddInstallerPath(string arguments, string installerPath, string option)
         {
             var existingArgs = ArgumentSplitter.Split(arguments).ToArray();
             var newArgs = new StringBuilder();
-            newArgs.Append("/p \"");
+            newArgs.Append(option + " \"");
             newArgs.Append(installerPath);
             newArgs.Append('"');
             for (int argIndex = 0; argIndex < existingArgs.Length; argIndex++)
             {
-                if (existingArgs[argIndex] == "/p" && argIndex != existingArgs.Length - 1)
+                if (existingArgs[argIndex] == option && argIndex != existingArgs.Length - 1)
                 {
-                    Log.Info("Skipping supplied /p option");
+                    Log.Info("Skipping supplied {0} option", option);
                     argIndex++;  // skip this argument and it's successor
                 }
                 else

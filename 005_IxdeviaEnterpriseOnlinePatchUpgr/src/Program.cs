@@ -59,7 +59,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 InterprocessHandover.WithMutex(mutexName, 
                     () =>
                     {
-                        Log.Error("Tried to run as {0}, but another copy is already running");
+                        Log.Error("Tried to run as {0}, but another copy is already running", options.Mode);
                         return 2; // Stopped due to already running
                     },
                     () =>

@@ -164,7 +164,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
         {
             bool registryDbServerNameIsLocalMachine = false;
             string dbName = GetDatabaseServerName();
-            if (dbName.Equals("(local)") || dbName.Equals(_environment.LocalMachineName))
+            if (dbName.Equals("(local)") || dbName.Equals(_environment.LocalMachineName, StringComparison.OrdinalIgnoreCase))
             {
                 Log.Debug("This machine's hostname matches the name of the DB server in the registry");
                 registryDbServerNameIsLocalMachine = true;

@@ -322,9 +322,9 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 }
             };
 
-            // AutoReset is false, so the report timer fires once per StartReportUpgradeStatusTimer
-            // call and does not repeat by itself.
-            _reportUpgradeStatusTimer = new Timer(ReportUpgradeStatusTimerInterval) { AutoReset = false };
+            // The report timer fires every 15 minutes from StartReportUpgradeStatusTimer until
+            // every terminal has reported its success.
+            _reportUpgradeStatusTimer = new Timer(ReportUpgradeStatusTimerInterval);
             _reportUpgradeStatusTimer.Elapsed += ReportUpgradeStatusTimerElapsed;
         }
 
@@ -922,7 +922,12 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                             }
                         }
 
-                        // NB: Don't set internal state here as InitiateUpgrade modifies it too
+                        // InitiateUpgrade starts only from Normal and sets the rest of the state.
+                        if (ApplicationStatus == UpgraderApplicationStatus.Unknown)
+                        {
+                            ApplicationStatus = UpgraderApplicationStatus.Normal;
+                        }
+
                         if (InitiateUpgrade(ProductToUpgrade))
                         {
                             Log.Info("An installation for {0} was about to start", ProductToUpgrade);
@@ -1687,6 +1692,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                     
                     Log.Info("Application status set to Normal as the database server machine is in normal state for too long");
                     _dbUpgradeCheckCounter = 0;
+                    _dbNormalStateCounter = 0;
                     return UpgraderApplicationStatus.Normal;
 
                 // An unreachable database machine abandons the wait at once.
@@ -2351,6 +2357,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 {
                     _installationSuccessClientTerminalsCount = 0;
 
+                    _reportUpgradeStatusTimer.Enabled = false;
                     Log.Info("Report Upgrade Status Timer has been stopped.");
 
                     if (ReportToIxdevia(_upgradeStatus))
@@ -2415,6 +2422,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             if (patchDetailsId == 0)
             {
                 Log.Error("Could not report to Contoso Server : Patch details not found");
+                // Set here too, so InitiateUpgrade does not ask the database machine again.
+                IsDatabaseMachineReachable = false;
                 return;
             }
 
@@ -2521,7 +2530,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                         {
                             _peerClientManager.BroadCast_StartKillerThread(
                                 DatabaseMachineEndpointAddress, productToUpgrade);
-                            _processKiller.Start(_productManager.GetProvider(ProductToUpgrade).ProductRelatedExes, ServiceMode, true);
+                            _processKiller.Start(_productManager.GetProvider(productToUpgrade).ProductRelatedExes, ServiceMode, true);
                             Log.Info("Starting killer thread on OLP server");
                         }
 
@@ -2589,6 +2598,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 // The timer thread is joined before the hosts are closed, so no tick can use a
                 // host that is being closed.
                 StopTimer();
+                _reportUpgradeStatusTimer.Dispose();
 
                 if (_notifierHost != null && _notifierHost.State == CommunicationState.Opened)
                 {

@@ -79,7 +79,14 @@ namespace Ixdevia.Enterprise.OnlinePatch.Abstraction
                 {
                     if (parentIds.Add(child.Id))
                     {
-                        children.Add(new OlpProcess(Process.GetProcessById(child.Id)));
+                        try
+                        {
+                            children.Add(new OlpProcess(Process.GetProcessById(child.Id)));
+                        }
+                        catch (ArgumentException)
+                        {
+                            // The child exited after the snapshot.
+                        }
                         itemsFound = true;
                     }
                 }

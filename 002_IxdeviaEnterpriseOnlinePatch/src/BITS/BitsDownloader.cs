@@ -73,9 +73,12 @@ namespace Ixdevia.Enterprise.OnlinePatch.BITS
             _configFilename = configFilename;
 
             // Jobs saved by an earlier run are loaded before the thread starts, so the first poll
-            // already sees them. Loaded jobs have no SignalReceived handler attached, so Pause,
-            // Resume, Cancel and Dispose on them queue nothing.
+            // already sees them. Loaded jobs get the same SignalReceived handler as new ones.
             _jobs.AddRange(BitsConfig.Load(_disk, configFilename));
+            foreach (var job in _jobs)
+            {
+                job.SignalReceived += OnJobSignalReceived;
+            }
 
             _downloaderThread = new OlpThread(BackgroundDownloadThread);
             _downloaderThread.Start();
@@ -125,6 +128,11 @@ namespace Ixdevia.Enterprise.OnlinePatch.BITS
                 {
                     Log.Error("Error creating BITS job: {0}", ex);
                     job.DownloadStatus = DownloadStatus.Error;
+                    // A job created before the failure would stay suspended in BITS.
+                    if (copyJob != null)
+                    {
+                        copyJob.Cancel();
+                    }
                 }
                 finally
                 {

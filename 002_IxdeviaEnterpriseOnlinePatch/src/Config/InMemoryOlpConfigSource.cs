@@ -31,11 +31,13 @@ namespace Ixdevia.Enterprise.OnlinePatch.Config
             using (var stream = new MemoryStream(_bytes))
             {
                 var xmlDoc = new XmlDocument { XmlResolver = null };
-                xmlDoc.Load(stream);
+                // XmlDocument.Load throws on a stream with no root, so empty bytes are not loaded.
+                if (_bytes.Length > 0)
+                {
+                    xmlDoc.Load(stream);
+                }
 
-                // A document with no root element is handed to the initialiser. Note that
-                // XmlDocument.Load throws on a stream with no root, so an empty byte array never
-                // reaches this point.
+                // A document with no root element is handed to the initialiser.
                 if (xmlDoc.DocumentElement == null)
                 {
                     initialiser.Initialise(xmlDoc);

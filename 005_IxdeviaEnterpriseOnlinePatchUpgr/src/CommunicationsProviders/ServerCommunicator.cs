@@ -619,9 +619,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders
         private static int Len(string s) { return s?.Length ?? 0; }
 
         /// <summary>
-        /// Deletes at most one file in the pending folder whose name contains the product name,
-        /// compared without case. Because this is a substring match, a product name inside another
-        /// product's file name also matches.
+        /// Deletes at most one file in the pending folder whose name holds the product name as a
+        /// word of its own, compared without case.
         /// </summary>
         private void RemoveDiscardedPackageFiles(SupportedProduct product)
         {
@@ -629,7 +628,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders
             foreach (var pkgFile in downloadFolders)
             {
                 var fileName = Path.GetFileName(pkgFile);
-                var compareNameWithProduct = fileName.ToUpperInvariant().Contains(product.ToString().ToUpperInvariant());
+                // The product name must stand alone, so POS does not match a POSNET file.
+                var compareNameWithProduct = System.Text.RegularExpressions.Regex.IsMatch(fileName, "(?<![A-Z])" + product + "(?![A-Z])", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 if (product == SupportedProduct.UpgradeService)
                 {
                     // POSNET files could either contain POSNET or OLP (pre 6.8 files)
