@@ -52,6 +52,16 @@ namespace UpgradeSystem.Tests
                 Assert.False(control("btnCheckNow").Enabled);
                 state.ApplicationStatus = UpgraderApplicationStatus.RemoteUpgradeInProgress;
                 Assert.Equal(Strings.Get("UpgradeInProgressOnDBMS"), control("lblUpdateProgressString").Text);
+
+                // The tray menu's last item quits the notifier.
+                var menu = new NotifierContextMenu(state);
+                var quit = false;
+                menu.Exit += (sender, args) => quit = true;
+                menu.Refresh();
+                var items = ((System.Windows.Forms.ContextMenu)typeof(NotifierContextMenu).GetField("_contextMenu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(menu)).MenuItems;
+                Assert.Equal("Exit", items[items.Count - 1].Text);
+                items[items.Count - 1].PerformClick();
+                Assert.True(quit);
             }
             finally
             {

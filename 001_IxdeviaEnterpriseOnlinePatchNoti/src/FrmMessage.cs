@@ -37,6 +37,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                 };
 
                 FrmMessage.ShowDialog();
+                // The result stays readable once the closed dialog is disposed.
+                FrmMessage.Dispose();
 
                 // Each button has its own DialogResult, so clicking it closes the dialog with Yes,
                 // No or OK.

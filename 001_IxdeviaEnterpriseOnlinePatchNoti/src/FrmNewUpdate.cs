@@ -267,6 +267,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                 {
                     var enterPinForm = new FrmEmployeePin(this._pinStorage) {StartPosition = FormStartPosition.CenterParent};
                     enterPinForm.ShowDialog(this);
+                    enterPinForm.Dispose();
                     // A failed PIN closes the dialog before the cursor change, any action or the
                     // settings timestamp.
                     if (!enterPinForm.IsPinValid)

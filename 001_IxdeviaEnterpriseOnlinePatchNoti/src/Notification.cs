@@ -367,6 +367,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
 
                 var frmUpdate = new FrmNewUpdate(this, _olpSystemSettings, _communicator, _pinStorage, alreadyDownloaded, availableProduct);
                 frmUpdate.ShowDialog();
+                frmUpdate.Dispose();
             }
         }
         

@@ -63,7 +63,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
             // them.
             _contextMenu.MenuItems.Clear();
 
-            // Package-creation mode gets an empty menu.
+            // Package-creation mode gets only the exit item.
             if (_notification.ServerMode != Mode.PackageCreation)
             {
                 MenuItem openUpdateItem = AddMenuItem("UpdateManager", _notification.ShowMainForm);
@@ -78,6 +78,15 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
 
                 AddMenuItem("InstallUpdates", () => _notification.ShowNewUpdateForm(true));
             }
+
+            AddMenuItem("Exit", () =>
+            {
+                var handler = Exit;
+                if (handler != null)
+                {
+                    handler(this, EventArgs.Empty);
+                }
+            });
         }
 
         private MenuItem AddMenuItem(string stringId, Action func)

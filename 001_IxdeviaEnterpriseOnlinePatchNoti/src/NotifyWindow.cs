@@ -530,8 +530,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
             }
 
             // Hovering over any hit area restarts the Visible phase, which also stops a fade that
-            // is in progress.
-            if (_focusedControl != ChildControl.None && _popup.ResetTimeoutOnMouse)
+            // is in progress. A popup with a timeout of zero or less has no Visible phase.
+            if (_focusedControl != ChildControl.None && _popup.ResetTimeoutOnMouse && _popup.TimeoutMs > 0)
             {
                 // Keep Window open while mouse is inside
                 TransitionToState(State.Visible);
@@ -571,9 +571,11 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
         {
             ChildControl mouseUp = ChildFromPosition(ToWindow(Cursor.Position));
             // A click only counts when the button goes down and up over the same child. Releasing
-            // elsewhere cancels the click, but _clickedControl is not reset on that path.
+            // elsewhere cancels the click and clears the pressed child.
             if (e.Button != MouseButtons.Left || mouseUp != _clickedControl)
             {
+                _clickedControl = ChildControl.None;
+                Invalidate();
                 base.OnMouseUp(e);
                 return;
             }

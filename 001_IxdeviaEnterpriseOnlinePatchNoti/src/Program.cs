@@ -120,16 +120,16 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
 
         private static void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            // Terminating exceptions return at once without logging. Only non-terminating ones are
-            // logged as fatal and then end the process.
-            if (e.IsTerminating)
+            // Non-terminating exceptions return at once. Terminating ones are logged as fatal and
+            // then end the process.
+            if (!e.IsTerminating)
             {
                 return;
             }
 
             try
             {
-                Log.Fatal("Unhandled exception received, terminating process");
+                Log.Fatal("Unhandled exception received, terminating process: {0}", e.ExceptionObject);
             }
             // We expect that no code in the Log.Fatal call path will throw any exceptions, but just in case
             finally

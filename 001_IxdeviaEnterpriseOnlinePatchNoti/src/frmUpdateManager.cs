@@ -375,6 +375,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                     grpboxConfiguration = { Enabled = isPinValid }
                 };
                 frmAdvSettings.ShowDialog();
+                frmAdvSettings.Dispose();
             }
         }
 
@@ -898,6 +899,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                 StartPosition = FormStartPosition.CenterParent
             };
             frmEmployeePin.ShowDialog(this);
+            frmEmployeePin.Dispose();
 
             if (!frmEmployeePin.IsPinProvided)
             {

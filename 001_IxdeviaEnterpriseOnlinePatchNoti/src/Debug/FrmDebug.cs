@@ -656,13 +656,13 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
         private void btnAvailMand_Click(object sender, EventArgs e)
         {
             var three = MessageBox.Show(this, "Sunset days: Yes = 3, No = 0 (today)", "Sunset Period", MessageBoxButtons.YesNo) == DialogResult.Yes;
-            SetAvailableStatus(PatchStatusCode.Mandatory, three ? 72 : 3);
+            SetAvailableStatus(PatchStatusCode.Mandatory, three ? 72 : 0);
         }
 
         private void btnDownMand_Click(object sender, EventArgs e)
         {
             var three = MessageBox.Show(this, "Sunset days: Yes = 3, No = 0 (today)", "Sunset Period", MessageBoxButtons.YesNo) == DialogResult.Yes;
-            SetDownloadedStatus(PatchStatusCode.Mandatory, three ? 72 : 3);
+            SetDownloadedStatus(PatchStatusCode.Mandatory, three ? 72 : 0);
         }
 
         /// <summary>

@@ -129,7 +129,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
                 b.Append(']');
             }
 
-            output.WriteLine(b.ToString());
+            output.WriteLine("{0}", b.ToString());
         }
 
         /// <summary>
@@ -165,9 +165,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
             // Description is appended without a newline, because WriteLine ends the block.
             b.Append(c.Description);
 
-            // The built text is passed as a format string, so braces in a Description could be
-            // read as format items.
-            output.WriteLine(b.ToString());
+            // The built text is passed as an argument, so braces in a Description stay as they are.
+            output.WriteLine("{0}", b.ToString());
         }
     }
 }

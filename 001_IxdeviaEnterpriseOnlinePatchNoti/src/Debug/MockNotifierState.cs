@@ -62,10 +62,9 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
         {
             // The mock itself acts as both terminal storage and pin storage for the form.
             var updateManager = new FrmUpdateManager(this, OlpSystemSettings, _communicator, Registry, this, this);
-            // Show is called before the position is set, so CenterScreen may not move a form that
-            // is already open.
-            updateManager.Show();
+            // The position is set before Show, so the form opens centred.
             updateManager.StartPosition = FormStartPosition.CenterScreen;
+            updateManager.Show();
             updateManager.WindowState = FormWindowState.Normal;
             updateManager.Visible = true;
             updateManager.Activate();
@@ -237,6 +236,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
 
                 var frmUpdate = new FrmNewUpdate(this, OlpSystemSettings, _communicator, this, alreadyDownloaded, availableProduct);
                 frmUpdate.ShowDialog();
+                frmUpdate.Dispose();
             }
         }
 
