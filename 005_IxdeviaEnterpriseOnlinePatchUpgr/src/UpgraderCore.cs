@@ -386,7 +386,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             // own install, unless the database machine was found unreachable.
             if (productToUpgrade == SupportedProduct.POS
                 && ServiceMode == Mode.Server
-                && _databaseMachineName != _environment.LocalMachineName
+                && !string.Equals(_databaseMachineName, _environment.LocalMachineName, StringComparison.OrdinalIgnoreCase)
                 && !IsDatabaseMachineUpgraded
                 && IsDatabaseMachineReachable)
             {
@@ -1042,7 +1042,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             DatabaseMachineEndpointAddress = "net.tcp://" + databaseServerAddress + ":8585/UpgradeService";
 
             // Is this machine hosting the HOS database?
-            isDbServer = _databaseMachineName == _environment.LocalMachineName;
+            isDbServer = string.Equals(_databaseMachineName, _environment.LocalMachineName, StringComparison.OrdinalIgnoreCase);
             
             Log.Debug("Local: {0} ({1}) DB: {2} ({3}) WCF: {4} IsDB: {5}",
                 _environment.LocalMachineName,
@@ -1950,7 +1950,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                     // this tick.
                     if (product == SupportedProduct.POS
                         && ServiceMode == Mode.Server
-                        && _databaseMachineName != _environment.LocalMachineName
+                        && !string.Equals(_databaseMachineName, _environment.LocalMachineName, StringComparison.OrdinalIgnoreCase)
                         && !IsDatabaseMachineUpgraded)
                     {
                         if (!TryInstallOnDatabaseMachine(SupportedProduct.POS))
