@@ -215,7 +215,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                     }
                 }
 
-                // Nothing killed yet: wait a second before looking for children again.
+                // A second's wait before looking for children again, so the loop does not spin.
                 this._setupProcess.WaitForExit(1000);
             }
 

@@ -386,7 +386,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             // own install, unless the database machine was found unreachable.
             if (productToUpgrade == SupportedProduct.POS
                 && ServiceMode == Mode.Server
-                && !string.Equals(_databaseMachineName, _environment.LocalMachineName, StringComparison.OrdinalIgnoreCase)
+                && !IsCurrentMachineDatabaseServer
                 && !IsDatabaseMachineUpgraded
                 && IsDatabaseMachineReachable)
             {
@@ -1950,7 +1950,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                     // this tick.
                     if (product == SupportedProduct.POS
                         && ServiceMode == Mode.Server
-                        && !string.Equals(_databaseMachineName, _environment.LocalMachineName, StringComparison.OrdinalIgnoreCase)
+                        && !IsCurrentMachineDatabaseServer
                         && !IsDatabaseMachineUpgraded)
                     {
                         if (!TryInstallOnDatabaseMachine(SupportedProduct.POS))
