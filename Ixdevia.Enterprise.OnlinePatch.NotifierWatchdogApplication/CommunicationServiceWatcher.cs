@@ -86,8 +86,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierWatchdogApplication
                 return;
             }
 
-            // Restarts at most every 120000 ms, which matches MaximumRestartFrequencyMinutes.
-            if (!Throttle(ref _lastRestartAttempt, 120000))
+            if (!Throttle(ref _lastRestartAttempt, MaximumRestartFrequencyMinutes * 60000))
                 return;
             
             RestartService();

@@ -94,7 +94,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierWatchdogApplication
         {
             if (notifierProcesses.Length > 0)
             {
-                var owners = _processController.GetProcessOwners("NotifierApplication.exe");
+                var owners = _processController.GetProcessOwners(Constants.NotifierProcessName);
                 // Matching is by user name only, so a same-named user in another session counts as
                 // already served.
                 if (owners.Contains(Environment.UserName))
@@ -112,7 +112,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierWatchdogApplication
         {
             // Only sessions whose user already owns a notifier are skipped, so several users can
             // each get one.
-            var owners = notifierProcesses.Length > 0 ? _processController.GetProcessOwners("NotifierApplication.exe") : new List<string>();
+            var owners = notifierProcesses.Length > 0 ? _processController.GetProcessOwners(Constants.NotifierProcessName) : new List<string>();
             var allSessions = _sessionProvider.GetSessionList(_environment.LocalMachineName);
             try
             {
@@ -153,9 +153,9 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierWatchdogApplication
         /// </summary>
         private static ProcessStartInfo BuildNotifierStartInfo()
         {
-            var assemblyPosition = Assembly.GetExecutingAssembly().Location;
-            var appPath = Path.GetDirectoryName(assemblyPosition);
-            var appFileName = Path.Combine(appPath, "NotifierApplication.exe");
+            var assemblyLocation = Assembly.GetExecutingAssembly().Location;
+            var appPath = Path.GetDirectoryName(assemblyLocation);
+            var appFileName = Path.Combine(appPath, Constants.NotifierProcessName);
 
             return new ProcessStartInfo
             {

@@ -31,7 +31,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierWatchdogApplication
             if (registry == null) throw new ArgumentNullException("registry");
             if (disk == null) throw new ArgumentNullException("disk");
             if (processController == null) throw new ArgumentNullException("processController");
-            if (sessionProvider == null) throw new ArgumentNullException("sessionInfoProvider");
+            if (sessionProvider == null) throw new ArgumentNullException("sessionProvider");
             if (environment == null) throw new ArgumentNullException("environment");
             if (clock == null) throw new ArgumentNullException("clock");
 
@@ -57,7 +57,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierWatchdogApplication
                     || !Throttle(ref _lastStartAttempt, 300000))
                     return;
 
-                var appFileName = Path.Combine(_registry.IxdeviaInstallationPath, "POSOnlineMarketing.exe");
+                var appFileName = Path.Combine(_registry.IxdeviaInstallationPath, Constants.OnlineMarketingProcessName);
                 if (!_disk.FileExists(appFileName))
                 {
                     // The missing-file warning repeats at most every thirty minutes. With
