@@ -74,8 +74,8 @@ namespace Ixdevia.Enterprise.OnlinePatch
         // Datafiles
 
         public static readonly string BitsJobInformationFilePath = Path.Combine(OlpDataPath, "BitsJobInformation.xml");
-        public static readonly string ConfigurationFilePath = Path.Combine(OlpDataPath, "Configuration.xml");
-        public static readonly string InstallationLogPath = Path.Combine(OlpDataPath, "InstallationLogs.xml");
+        public static readonly string ConfigurationFilePath = Path.Combine(OlpDataPath, ConfigurationFilename);
+        public static readonly string InstallationLogPath = Path.Combine(OlpDataPath, InstallationLogFilename);
         public static readonly string BackupConfigurationFilePath = Path.Combine(OlpDataPath, "Configuration.Backup.xml");
 
         // Log Files

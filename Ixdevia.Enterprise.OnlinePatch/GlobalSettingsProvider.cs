@@ -44,16 +44,12 @@ namespace Ixdevia.Enterprise.OnlinePatch
 
         public T Read<T>(string settingKey)
         {
-            var result = _database.Read<T>(settingKey);
-
-            return result;
+            return _database.Read<T>(settingKey);
         }
 
         public T Read<T>(string settingKey, T defaultValue)
         {
-            var result = _database.Read(settingKey, defaultValue);
-
-            return result;
+            return _database.Read(settingKey, defaultValue);
         }
 
         public void Write<T>(string settingKey, T value)

@@ -201,8 +201,7 @@ namespace Ixdevia.Enterprise.OnlinePatch
         password.Append(NextRandom(rand, RandomMax).ToString("x"));
         password.Append("t$");
 
-        string pwd = password.ToString();
-        return pwd;
+        return password.ToString();
       }
     }
 

@@ -218,7 +218,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.Abstraction
             {
                 String[] Owner = new String[2] { String.Empty, String.Empty };
 
-                UInt32 Status = Convert.ToUInt32(MO.InvokeMethod("GetOwner", (Object[])Owner));
+                UInt32 Status = Convert.ToUInt32(MO.InvokeMethod("GetOwner", Owner));
 
                 if (Status == 0)
                 {
@@ -242,7 +242,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.Abstraction
             {
                 String[] Owner = new String[2] { String.Empty, String.Empty };
 
-                UInt32 Status = Convert.ToUInt32(MO.InvokeMethod("GetOwner", (Object[])Owner));
+                UInt32 Status = Convert.ToUInt32(MO.InvokeMethod("GetOwner", Owner));
 
                 if (Status == 0)
                 {

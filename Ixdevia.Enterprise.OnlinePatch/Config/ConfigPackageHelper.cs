@@ -117,15 +117,13 @@ namespace Ixdevia.Enterprise.OnlinePatch.Config
             }
             set
             {
-                string value2;
                 if (value == DateTime.MinValue)
                 {
                     value = null;
                 }
                 // A null date is written as a null string rather than being formatted, and the
                 // getter reads that back as null.
-                value2 = ((!value.HasValue) ? null : XmlUtil.FormatDateTime(value.Value));
-                _setter(_product, _packageType, "SunsetDateTime", value2);
+                _setter(_product, _packageType, "SunsetDateTime", !value.HasValue ? null : XmlUtil.FormatDateTime(value.Value));
             }
         }
 

@@ -96,11 +96,11 @@ namespace Ixdevia.Enterprise.OnlinePatch.Config
                 XmlElement serverTerminalName = xmlDoc.CreateElement("ServerTerminalName");
 
                 configXmlNode.AppendChild(serviceStatus);
-                serviceStatus.InnerText = "Normal";
+                serviceStatus.InnerText = ConfigurationKeys.DefaultServiceStatus;
 
                 configXmlNode.AppendChild(serviceMode);
                 // Unknown as default
-                serviceMode.InnerText = "Unknown";
+                serviceMode.InnerText = ConfigurationKeys.DefaultServiceMode;
 
                 configXmlNode.AppendChild(serverTerminalName);
                 serverTerminalName.InnerText = String.Empty;
@@ -109,11 +109,11 @@ namespace Ixdevia.Enterprise.OnlinePatch.Config
                 // the check time ties it to the midnight-schedule check, so keep them distinct.
                 configXmlNode.AppendChild(updateCheckTime);
                 // Some legacy code requires difference on this time in terms of checking "is install scheduled for midnight".
-                updateCheckTime.InnerText = "15:00:00";
+                updateCheckTime.InnerText = ConfigurationKeys.DefaultUpdateCheckTime;
                 configXmlNode.AppendChild(downloadStartTime);
-                downloadStartTime.InnerText = "16:00:00";
+                downloadStartTime.InnerText = ConfigurationKeys.DefaultDownloadStartTime;
                 configXmlNode.AppendChild(installStartTime);
-                installStartTime.InnerText = "17:00:00";
+                installStartTime.InnerText = ConfigurationKeys.DefaultInstallStartTime;
 
                 configXmlNode.AppendChild(productDetails);
                 // ProductDetails is attached before being filled; the order of elements here fixes
@@ -125,31 +125,31 @@ namespace Ixdevia.Enterprise.OnlinePatch.Config
 
                 configXmlNode.AppendChild(lastTimestamp);
                 // An empty timestamp marks that no update check has happened yet.
-                lastTimestamp.InnerText = "";
+                lastTimestamp.InnerText = ConfigurationKeys.DefaultLastUpdateCheckTimestamp;
                 configXmlNode.AppendChild(autoDownload);
-                autoDownload.InnerText = "true";
+                autoDownload.InnerText = ConfigurationKeys.DefaultAutoDownload;
                 configXmlNode.AppendChild(autoInstall);
-                autoInstall.InnerText = "false";
+                autoInstall.InnerText = ConfigurationKeys.DefaultAutoInstall;
                 configXmlNode.AppendChild(neverCheckForUpdates);
-                neverCheckForUpdates.InnerText = "false";
+                neverCheckForUpdates.InnerText = ConfigurationKeys.DefaultNeverCheckUpgrade;
                 configXmlNode.AppendChild(terminalRollout);
-                terminalRollout.InnerText = "true";
+                terminalRollout.InnerText = ConfigurationKeys.DefaultTerminalRollout;
                 configXmlNode.AppendChild(siteOverwriteSettings);
-                siteOverwriteSettings.InnerText = "true";
+                siteOverwriteSettings.InnerText = ConfigurationKeys.DefaultSiteOverwriteSettings;
                 configXmlNode.AppendChild(serverRediscoveryPeriodDays);
-                serverRediscoveryPeriodDays.InnerText = XmlUtil.FormatInt(5);
+                serverRediscoveryPeriodDays.InnerText = XmlUtil.FormatInt(ConfigurationKeys.DefaultServerRediscoveryPeriodDays);
 
                 configXmlNode.AppendChild(shutdownGracePeriodMinutes);
-                shutdownGracePeriodMinutes.InnerText = XmlUtil.FormatInt(3);
+                shutdownGracePeriodMinutes.InnerText = XmlUtil.FormatInt(ConfigurationKeys.DefaultShutdownGracePeriodMinutes);
 
                 // Using today as initial value with time set.
                 configXmlNode.AppendChild(nextDownloadStartTime);
                 // The invariant "d" format gives MM/dd/yyyy, e.g. 03/07/2024 16:00:00, matching
                 // the default download time. Both next times use today's date, so they can already
                 // lie in the past when the file is created.
-                nextDownloadStartTime.InnerText = _clock.LocalNow.ToString("d", CultureInfo.InvariantCulture) + " 16:00:00";
+                nextDownloadStartTime.InnerText = _clock.LocalNow.ToString("d", CultureInfo.InvariantCulture) + " " + ConfigurationKeys.DefaultDownloadStartTime;
                 configXmlNode.AppendChild(nextInstallStartTime);
-                nextInstallStartTime.InnerText = _clock.LocalNow.ToString("d", CultureInfo.InvariantCulture) + " 17:00:00";
+                nextInstallStartTime.InnerText = _clock.LocalNow.ToString("d", CultureInfo.InvariantCulture) + " " + ConfigurationKeys.DefaultInstallStartTime;
             }
             catch (Exception ex)
             {
