@@ -439,7 +439,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
             get
             {
                 // The first checked button in the order install, download, check decides the mode;
-                // no checked button reads as NeverCheck.
+                // no checked button reads as None.
                 return (rbAutoInstall.Checked ? AutoInstallMode.AutoInstall :
                     (rbAutoDownload.Checked ? AutoInstallMode.AutoDownload :
                     (rbAutoCheck.Checked ? AutoInstallMode.AutoCheck :
@@ -604,7 +604,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
             }
 
             AutoInstallMode mode = ControlAutoMode;
-            // All three pickers are enabled for every mode except NeverCheck, including CheckOnly,
+            // All three pickers are enabled for every mode except None, including AutoCheck,
             // where the download and install times carry prompt labels.
             dtInstallTime.Enabled = (mode != AutoInstallMode.None);
             dtDownloadTime.Enabled = (mode != AutoInstallMode.None);

@@ -171,10 +171,10 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                 lblSizeString.Visible = true;
             }
             
-            UpgraderApplicationStatus positronStatus = _notification.ApplicationStatus;
+            UpgraderApplicationStatus applicationStatus = _notification.ApplicationStatus;
             // A download already in progress disables the choices; OK then only disposes the
             // dialog.
-            if (positronStatus == UpgraderApplicationStatus.Downloading || positronStatus == UpgraderApplicationStatus.Paused)
+            if (applicationStatus == UpgraderApplicationStatus.Downloading || applicationStatus == UpgraderApplicationStatus.Paused)
             {
                 lblUpdateStatus.Text = Strings.Get("Downloading", Strings.ProductName(SupportedProduct.POS), newVersion);
                 grpboxStart.Enabled = false;
@@ -215,11 +215,11 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
             lblSize.Visible = false;
             lblSizeString.Visible = false;
 
-            UpgraderApplicationStatus positronStatus = _notification.ApplicationStatus;
+            UpgraderApplicationStatus applicationStatus = _notification.ApplicationStatus;
             
-            // Installing or waiting for a reboot disables the choices, just as an active download
-            // does in the download branch.
-            if (positronStatus == UpgraderApplicationStatus.UpgradeInProgress || positronStatus == UpgraderApplicationStatus.ResumingUpgrade)
+            // An upgrade in progress or being resumed disables the choices, just as an active
+            // download does in the download branch.
+            if (applicationStatus == UpgraderApplicationStatus.UpgradeInProgress || applicationStatus == UpgraderApplicationStatus.ResumingUpgrade)
             {
                 lblUpdateStatus.Text = Strings.Get("Installing", newVersion);
                 grpboxStart.Enabled = false;

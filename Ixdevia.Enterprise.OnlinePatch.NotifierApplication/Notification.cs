@@ -294,8 +294,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
             _applicationStatus = status.Status;
             _updateManager.ShowCurrentState();
 
-            // The remote upgrade pop-up is kept open only while the service reports InDTS; any
-            // other status closes it.
+            // The remote upgrade pop-up is kept open only while the service reports
+            // RemoteUpgradeInProgress; any other status closes it.
             var stillShowingMessageChange = _notificationManager.IsShowingRemoteUpgrade && status.Status != UpgraderApplicationStatus.RemoteUpgradeInProgress;
             if (stillShowingMessageChange)
                 _notificationManager.CloseRemoteUpgrade();
@@ -306,7 +306,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
         /// </summary>
         private bool TrackUpgradeProgress()
         {
-            // Idle clears stale progress text and closes the progress pop-up, but the checks below
+            // Normal clears stale progress text and closes the progress pop-up, but the checks below
             // still run so that a registry upgrade can take over.
             if (ApplicationStatus == UpgraderApplicationStatus.Normal)
             {

@@ -328,7 +328,6 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                 case InstallProgressStatus.FailedMinimumCheck:
                     status = text + Strings.Get("FailedMinimumCheck");
                     break;
-                // A Complete status reported here is shown as a failure.
                 case InstallProgressStatus.UpgradeFailed:
                     status = Strings.Get("UpgradeFailed");
                     error = true;
@@ -340,7 +339,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                             status = text + Strings.Get("UpgradeApplication");
                             break;
                         case UpgraderApplicationStatus.Normal:
-                            // SQL Server has no installed version in the registry, so it shows a
+                            // OnlineBackup has no installed version in the registry, so it shows a
                             // default Version.
                             Version v = new Version();
                             switch (product)

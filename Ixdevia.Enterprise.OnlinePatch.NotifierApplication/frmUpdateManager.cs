@@ -449,8 +449,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                 return false;
             }
 
-            var poss = _notification.ReadOnlyConfig[SupportedProduct.POS];
-            return poss.Client.ProductVersion != null && poss.Client.ProductVersion.IsValid() && !poss.IsRolloutActive;
+            var pos = _notification.ReadOnlyConfig[SupportedProduct.POS];
+            return pos.Client.ProductVersion != null && pos.Client.ProductVersion.IsValid() && !pos.IsRolloutActive;
         }
 
         /// <summary>
@@ -586,8 +586,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication
                     break;
                 case UpgraderApplicationStatus.Downloading:
                 case UpgraderApplicationStatus.Paused:
-                    // UpgradeDownloaded passes true for paused, so the download button reads
-                    // Resume. UpdateDownloaded passes false, so it reads Pause.
+                    // Paused passes true, so the download button reads Resume. Downloading passes
+                    // false, so it reads Pause.
                     ShowDownloadingState(_notification.ApplicationStatus == UpgraderApplicationStatus.Paused);
                     break;
                 case UpgraderApplicationStatus.UpgradeInitiated:

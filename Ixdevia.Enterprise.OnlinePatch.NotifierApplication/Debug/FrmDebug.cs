@@ -28,8 +28,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
         private readonly IOlpSystemSettings _systemSettings;
 
         /// <summary>
-        /// Every product except Demos, used as the product combo's data source; Demos is kept out
-        /// because SetInProgress uses it to mean no product.
+        /// Every product except SENTINEL, used as the product combo's data source; SENTINEL is kept
+        /// out because SetInProgress uses it to mean no product.
         /// </summary>
         private readonly SupportedProduct[] _products;
         private readonly UpgraderApplicationStatus[] _states;
@@ -580,7 +580,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
 
         /// <summary>
         /// Sets exactly one product's installation-in-progress flag and clears the other two;
-        /// passing any other product, as the "None" item does with Demos, clears all three.
+        /// passing any other product, as the "None" item does with SENTINEL, clears all three.
         /// </summary>
         private void SetInProgress(SupportedProduct product)
         {

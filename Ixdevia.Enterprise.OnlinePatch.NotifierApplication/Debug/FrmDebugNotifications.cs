@@ -92,7 +92,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
 
         private void btnUpgradeInitiated_Click(object sender, EventArgs e)
         {
-            // Only Climsoft gets the shutdown grace period added. For example, with a grace period
+            // Only POS gets the shutdown grace period added. For example, with a grace period
             // of 15 minutes and UtcNow at 10:00, the effective time is 10:15; other products use
             // 10:00.
             var effectiveTimeUtc = Product == SupportedProduct.POS

@@ -39,7 +39,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierApplication.Debug
             if (clock == null) throw new ArgumentNullException("clock");
             Clock = clock;
 
-            // Starts in Normal mode instead of going through registration, so the screens open at
+            // Starts in Server mode instead of going through registration, so the screens open at
             // once.
             ServerMode = Mode.Server;
             MockConfig = new MockConfig(clock.LocalNow);
