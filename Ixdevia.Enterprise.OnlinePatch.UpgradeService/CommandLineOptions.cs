@@ -49,7 +49,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 
           case "-UPGRADE":
             Mode = RunMode.UpgradeWorker;
-            // Needs both a product and a mode after "-upgrade", e.g. "-upgrade Pos client".
+            // Needs both a product and a mode after "-upgrade", e.g. "-upgrade POS client".
             if ((i + 2) >= args.Length)
               throw new FormatException(
                 "UpgradeService was called with \"-upgrade\" option, but the product & service mode must be specified.");

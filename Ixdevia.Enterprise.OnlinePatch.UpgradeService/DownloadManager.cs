@@ -209,7 +209,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService {
                         handler(this, args);
                     }
 
-                    // Transferred and Error end this job's event flow here, and the job is
+                    // Downloaded and Error end this job's event flow here, and the job is
                     // disposed inside the handler; TryToComplete still reads _job afterwards,
                     // so the fields it uses must stay readable after disposal. The job is read
                     // from the parameter, as a handler above may already have let go of it.

@@ -31,7 +31,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
         public void Write(string installerError, string databaseError)
         {
             // The file name is fixed, so every report accumulates in the same file in append mode.
-            string errorFilePath = Path.Combine(Constants.LogsPath, "ErrorToIxdeviaServer.log");
+            string errorFilePath = Path.Combine(Constants.LogsPath, Constants.ErrorToIxdeviaServerFilename);
             lock (_logFileLock)
             using (Stream stream = _disk.FileOpenAppend(errorFilePath))
             using (StreamWriter writer = new StreamWriter(stream))

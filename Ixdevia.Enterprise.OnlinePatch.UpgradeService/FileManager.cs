@@ -122,7 +122,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 
             try
             {
-                var patchInstallFile = Path.Combine(Constants.LogsPath, "PatchInstall.log");
+                var patchInstallFile = Constants.InstallerLogPath;
                 if (!disk.FileExists(patchInstallFile))
                 {
                     return "Log file not found";
@@ -182,7 +182,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 
             try
             {
-                var dbUpgradeFile = Path.Combine(Constants.LogsPath, "DBUpgrade.log");
+                var dbUpgradeFile = Path.Combine(Constants.LogsPath, Constants.DbUpgraderLogFilename);
                 return disk.FileExists(dbUpgradeFile) ? disk.FileReadAllText(dbUpgradeFile) : string.Empty;
             }
             catch (Exception e)

@@ -61,10 +61,10 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
       // Date-only cutoff; on 15 May at 10:00 it is 15 Feb 00:00, so a file dated 15 Feb is kept.
       DateTime cutoffDate = _clock.LocalNow.AddMonths(-MonthsToRetain).Date;
 
-      CleanUp(Constants.LogsPath, "UpgradeService.log" , cutoffDate);
-      CleanUp(Constants.LogsPath, "UpgradeWorker.log"  , cutoffDate);
-      CleanUp(Constants.LogsPath, "TrayNotification.log", cutoffDate);
-      CleanUp(Constants.LogsPath, "WatchDog.log"        , cutoffDate);
+      CleanUp(Constants.LogsPath, Constants.UpgradeServiceLogFilename, cutoffDate);
+      CleanUp(Constants.LogsPath, Constants.UpgradeWorkerLogFilename, cutoffDate);
+      CleanUp(Constants.LogsPath, Constants.NotifierLogFilename, cutoffDate);
+      CleanUp(Constants.LogsPath, Constants.WatchdogLogFilename, cutoffDate);
     }
 
     private void CleanUp(string logDirectory, string logPrefix, DateTime cutoffDate)

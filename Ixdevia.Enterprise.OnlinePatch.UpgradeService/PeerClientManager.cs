@@ -178,7 +178,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
         }
 
         /// <summary>
-        /// Asks one client for its upgrader status, passing ToBeDetermined as the provider's
+        /// Asks one client for its upgrader status, passing Unknown as the provider's
         /// fallback value.
         /// </summary>
         public UpgraderApplicationStatus VerifyClientStatus(string clientEndPointAddress)

@@ -118,7 +118,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService {
 		public void RegisterIpAddress( string clientTerminalIpAddress ) {
 			using (Log.DebugScoped("Client {0} called Register({1})", _environment.ClientAddress, clientTerminalIpAddress)) {
 				string endpoint = string.Format( CultureInfo.InvariantCulture, "net.tcp://{0}:{1}/UpgradeService",
-												 clientTerminalIpAddress, "8585" );
+												 clientTerminalIpAddress, Constants.PortNumber );
 				if (_peerClientManager.RegisterIp( endpoint )) {
 					_notifierClientManager.SendTerminalCount( _peerClientManager.ClientCount );
 

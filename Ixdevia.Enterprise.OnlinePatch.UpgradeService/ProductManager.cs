@@ -1,9 +1,9 @@
 /*
  * Builds one product provider per SupportedProduct value when constructed, choosing the test or
- * the real point-of-entry provider by the registry's test mode and leaving out
- * SolutionInteractive. It then records as InstalledProducts the product types of those providers
- * that report HasProduct. That list is computed once and is not refreshed later. Callers should
- * check HasProvider before GetProvider, since GetProvider indexes the dictionary directly.
+ * the real POS provider by the registry's test mode and leaving out SENTINEL. It then records as
+ * InstalledProducts the product types of those providers that report HasProduct. That list is
+ * computed once and is not refreshed later. Callers should check HasProvider before GetProvider,
+ * since GetProvider indexes the dictionary directly.
  */
 using System;
 using System.Collections.Generic;
@@ -34,7 +34,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             {
                 throw new ArgumentNullException("disk");
             }
-            // Every enum value other than SolutionInteractive needs a case here. Any other value
+            // Every enum value other than SENTINEL needs a case here. Any other value
             // would store a null provider, and the InstalledProducts query reads HasProduct from
             // every stored provider.
             foreach (SupportedProduct product in Enum.GetValues(typeof(SupportedProduct)))
@@ -64,7 +64,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             }
 
             // Uses each provider's own ProductType rather than the dictionary key. The test
-            // provider reports PointOfEntry, so it appears under that type.
+            // provider reports POS, so it appears under that type.
             InstalledProducts = _productProviders.Values.Where(productProvider => productProvider.HasProduct).Select(productProvider => productProvider.ProductType).ToArray();
         }
 
@@ -78,7 +78,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
         public IProductProvider GetProvider(SupportedProduct product)
         {
             // Throws KeyNotFoundException for a product that has no provider, such as
-            // SolutionInteractive.
+            // SENTINEL.
             return _productProviders[product];
         }
     }

@@ -390,7 +390,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                                : MsiExecDefaultArguments;
             }
 
-            var logPath = Path.Combine(Constants.LogsPath, "PatchInstall.log");
+            var logPath = Constants.InstallerLogPath;
             fullArgs = ReplaceOrAddLogPath(fullArgs, logPath);
 
             if (productToUpgrade == SupportedProduct.POS && !string.IsNullOrEmpty(serial))

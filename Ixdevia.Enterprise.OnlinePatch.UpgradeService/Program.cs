@@ -115,7 +115,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 try
                 {
                     // If the upgrade worker itself upgraded the upgrade service, then it needs to boot it up again
-                    var svc = procController.GetServiceByName("Ixdevia Online Upgrader Service");
+                    var svc = procController.GetServiceByName(Constants.UpgradeServiceName);
                     // The service is started even after a failed upgrade, so the machine is not
                     // left without it. A failure to start returns 1 whatever the upgrade result
                     // was.

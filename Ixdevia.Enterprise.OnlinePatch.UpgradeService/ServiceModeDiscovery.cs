@@ -75,7 +75,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 
             if (serviceRunningMode == Mode.Client)
             {
-                // Only Unknown and Server are changed to Client. Any other registry network status
+                // Only None and Server are changed to Client. Any other registry network status
                 // is left as it is.
                 if (_registry.NetworkStatus == NetworkStatus.None || _registry.NetworkStatus == NetworkStatus.Server)
                 {

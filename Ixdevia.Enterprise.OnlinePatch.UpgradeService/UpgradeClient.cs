@@ -78,7 +78,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             {
                 string ipaddress = this._environment.ResolveIpForHostname(this._olpSystemSettings.UpgradeMasterMachineName);
 
-                return "net.tcp://" + ipaddress + ":8585/UpgradeService";
+                return "net.tcp://" + ipaddress + ":" + Constants.PortNumber + "/UpgradeService";
             }
         }
 

@@ -87,11 +87,11 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 // assembly's own file name.
                 if (olpPathRelative == _assemblyFileName)
                 {
-                    workerFilePath = Path.Combine(_workerDirectory, "UpgradeWorker.exe");
+                    workerFilePath = Path.Combine(_workerDirectory, Constants.UpgradeWorkerExeName);
                 }
                 if (olpPathRelative == _assemblyFileName + ".config")
                 {
-                    workerFilePath = Path.Combine(_workerDirectory, "UpgradeWorker.exe.config");
+                    workerFilePath = Path.Combine(_workerDirectory, Constants.UpgradeWorkerExeName + ".config");
                 }
 
                 // The target folder is ensured for every file, so nested subfolders are created as
@@ -110,7 +110,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                     var logConfigContents = _disk.FileReadAllText(olpFilePath);
                     // Redirects the log file name and removes the event-log appender reference, so
                     // the worker writes only to its own log file.
-                    logConfigContents = logConfigContents.Replace("UpgradeService.log", "UpgradeWorker.log").
+                    logConfigContents = logConfigContents.Replace(Constants.UpgradeServiceLogFilename, Constants.UpgradeWorkerLogFilename).
                         Replace(@"<appender-ref ref=""EventLogAppender"" />", "");
                     _disk.FileWriteAllText(workerFilePath, logConfigContents);
                 }
@@ -149,12 +149,12 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
         }
 
         /// <summary>
-        /// Arguments use the enum names, for example "-upgrade PointOfEntry Server", and the worker
+        /// Arguments use the enum names, for example "-upgrade POS Server", and the worker
         /// runs without a window from its own directory.
         /// </summary>
         public bool InvokeWorker(SupportedProduct productToUpgrade, Mode serviceMode)
         {
-            var workerPath = Path.Combine(_workerDirectory, "UpgradeWorker.exe");
+            var workerPath = Path.Combine(_workerDirectory, Constants.UpgradeWorkerExeName);
             var arguments = string.Format(CultureInfo.InvariantCulture,
                 "-upgrade {0} {1}", productToUpgrade, serviceMode);
 
@@ -209,8 +209,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 
                 // The second window is 900000 ms, fifteen minutes, for the worker to report that
                 // the upgrade has begun.
-                const int waitForUpgradestartMilliseconds = 1000 * 60 * 15; // 15 minutes for upgrade to start: SCI-49433
-                if (!UpgradeWorkerSynchronization.WaitForWorkerToStartUpgrade(waitForUpgradestartMilliseconds, cancelEvent))
+                const int waitForUpgradeStartMilliseconds = 1000 * 60 * 15; // 15 minutes for upgrade to start: SCI-49433
+                if (!UpgradeWorkerSynchronization.WaitForWorkerToStartUpgrade(waitForUpgradeStartMilliseconds, cancelEvent))
                 {
                     if (!process.HasExited)
                     {

@@ -614,7 +614,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 return;
             }
 
-            // Entering WaitingForRemoteInstall starts the 60-minute remote-install timeout in
+            // Entering RemoteUpgradeInProgress starts the 60-minute remote-install timeout in
             // State_RemoteInProgress.
             ApplicationStatus = UpgraderApplicationStatus.RemoteUpgradeInProgress;
             // The killer thread keeps the product's executables closed so the remote installer can
@@ -890,9 +890,9 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             Log.Debug("Previous status was {0}", _configSettings.ServiceStatus);
             switch (_configSettings.ServiceStatus)
             {
-                // A service restart during Installing resumes through ReadyForInstall.
-                // UpdateStateMachine then reads ServiceStatus, which is still Installing, and
-                // calls State_ResumeUpgrade.
+                // A service restart during UpgradeInProgress resumes through ResumingUpgrade.
+                // UpdateStateMachine then reads ServiceStatus, which is still UpgradeInProgress,
+                // and calls State_ResumeUpgrade.
                 case UpgraderApplicationStatus.UpgradeInProgress:
                     ApplicationStatus = UpgraderApplicationStatus.ResumingUpgrade;
                     break;
@@ -1039,7 +1039,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             }
 
             var databaseServerAddress = _environment.ResolveIpForHostname(_databaseMachineName);
-            DatabaseMachineEndpointAddress = "net.tcp://" + databaseServerAddress + ":8585/UpgradeService";
+            DatabaseMachineEndpointAddress = "net.tcp://" + databaseServerAddress + ":" + Constants.PortNumber + "/UpgradeService";
 
             // Is this machine hosting the HOS database?
             isDbServer = string.Equals(_databaseMachineName, _environment.LocalMachineName, StringComparison.OrdinalIgnoreCase);
@@ -1277,8 +1277,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 
             if (ApplicationStatus == UpgraderApplicationStatus.UpgradeInProgress)
             {
-                // Installing is polled every second so that worker completion, which the registry
-                // reflects, is picked up quickly.
+                // UpgradeInProgress is polled every second so that worker completion, which the
+                // registry reflects, is picked up quickly.
                 return 1000;
             }
 
@@ -1337,21 +1337,21 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                     return UpgraderApplicationStatus.Downloading;
 
                 case UpgraderApplicationStatus.ResumingUpgrade:
-                    // ReadyForInstall is only entered after a restart. The persisted status tells
+                    // ResumingUpgrade is only entered after a restart. The persisted status tells
                     // whether the worker had actually been launched.
                     var status = _configSettings.ServiceStatus;
                     switch (status)
                     {
                         case UpgraderApplicationStatus.ResumingUpgrade:
                             {
-                                return UpgraderApplicationStatus.Normal; // #10 upgrade could not be started, so retry.
+                                return UpgraderApplicationStatus.Normal; // upgrade could not be started, so retry.
                             }
                         case UpgraderApplicationStatus.UpgradeInProgress:
                             {
-                                return State_ResumeUpgrade(); // #10 upgrade was already running when Upgrader service restarted
+                                return State_ResumeUpgrade(); // upgrade was already running when Upgrader service restarted
                             }
                     }
-                    // Any other persisted status leaves ReadyForInstall unchanged on this tick.
+                    // Any other persisted status leaves ResumingUpgrade unchanged on this tick.
                     break;
 
                 case UpgraderApplicationStatus.RemoteUpgradeInProgress:
@@ -1407,8 +1407,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             }
 
             // The registry is the channel shared with the worker. Normal means the worker finished
-            // successfully, UpgradeFailed means it failed, and Installing means it is still in
-            // progress.
+            // successfully, UpgradeFailed means it failed, and UpgradeInProgress means it is still
+            // in progress.
             var state = _registry.UpgradeStatus;
             Log.Info("Read the registry setting Upgrade Status: {0} ({1})", state, (int)state);
 
@@ -1432,7 +1432,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                     return UpgraderApplicationStatus.UpgradeFailed;
                 default:
                     Log.Info("An installation for {0} was in progress (registry status {1})", ProductToUpgrade, state);
-                    // Any other registry value keeps ReadyForInstall, and the check is repeated on
+                    // Any other registry value keeps ResumingUpgrade, and the check is repeated on
                     // the next tick.
                     return null;
             }
@@ -1571,7 +1571,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 _upgradeClient.RegisterClientTerminal(_environment.LocalMachineIpAddress);
             }
 
-            // The wait is measured from entering WaitingForRemoteInstall. After more than 60
+            // The wait is measured from entering RemoteUpgradeInProgress. After more than 60
             // minutes without a stop request, the status returns to Normal.
             if ((_clock.LocalNow - _lastStateTransitionTime).TotalMinutes > MaximumRemoteInstallWaitTimeMinutes)
             {
@@ -1584,10 +1584,10 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
         }
 
         /// <summary>
-        /// Called whenever in Installing state. Checks to see if the worker has finished or is still doing work
+        /// Called whenever in UpgradeInProgress state. Checks to see if the worker has finished or is still doing work
         /// </summary>
         /// <remarks>
-        /// We know we are in Installing state as this is needed before the worker may be run.
+        /// We know we are in UpgradeInProgress state as this is needed before the worker may be run.
         /// </remarks>
         private UpgraderApplicationStatus? State_InProgress()
         {
@@ -1595,7 +1595,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             switch (state)
             {
                 // The worker writes Normal when it succeeds. Any value other than Normal or
-                // Installing is adopted as the new state.
+                // UpgradeInProgress is adopted as the new state.
                 case UpgraderApplicationStatus.Normal:
                     return UpgraderApplicationStatus.UpgradeSuccess;
                 case UpgraderApplicationStatus.UpgradeInProgress:
@@ -1609,7 +1609,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
             {
                 // This strips the extension to get the process name that process lookup expects,
                 // which is "UpgradeWorker".
-                workerProcesses = _processController.GetProcessesByName(Path.GetFileNameWithoutExtension("UpgradeWorker.exe"));
+                workerProcesses = _processController.GetProcessesByName(Path.GetFileNameWithoutExtension(Constants.UpgradeWorkerExeName));
                 if (workerProcesses.Any())
                 {
                     var processes = string.Join(", ",
@@ -1670,8 +1670,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
         private UpgraderApplicationStatus? State_DbInProgress_Server()
         {
             _dbUpgradeCheckCounter++;
-            // The first 4 ticks in DbInProgress only wait, which gives the database machine time
-            // to start before its status is queried.
+            // The first 4 ticks in DbMachineUpgradeInProgress only wait, which gives the database
+            // machine time to start before its status is queried.
             if (_dbUpgradeCheckCounter <= MaxDbUpgradeChecks)
             {
                 return null;
@@ -1712,8 +1712,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                 return null;
             }
 
-            // A non-server machine in DbInProgress downloads the POS package itself before
-            // installing.
+            // A non-server machine in DbMachineUpgradeInProgress downloads the POS package itself
+            // before installing.
             if (_communicator.DownloadInstallerPackage(SupportedProduct.POS, false))
             {
                 ProductToUpgrade = SupportedProduct.POS;
@@ -2095,7 +2095,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
                     _upgradeClient.BeginBroadcastStartKillerThread(productToUpgrade);
                 }
 
-                // Installing is written to the registry before the worker starts. The worker
+                // UpgradeInProgress is written to the registry before the worker starts. The worker
                 // changes it to report its result, and State_InProgress reads it back.
                 _registry.UpgradeStatus = UpgraderApplicationStatus.UpgradeInProgress;
                 _configSettings.ServiceStatus = UpgraderApplicationStatus.UpgradeInProgress;

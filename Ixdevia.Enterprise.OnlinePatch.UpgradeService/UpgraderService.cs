@@ -48,7 +48,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService
 
       // This name must match the service name used in the provider tables so the upgrader can find
       // and restart itself.
-      ServiceName = "Ixdevia Online Upgrader Service";
+      ServiceName = Constants.UpgradeServiceName;
     }
 
 

@@ -182,7 +182,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders
         // Tell notifier to show notification that an upgrade is beginning.
         public void SendUpgradeInitiatedNotification(SupportedProduct productToUpgrade, DateTime kickoffUtcTime)
         {
-            // Only Overseer upgrades raise the upgrade-started notification. Every other product
+            // Only POS upgrades raise the upgrade-started notification. Every other product
             // returns without notifying.
             if (SupportedProduct.POS != productToUpgrade)
             {

@@ -59,7 +59,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders
                     client.ClientCredentials.UserName.UserName = _olpSystemSettings.SerialNumber;
                     client.ClientCredentials.UserName.Password = _olpSystemSettings.ChallengeCode;
 
-                    result = func((IOnlineUpgradeService) client);
+                    result = func(client);
 
                     // Clearing the reference after Close stops the finally block from aborting a
                     // channel that closed normally.

@@ -422,7 +422,8 @@ namespace Ixdevia.Enterprise.OnlinePatch.UpgradeService.CommunicationsProviders
                         case SupportedProduct.POS:
 
                             // Mandatory POS patches and user requests skip the schedule and the
-                            // approval prompt. PosNet and Server always download straight away.
+                            // approval prompt. UpgradeService and OnlineBackup always download
+                            // straight away.
                             if (!userInitiated && PatchStatusCode.Mandatory != _configSettings.Pos.Available.PatchStatus)
                             {
                                 // If this is an automatic download request, check the Download schedule time first
