@@ -718,14 +718,14 @@ namespace Ixdevia.Enterprise.OnlinePatch
 		}
 
 		private bool TryReadCommunicationProcessForAuditTrail(
-			string columnKeyVaue,
+			string columnKeyValue,
 			out object result)
 		{
 			using (System.Data.SqlClient.SqlConnection connection = OpenSqlConnection())
 			using (System.Data.SqlClient.SqlCommand command = connection.CreateCommand())
 			{
 				command.CommandText = "select ISNULL(IsActive,0) IsActive from CommunicationProcess where ProcessName = @ProcessName";
-				command.Parameters.Add(new System.Data.SqlClient.SqlParameter("ProcessName", columnKeyVaue));
+				command.Parameters.Add(new System.Data.SqlClient.SqlParameter("ProcessName", columnKeyValue));
 				return TryReadCommandResult(command, out result);
 			}
 		}

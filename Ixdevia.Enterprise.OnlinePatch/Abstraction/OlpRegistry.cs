@@ -343,11 +343,11 @@ namespace Ixdevia.Enterprise.OnlinePatch.Abstraction
             {
                 try
                 {
-                    var path = GetExecutablePathForService("Ixdevia Online Upgrader Service");
+                    var path = GetExecutablePathForService(Constants.UpgradeServiceName);
                     if (string.IsNullOrEmpty(path))
                     {
                         // hack for backwards compatibility
-                        path = GetExecutablePathForService("Ixdevia Online Upgrader");
+                        path = GetExecutablePathForService(Constants.OldUpgradeServiceName);
                     }
 
                     if (string.IsNullOrEmpty(path))
