@@ -29,7 +29,7 @@ namespace Ixdevia.Enterprise.OnlinePatch.NotifierWatchdogApplication
             ISessionInfoProvider sessionProvider,
             IOlpEnvironment environment,
             IClock clock)
-            : base(clock, "Ixdevia Online Upgrader Service", "Notifier")
+            : base(clock, Constants.UpgradeServiceName, "Notifier")
         {
             if (processController == null) throw new ArgumentNullException("processController");
             if (sessionProvider == null) throw new ArgumentNullException("sessionProvider");
